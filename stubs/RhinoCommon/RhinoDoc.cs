@@ -1,0 +1,572 @@
+// Stand-in for Rhino (the host program, a CAD system, not rebuilt): the document, its object table
+// and the tables the plug-in reads, held in memory. Reading and writing a .3dm goes through
+// Rhino3dm's File3dm.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rhino.Commands;
+using Rhino.Display;
+using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
+using Rhino.FileIO;
+using Rhino.Geometry;
+
+namespace Rhino
+{
+    public sealed class RhinoDoc : IDisposable
+    {
+        static readonly List<RhinoDoc> open = new List<RhinoDoc>();
+        static uint nextSerial = 1;
+        static RhinoDoc active;
+        internal readonly List<(string Description, EventHandler<CustomUndoEventArgs> Handler, object Tag)> UndoRecords = new();
+
+        RhinoDoc(bool headless)
+        {
+            RuntimeSerialNumber = nextSerial++;
+            IsHeadless = headless;
+            Objects = new ObjectTable(this);
+            Layers = new LayerTable(this);
+            DimStyles = new DimStyleTable();
+            Strings = new StringTable();
+            Views = new ViewTable(this);
+            open.Add(this);
+        }
+
+        public static RhinoDoc CreateHeadless(string file3dmTemplatePath) => new RhinoDoc(true);
+
+        /// <summary>Opens a new visible document and makes it the active one (the host does this).</summary>
+        public static RhinoDoc Create()
+        {
+            var doc = new RhinoDoc(false);
+            var old = active;
+            active = doc;
+            ActiveDocumentChanged?.Invoke(null, new DocumentEventArgs(doc));
+            return doc;
+        }
+
+        public static RhinoDoc ActiveDoc => active;
+        public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) => open.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);
+
+        public uint RuntimeSerialNumber { get; }
+        public bool IsHeadless { get; }
+        public ObjectTable Objects { get; }
+        public LayerTable Layers { get; }
+        public DimStyleTable DimStyles { get; }
+        public StringTable Strings { get; }
+        public ViewTable Views { get; }
+        public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
+        public double ModelAbsoluteTolerance { get; set; } = 0.001;
+        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180;
+        public bool Modified { get; set; }
+        public int InCommand(bool bIgnoreScriptRunnerCommands) => Command.Running;
+        public string Name { get; set; } = "";
+        public string Path { get; set; } = "";
+
+        public bool AddCustomUndoEvent(string description, EventHandler<CustomUndoEventArgs> undoEvent, object tag)
+        {
+            if (undoEvent == null) return false;
+            UndoRecords.Add((description, undoEvent, tag));
+            return true;
+        }
+
+        /// <summary>Runs the newest custom undo step (what Rhino's Undo does for custom records).</summary>
+        public bool Undo()
+        {
+            if (UndoRecords.Count == 0) return false;
+            var record = UndoRecords[^1];
+            UndoRecords.RemoveAt(UndoRecords.Count - 1);
+            record.Handler(this, new CustomUndoEventArgs(this, record.Description, record.Tag));
+            return true;
+        }
+
+        public void Dispose()
+        {
+            CloseDocument?.Invoke(null, new DocumentEventArgs(this));
+            open.Remove(this);
+            if (active == this) active = null;
+        }
+
+        public static event EventHandler<DocumentEventArgs> ActiveDocumentChanged;
+        public static event EventHandler<DocumentEventArgs> CloseDocument;
+        public static event EventHandler<RhinoObjectEventArgs> AddRhinoObject;
+        public static event EventHandler<RhinoObjectEventArgs> DeleteRhinoObject;
+        public static event EventHandler<RhinoObjectEventArgs> UndeleteRhinoObject;
+        public static event EventHandler<RhinoReplaceObjectEventArgs> ReplaceRhinoObject;
+        public static event EventHandler<RhinoModifyObjectAttributesEventArgs> ModifyObjectAttributes;
+        public static event EventHandler<RhinoObjectSelectionEventArgs> SelectObjects;
+        public static event EventHandler<RhinoObjectSelectionEventArgs> DeselectObjects;
+        public static event EventHandler<RhinoDeselectAllObjectsEventArgs> DeselectAllObjects;
+        public static event EventHandler<LayerTableEventArgs> LayerTableEvent;
+
+        internal void RaiseAdd(RhinoObject o) { Modified = true; AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
+        internal void RaiseDelete(RhinoObject o) { Modified = true; DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
+        internal void RaiseUndelete(RhinoObject o) { Modified = true; UndeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
+        internal void RaiseReplace(RhinoObject oldObject, RhinoObject newObject) { Modified = true; ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(oldObject, newObject)); }
+        internal void RaiseModify(RhinoObject o, ObjectAttributes oldAttributes) { Modified = true; ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, o, oldAttributes)); }
+        internal void RaiseSelect(bool select, RhinoObject[] objects)
+        {
+            var args = new RhinoObjectSelectionEventArgs(this, select, objects);
+            (select ? SelectObjects : DeselectObjects)?.Invoke(this, args);
+        }
+        internal void RaiseDeselectAll(int count) => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this, count));
+        internal void RaiseLayer(LayerTableEventArgs args) => LayerTableEvent?.Invoke(this, args);
+
+        /// <summary>Reads a .3dm file into a new document through Rhino3dm's File3dm: objects with their attributes, layers, doc strings and units.</summary>
+        public static RhinoDoc OpenFile(string path)
+        {
+            var doc = Create();
+            doc.Path = path;
+            doc.Name = System.IO.Path.GetFileNameWithoutExtension(path);
+            using var file = File3dm.Read(path) ?? throw new System.IO.IOException("Cannot read " + path);
+            doc.ModelUnitSystem = file.Settings.ModelUnitSystem;
+            if (file.Settings.ModelAbsoluteTolerance > 0) doc.ModelAbsoluteTolerance = file.Settings.ModelAbsoluteTolerance;
+            var layerMap = new Dictionary<int, int>();
+            foreach (var layer in file.AllLayers)
+            {
+                var copy = new Layer { Name = layer.Name, Color = layer.Color, IsVisible = layer.IsVisible, IsLocked = layer.IsLocked, Id = layer.Id };
+                int parent = layer.ParentLayerId == Guid.Empty ? -1 : doc.Layers.FindId(layer.ParentLayerId)?.Index ?? -1;
+                if (parent >= 0) copy.ParentLayerId = layer.ParentLayerId;
+                layerMap[layer.Index] = doc.Layers.Add(copy);
+            }
+            for (int i = 0; i < file.Strings.Count; i++)
+            {
+                string key = file.Strings.GetKey(i);
+                int split = key.IndexOf('\\');
+                if (split > 0) doc.Strings.SetString(key.Substring(0, split), key.Substring(split + 1), file.Strings.GetValue(key));
+                else doc.Strings.SetString(key, file.Strings.GetValue(key));
+            }
+            foreach (var item in file.Objects)
+            {
+                var attributes = item.Attributes.Duplicate();
+                if (layerMap.TryGetValue(attributes.LayerIndex, out int index)) attributes.LayerIndex = index;
+                else attributes.LayerIndex = doc.Layers.CurrentLayerIndex;
+                doc.Objects.AddInternal(item.Geometry.Duplicate(), attributes, item.Id);
+            }
+            doc.Modified = false;
+            return doc;
+        }
+
+        /// <summary>Writes the document's live objects, layers, doc strings and units to a .3dm file through Rhino3dm's File3dm.</summary>
+        public bool Write3dmFile(string path)
+        {
+            using var file = new File3dm();
+            file.Settings.ModelUnitSystem = ModelUnitSystem;
+            file.Settings.ModelAbsoluteTolerance = ModelAbsoluteTolerance;
+            var layerMap = new Dictionary<int, int>();
+            foreach (var layer in Layers)
+            {
+                var copy = new Layer { Name = layer.Name, Color = layer.Color, IsVisible = layer.IsVisible, IsLocked = layer.IsLocked, Id = layer.Id, ParentLayerId = layer.ParentLayerId };
+                file.AllLayers.Add(copy);
+                layerMap[layer.Index] = file.AllLayers.Count - 1;
+            }
+            foreach (var (section, entry, value) in Strings.All()) file.Strings.SetString(section, entry, value);
+            foreach (var obj in Objects.GetObjectList(new ObjectEnumeratorSettings { HiddenObjects = true, LockedObjects = true }))
+            {
+                var attributes = obj.Attributes.Duplicate();
+                attributes.ObjectId = obj.Id;
+                attributes.LayerIndex = layerMap.TryGetValue(attributes.LayerIndex, out int index) ? index : 0;
+                file.Objects.Add(obj.Geometry, attributes);
+            }
+            Modified = false;
+            return file.Write(path, 8);
+        }
+    }
+
+    public class DocumentEventArgs : EventArgs
+    {
+        public DocumentEventArgs(RhinoDoc doc) { Document = doc; }
+        public RhinoDoc Document { get; }
+        public uint DocumentSerialNumber => Document?.RuntimeSerialNumber ?? 0;
+    }
+}
+
+namespace Rhino.DocObjects
+{
+    /// <summary>An object of the document: geometry with attributes and selection state.</summary>
+    public class RhinoObject
+    {
+        static uint nextSerial = 1;
+        internal RhinoObject(RhinoDoc doc, GeometryBase geometry, ObjectAttributes attributes, Guid id)
+        {
+            Document = doc;
+            Geometry = geometry;
+            Attributes = attributes;
+            Id = id;
+            attributes.ObjectId = id;
+            RuntimeSerialNumber = nextSerial++;
+        }
+        public RhinoDoc Document { get; }
+        public Guid Id { get; }
+        public GeometryBase Geometry { get; internal set; }
+        public ObjectAttributes Attributes { get; internal set; }
+        public uint RuntimeSerialNumber { get; }
+        public bool IsDeleted { get; internal set; }
+        public bool IsHidden => Attributes.Mode == ObjectMode.Hidden;
+        public bool IsLocked => Attributes.Mode == ObjectMode.Locked;
+        public bool Visible => !IsDeleted && !IsHidden && (Document.Layers.FindIndex(Attributes.LayerIndex)?.IsVisible ?? true);
+        public string Name => Attributes.Name;
+        public ObjectType ObjectType => Geometry?.ObjectType ?? ObjectType.None;
+        internal int Selection;
+        public bool IsSelectable() => !IsDeleted && !IsHidden && !IsLocked;
+        public int IsSelected(bool checkSubObjects) => IsDeleted ? 0 : Selection;
+        public int Select(bool on) => Select(on, true);
+        public int Select(bool on, bool syncHighlight)
+        {
+            if (on && !IsSelectable()) return 0;
+            bool changed = (Selection != 0) != on;
+            Selection = on ? 2 : 0;
+            if (changed) Document.RaiseSelect(on, new[] { this });
+            return Selection;
+        }
+        public bool CommitChanges() => true;
+        public Mesh[] GetMeshes(MeshType meshType) => Geometry is Mesh m ? new[] { m } : Array.Empty<Mesh>();
+        public string ShortDescription(bool plural) => Geometry?.GetType().Name.ToLowerInvariant() ?? "object";
+        public override string ToString() => $"{ObjectType} {Id}";
+    }
+
+    public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
+
+    public sealed class ObjectEnumeratorSettings
+    {
+        public ObjectType ObjectTypeFilter { get; set; } = ObjectType.AnyObject;
+        public bool HiddenObjects { get; set; }
+        public bool LockedObjects { get; set; } = true;
+        public bool DeletedObjects { get; set; }
+        public bool NormalObjects { get; set; } = true;
+        public bool SelectedObjectsFilter { get; set; }
+        public bool VisibleFilter { get; set; }
+        public bool IncludeLights { get; set; }
+        public bool IncludeGrips { get; set; }
+        public bool IncludePhantoms { get; set; }
+        public bool ReferenceObjects { get; set; } = true;
+        public int LayerIndexFilter { get; set; } = -1;
+        public string NameFilter { get; set; }
+    }
+}
+
+namespace Rhino.DocObjects.Tables
+{
+    public sealed class ObjectTable : IEnumerable<RhinoObject>
+    {
+        readonly RhinoDoc doc;
+        readonly List<RhinoObject> objects = new List<RhinoObject>();
+        internal ObjectTable(RhinoDoc doc) { this.doc = doc; }
+        public RhinoDoc Document => doc;
+        /// <summary>The ids added since the last command started, for the command line's _SelLast.</summary>
+        internal readonly List<Guid> AddedSinceMark = new List<Guid>();
+
+        internal RhinoObject AddInternal(GeometryBase geometry, ObjectAttributes attributes, Guid id)
+        {
+            if (geometry == null) return null;
+            var copy = attributes?.Duplicate() ?? new ObjectAttributes();
+            if (copy.LayerIndex < 0 || copy.LayerIndex >= doc.Layers.Count) copy.LayerIndex = doc.Layers.CurrentLayerIndex;
+            if (id == Guid.Empty || objects.Any(o => o.Id == id)) id = Guid.NewGuid();
+            var obj = new RhinoObject(doc, geometry, copy, id);
+            objects.Add(obj);
+            AddedSinceMark.Add(id);
+            doc.RaiseAdd(obj);
+            return obj;
+        }
+
+        Guid AddOwned(GeometryBase geometry, ObjectAttributes attributes) => AddInternal(geometry, attributes, attributes?.ObjectId ?? Guid.Empty)?.Id ?? Guid.Empty;
+        public Guid Add(GeometryBase geometry) => AddOwned(geometry?.Duplicate(), null);
+        public Guid Add(GeometryBase geometry, ObjectAttributes attributes) => AddInternal(geometry?.Duplicate(), attributes, attributes?.ObjectId ?? Guid.Empty)?.Id ?? Guid.Empty;
+        public Guid AddMesh(Mesh mesh) => AddOwned(mesh?.DuplicateMesh(), null);
+        public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => AddOwned(mesh?.DuplicateMesh(), attributes);
+        public Guid AddCurve(Curve curve) => AddOwned(curve?.DuplicateCurve(), null);
+        public Guid AddCurve(Curve curve, ObjectAttributes attributes) => AddOwned(curve?.DuplicateCurve(), attributes);
+        public Guid AddPolyline(IEnumerable<Point3d> points) => AddOwned(new PolylineCurve(points), null);
+        public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes) => AddOwned(new PolylineCurve(points), attributes);
+        public Guid AddLine(Point3d from, Point3d to) => AddOwned(new LineCurve(from, to), null);
+        public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes) => AddOwned(new LineCurve(from, to), attributes);
+        public Guid AddLine(Line line, ObjectAttributes attributes) => AddOwned(new LineCurve(line), attributes);
+        public Guid AddText(TextEntity text) => AddOwned(text?.Duplicate(), null);
+        public Guid AddText(TextEntity text, ObjectAttributes attributes) => AddOwned(text?.Duplicate(), attributes);
+        public Guid AddPoint(Point3d point) => AddOwned(new Point(point), null);
+        public Guid AddPoint(Point3d point, ObjectAttributes attributes) => AddOwned(new Point(point), attributes);
+        public Guid AddBrep(Brep brep) => AddOwned(brep?.DuplicateBrep(), null);
+        public Guid AddBrep(Brep brep, ObjectAttributes attributes) => AddOwned(brep?.DuplicateBrep(), attributes);
+        public Guid AddSurface(Surface surface, ObjectAttributes attributes = null) => AddOwned(surface?.ToBrep(), attributes);
+
+        public RhinoObject FindId(Guid id) => objects.FirstOrDefault(o => o.Id == id && !o.IsDeleted);
+        internal RhinoObject FindAny(Guid id) => objects.FirstOrDefault(o => o.Id == id);
+        public RhinoObject Find(uint runtimeSerialNumber) => objects.FirstOrDefault(o => o.RuntimeSerialNumber == runtimeSerialNumber);
+        public int Count => objects.Count(o => !o.IsDeleted);
+
+        public bool Replace(Guid objectId, GeometryBase geometry)
+        {
+            var old = FindId(objectId);
+            if (old == null || geometry == null) return false;
+            var replacement = new RhinoObject(doc, geometry.Duplicate(), old.Attributes.Duplicate(), objectId);
+            int at = objects.IndexOf(old);
+            old.IsDeleted = true;
+            objects.RemoveAt(at);
+            objects.Insert(at, replacement);
+            replacement.Selection = old.Selection;
+            // Rhino keeps the old object in its undo list; here it stays findable by serial for Undelete.
+            retired.Add(old);
+            doc.RaiseReplace(old, replacement);
+            return true;
+        }
+        public bool Replace(Guid objectId, Mesh mesh) => Replace(objectId, (GeometryBase)mesh);
+        public bool Replace(Guid objectId, Curve curve) => Replace(objectId, (GeometryBase)curve);
+        public bool Replace(Guid objectId, TextEntity text) => Replace(objectId, (GeometryBase)text);
+        public bool Replace(Guid objectId, Polyline polyline) => Replace(objectId, new PolylineCurve(polyline));
+        public bool Replace(ObjRef objref, Mesh mesh) => Replace(objref.ObjectId, mesh);
+        public bool Replace(ObjRef objref, Curve curve) => Replace(objref.ObjectId, curve);
+        readonly List<RhinoObject> retired = new List<RhinoObject>();
+
+        public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet)
+        {
+            var obj = FindId(objectId);
+            if (obj == null || newAttributes == null) return false;
+            var old = obj.Attributes;
+            obj.Attributes = newAttributes.Duplicate();
+            obj.Attributes.ObjectId = objectId;
+            doc.RaiseModify(obj, old);
+            return true;
+        }
+        public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet) => obj != null && ModifyAttributes(obj.Id, newAttributes, quiet);
+        public bool ModifyAttributes(ObjRef objref, ObjectAttributes newAttributes, bool quiet) => objref != null && ModifyAttributes(objref.ObjectId, newAttributes, quiet);
+
+        public bool Delete(Guid objectId, bool quiet)
+        {
+            var obj = FindId(objectId);
+            if (obj == null) return false;
+            if (obj.Selection != 0) { obj.Selection = 0; doc.RaiseSelect(false, new[] { obj }); }
+            obj.IsDeleted = true;
+            doc.RaiseDelete(obj);
+            return true;
+        }
+        public bool Delete(RhinoObject obj, bool quiet) => obj != null && Delete(obj.Id, quiet);
+        public bool Delete(ObjRef objref, bool quiet) => objref != null && Delete(objref.ObjectId, quiet);
+        public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.Count(id => Delete(id, quiet));
+
+        public bool Undelete(uint runtimeSerialNumber)
+        {
+            var obj = objects.FirstOrDefault(o => o.RuntimeSerialNumber == runtimeSerialNumber)
+                ?? retired.FirstOrDefault(o => o.RuntimeSerialNumber == runtimeSerialNumber);
+            if (obj == null || !obj.IsDeleted || FindId(obj.Id) != null) return false;
+            obj.IsDeleted = false;
+            if (!objects.Contains(obj)) { retired.Remove(obj); objects.Add(obj); }
+            doc.RaiseUndelete(obj);
+            return true;
+        }
+        public bool Undelete(RhinoObject obj) => obj != null && Undelete(obj.RuntimeSerialNumber);
+
+        public bool Select(Guid objectId) => Select(objectId, true);
+        public bool Select(Guid objectId, bool select) => FindId(objectId) is RhinoObject o && o.Select(select) != 0 == select;
+        public bool Select(Guid objectId, bool select, bool syncHighlight) => Select(objectId, select);
+        public int Select(IEnumerable<Guid> objectIds) => objectIds.Count(id => Select(id, true));
+        public int Select(IEnumerable<Guid> objectIds, bool select) => objectIds.Count(id => Select(id, select));
+        public bool Select(ObjRef objref, bool select) => objref != null && Select(objref.ObjectId, select);
+        public int UnselectAll() => UnselectAll(false);
+        public int UnselectAll(bool ignorePersistentSelections)
+        {
+            var selected = objects.Where(o => o.Selection != 0).ToArray();
+            foreach (var o in selected) o.Selection = 0;
+            doc.RaiseDeselectAll(selected.Length);
+            return selected.Length;
+        }
+
+        public bool Hide(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Hidden);
+        public bool Hide(RhinoObject obj, bool ignoreLayerMode) => obj != null && SetMode(obj.Id, ObjectMode.Hidden);
+        public bool Show(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Normal);
+        public bool Show(RhinoObject obj, bool ignoreLayerMode) => obj != null && SetMode(obj.Id, ObjectMode.Normal);
+        public bool Lock(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Locked);
+        public bool Unlock(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Normal);
+        bool SetMode(Guid id, ObjectMode mode)
+        {
+            var obj = FindId(id);
+            if (obj == null) return false;
+            if (mode != ObjectMode.Normal && obj.Selection != 0) { obj.Selection = 0; doc.RaiseSelect(false, new[] { obj }); }
+            var attributes = obj.Attributes.Duplicate();
+            attributes.Mode = mode;
+            return ModifyAttributes(id, attributes, true);
+        }
+
+        public IEnumerable<RhinoObject> GetObjectList(ObjectType typeFilter) =>
+            GetObjectList(new ObjectEnumeratorSettings { ObjectTypeFilter = typeFilter });
+        public IEnumerable<RhinoObject> GetObjectList(Type typeFilter) =>
+            objects.Where(o => !o.IsDeleted && !o.IsHidden && (typeFilter == null || typeFilter.IsInstanceOfType(o) || typeFilter.IsInstanceOfType(o.Geometry))).ToArray();
+        public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) =>
+            objects.Where(o =>
+                (settings.DeletedObjects ? o.IsDeleted : !o.IsDeleted) &&
+                (settings.HiddenObjects || !o.IsHidden) &&
+                (settings.LockedObjects || !o.IsLocked) &&
+                (!settings.SelectedObjectsFilter || o.Selection != 0) &&
+                (settings.LayerIndexFilter < 0 || o.Attributes.LayerIndex == settings.LayerIndexFilter) &&
+                (settings.NameFilter == null || o.Attributes.Name == settings.NameFilter) &&
+                (settings.ObjectTypeFilter == ObjectType.AnyObject || (settings.ObjectTypeFilter & o.ObjectType) != 0)).ToArray();
+        public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
+            objects.Where(o => !o.IsDeleted && o.Selection != 0).ToArray();
+        public IEnumerable<RhinoObject> FindByObjectType(ObjectType filter) => GetObjectList(filter);
+        public RhinoObject[] FindByLayer(Layer layer) => objects.Where(o => !o.IsDeleted && o.Attributes.LayerIndex == layer.Index).ToArray();
+        public RhinoObject MostRecentObject() => objects.LastOrDefault(o => !o.IsDeleted);
+
+        public IEnumerator<RhinoObject> GetEnumerator() => objects.Where(o => !o.IsDeleted).ToList().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public sealed class LayerTable : IEnumerable<Layer>
+    {
+        readonly RhinoDoc doc;
+        readonly List<Layer> layers = new List<Layer>();
+        internal LayerTable(RhinoDoc doc)
+        {
+            this.doc = doc;
+            var first = new Layer { Name = "Default", Id = Guid.NewGuid() };
+            Attach(first);
+        }
+        void Attach(Layer layer)
+        {
+            if (layer.Id == Guid.Empty) layer.Id = Guid.NewGuid();
+            layers.Add(layer);
+            layer.Index = layers.Count - 1;
+            indices[layer] = layer.Index;
+        }
+        readonly Dictionary<Layer, int> indices = new Dictionary<Layer, int>(ReferenceEqualityComparer.Instance);
+        internal int IndexOf(Layer layer) => indices.TryGetValue(layer, out int i) ? i : -1;
+
+        public int Count => layers.Count;
+        public Layer this[int index] => index >= 0 && index < layers.Count ? layers[index] : null;
+        public int CurrentLayerIndex { get; private set; }
+        public Layer CurrentLayer => layers[CurrentLayerIndex];
+        public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
+        {
+            if (layerIndex < 0 || layerIndex >= layers.Count) return false;
+            CurrentLayerIndex = layerIndex;
+            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Current, layerIndex, layers[layerIndex]));
+            return true;
+        }
+
+        public int Add(Layer layer)
+        {
+            if (layer == null || string.IsNullOrEmpty(layer.Name) || indices.ContainsKey(layer)) return -1;
+            if (layer.Id != Guid.Empty && layers.Any(l => l.Id == layer.Id)) layer.Id = Guid.NewGuid();
+            if (layers.Any(l => string.Equals(l.Name, layer.Name, StringComparison.OrdinalIgnoreCase) && l.ParentLayerId == layer.ParentLayerId)) return -1;
+            Attach(layer);
+            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Added, layer.Index, layer));
+            return layer.Index;
+        }
+        public bool Modify(Layer newSettings, int layerIndex, bool quiet)
+        {
+            var layer = this[layerIndex];
+            if (layer == null || newSettings == null) return false;
+            if (!ReferenceEquals(layer, newSettings))
+            {
+                layer.Name = newSettings.Name;
+                layer.Color = newSettings.Color;
+                layer.IsVisible = newSettings.IsVisible;
+                layer.IsLocked = newSettings.IsLocked;
+                layer.ParentLayerId = newSettings.ParentLayerId;
+            }
+            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Modified, layerIndex, layer));
+            return true;
+        }
+        public Layer FindId(Guid layerId) => layers.FirstOrDefault(l => l.Id == layerId);
+        public Layer FindIndex(int index) => this[index];
+        public Layer FindName(string layerName) => layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
+        public int FindByFullPath(string layerPath, int notFoundReturnValue)
+        {
+            for (int i = 0; i < layers.Count; i++)
+                if (string.Equals(FullPath(layers[i]), layerPath, StringComparison.OrdinalIgnoreCase)) return i;
+            return notFoundReturnValue;
+        }
+        internal string FullPath(Layer layer)
+        {
+            var parent = layer.ParentLayerId == Guid.Empty ? null : FindId(layer.ParentLayerId);
+            return parent == null ? layer.Name : FullPath(parent) + "::" + layer.Name;
+        }
+        public IEnumerator<Layer> GetEnumerator() => layers.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public enum LayerTableEventType { Added = 0, Deleted = 1, Undeleted = 2, Modified = 3, Sorted = 4, Current = 5 }
+
+    public sealed class DimStyleTable : IEnumerable<DimensionStyle>
+    {
+        readonly List<DimensionStyle> styles = new List<DimensionStyle>();
+        int current;
+        internal DimStyleTable() { styles.Add(new DimensionStyle { Name = "Default", TextHeight = 1 }); }
+        public DimensionStyle Current => styles[current];
+        public int CurrentIndex => current;
+        public int Count => styles.Count;
+        public DimensionStyle this[int index] => styles[index];
+        public int Add(DimensionStyle dimstyle, bool reference)
+        {
+            if (dimstyle == null || styles.Any(s => s.Name == dimstyle.Name)) return -1;
+            if (dimstyle.Id == Guid.Empty) dimstyle.Id = Guid.NewGuid();
+            styles.Add(dimstyle);
+            return styles.Count - 1;
+        }
+        public int Add(string name) => Add(new DimensionStyle { Name = name, TextHeight = 1 }, false);
+        public bool SetCurrent(int index, bool quiet)
+        {
+            if (index < 0 || index >= styles.Count) return false;
+            current = index;
+            return true;
+        }
+        public DimensionStyle FindName(string name) => styles.FirstOrDefault(s => s.Name == name);
+        public DimensionStyle FindId(Guid id) => styles.FirstOrDefault(s => s.Id == id);
+        public DimensionStyle FindIndex(int index) => index >= 0 && index < styles.Count ? styles[index] : null;
+        public bool Modify(DimensionStyle newSettings, int index, bool quiet)
+        {
+            if (index < 0 || index >= styles.Count) return false;
+            styles[index] = newSettings;
+            return true;
+        }
+        public IEnumerator<DimensionStyle> GetEnumerator() => styles.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    /// <summary>The document's string table: section/entry keyed values, saved with the model.</summary>
+    public sealed class StringTable
+    {
+        readonly SortedDictionary<string, string> values = new SortedDictionary<string, string>(StringComparer.Ordinal);
+        static string Key(string section, string entry) => section + "\\" + entry;
+        public int Count => values.Count;
+        public int DocumentDataCount => values.Count;
+        public string GetValue(string section, string entry) => values.TryGetValue(Key(section, entry), out var v) ? v : null;
+        public string GetValue(string key) => values.TryGetValue(key, out var v) ? v : null;
+        public string SetString(string section, string entry, string value)
+        {
+            values.TryGetValue(Key(section, entry), out var old);
+            if (value == null) values.Remove(Key(section, entry)); else values[Key(section, entry)] = value;
+            return old;
+        }
+        public string SetString(string key, string value)
+        {
+            values.TryGetValue(key, out var old);
+            if (value == null) values.Remove(key); else values[key] = value;
+            return old;
+        }
+        public void Delete(string section, string entry) => values.Remove(Key(section, entry));
+        public void Delete(string key) => values.Remove(key);
+        public string[] GetEntryNames(string section) =>
+            values.Keys.Where(k => k.StartsWith(section + "\\", StringComparison.Ordinal)).Select(k => k.Substring(section.Length + 1)).ToArray();
+        internal IEnumerable<(string Section, string Entry, string Value)> All()
+        {
+            foreach (var pair in values)
+            {
+                int split = pair.Key.IndexOf('\\');
+                yield return split < 0 ? ("", pair.Key, pair.Value) : (pair.Key.Substring(0, split), pair.Key.Substring(split + 1), pair.Value);
+            }
+        }
+    }
+
+    /// <summary>The document's views: one top parallel viewport. Nothing is drawn.</summary>
+    public sealed class ViewTable : IEnumerable<RhinoView>
+    {
+        readonly RhinoView top;
+        internal ViewTable(RhinoDoc doc) { top = new RhinoView(doc); }
+        public RhinoView ActiveView { get => top; set { } }
+        public int RedrawCount { get; private set; }
+        public void Redraw() => RedrawCount++;
+        public bool RedrawEnabled { get; set; } = true;
+        public RhinoView[] GetViewList(bool includeStandardViews, bool includePageViews) => new[] { top };
+        public RhinoView Find(Guid mainViewportId) => top.MainViewport.Id == mainViewportId ? top : null;
+        public IEnumerator<RhinoView> GetEnumerator() => ((IEnumerable<RhinoView>)new[] { top }).GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
