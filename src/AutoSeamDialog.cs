@@ -343,7 +343,7 @@ internal sealed class AutoSeamDialog : Form {
     }
     ShowPreview();
     if(results.Candidates.Length>0)progress.Complete();else progress.Reset();
-   }catch(System.Exception error){progress.Reset();RhinoApp.WriteLine(error.Message);status.Text=Reason(error.Message);results=null;}
+   }catch(System.Exception failure){progress.Reset();RhinoApp.WriteLine(failure.Message);status.Text=Reason(failure.Message);results=null;}
    RefreshRules();
   }));
  }

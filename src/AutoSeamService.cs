@@ -302,7 +302,7 @@ namespace CynoVel {
           var flat=PatternCore.FlattenAutomaticSeamPanel(sourcePiece,source.Triangles,job.Recipe.Poisson,cancellation);
           if(!flat.Converged||flat.FlippedTriangles!=0)throw new System.ArgumentException("Flattening failed to converge without reversed faces.");
           var oriented=Orient(flat.UV,source.Triangles);
-          var loops=RhinoPatternOutline.Build(flat.UV,source.Triangles,job.Recipe.AllowanceMm,job.Snapshot.Tolerance);
+          var loops=RhinoPatternOutline.Build(flat.UV,source.Triangles,job.Recipe.AllowanceMm,job.Snapshot.Tolerance,1);
           // There must be exactly one outer loop. Holes are accepted only for CAD layouts.
           if(loops.Count(l=>!l.Hole)!=1||(!allowHoles&&loops.Count!=1))throw new System.ArgumentException("Expected one simple outer piece boundary.");
           var outer=loops.Single(l=>!l.Hole).Cut;var width=outer.Max(p=>p.X)-outer.Min(p=>p.X);

@@ -121,6 +121,100 @@ namespace CynoVel
             _ => throw new ArgumentException("Unsupported calculated geometry"),
         };
 
+        /// <summary>
+        /// Copies the stage into the live document under the same IDs: layers the stage created,
+        /// then added objects, replaced geometry, changed attributes and deletions. A failed step
+        /// undoes the steps already applied and rethrows. ignoreModes deletes hidden and locked
+        /// objects too, as the family edits did in the stage with Delete(obj, true, true); the
+        /// calculation commit staged its deletions with the default modes and Release none.
+        /// </summary>
+        internal void Apply(bool ignoreModes)
+        {
+            // The changes are read from the stage before the live document is touched.
+            var staged = CalculationSnapshot.Objects(Document);
+            var added = staged.Where(o => !before.ContainsKey(o.Id)).ToArray();
+            var kept = staged.Where(o => before.ContainsKey(o.Id)).ToArray();
+            var replaced = kept.Where(o => before[o.Id].Geometry != CalculationSnapshot.Geometry(Document, o.Geometry)).ToArray();
+            var modified = kept.Where(o => before[o.Id].Attributes != CalculationSnapshot.Attributes(o.Attributes)).ToArray();
+            var deleted = before.Keys.Where(id => Document.Objects.FindId(id) == null).ToArray();
+            var layers = new List<int>();
+            var adds = new List<Guid>();
+            var geometries = new List<(Guid Id, GeometryBase Geometry)>();
+            var attributes = new List<(Guid Id, ObjectAttributes Attributes)>();
+            var serials = new List<uint>();
+            try
+            {
+                // A layer made in the stage (the helper layer on a first calculation) is added live.
+                foreach (var l in Document.Layers.Where(l => !l.IsDeleted && !stageToLive.ContainsKey(l.Index)).ToArray())
+                {
+                    using var copy = new Layer { Name = l.Name, Color = l.Color, IsVisible = l.IsVisible, IsLocked = l.IsLocked };
+                    int index = live.Layers.Add(copy);
+                    if (index < 0) throw new InvalidOperationException("Could not add a calculated layer.");
+                    layers.Add(index);
+                    stageToLive[l.Index] = index;
+                }
+                TestCheckpoint?.Invoke("layers");
+                foreach (var o in added)
+                {
+                    using var atts = LiveAttributes(o);
+                    var id = live.Objects.Add(o.Geometry, atts);
+                    if (id != Guid.Empty) adds.Add(id);
+                    if (id != o.Id) throw new InvalidOperationException("Could not add a calculated object with its staged ID.");
+                }
+                TestCheckpoint?.Invoke("add");
+                foreach (var o in replaced)
+                {
+                    var old = live.Objects.FindId(o.Id)?.Geometry.Duplicate();
+                    if (old == null || !Replace(live, o.Id, o.Geometry)) { old?.Dispose(); throw new InvalidOperationException("Could not replace a calculated object."); }
+                    geometries.Add((o.Id, old));
+                }
+                TestCheckpoint?.Invoke("replace");
+                foreach (var o in modified)
+                {
+                    using var atts = LiveAttributes(o);
+                    var old = live.Objects.FindId(o.Id)?.Attributes.Duplicate();
+                    if (old == null || !live.Objects.ModifyAttributes(o.Id, atts, true)) { old?.Dispose(); throw new InvalidOperationException("Could not update calculated attributes."); }
+                    attributes.Add((o.Id, old));
+                }
+                TestCheckpoint?.Invoke("attributes");
+                foreach (var id in deleted)
+                {
+                    var old = live.Objects.FindId(id);
+                    if (old == null || !live.Objects.Delete(old, true, ignoreModes)) throw new InvalidOperationException("Could not delete a removed object.");
+                    serials.Add(old.RuntimeSerialNumber);
+                }
+                TestCheckpoint?.Invoke("delete");
+            }
+            catch
+            {
+                // Every undo step is tried even after one fails; additions go before their layers.
+                bool undone = true;
+                foreach (var serial in serials) undone &= live.Objects.Undelete(serial);
+                foreach (var (id, geometry) in geometries) undone &= Replace(live, id, geometry);
+                foreach (var (id, atts) in attributes) undone &= live.Objects.ModifyAttributes(id, atts, true);
+                foreach (var id in adds) undone &= live.Objects.Delete(live.Objects.FindId(id), true, true);
+                foreach (var index in Enumerable.Reverse(layers)) undone &= live.Layers.Delete(index, true);
+                if (!undone) throw new InvalidOperationException("The calculated change could not be undone completely; use Undo.");
+                throw;
+            }
+            finally
+            {
+                foreach (var g in geometries) g.Geometry.Dispose();
+                foreach (var a in attributes) a.Attributes.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Staged attributes with the live layer; throws KeyNotFoundException for an unmapped layer.
+        /// </summary>
+        private ObjectAttributes LiveAttributes(RhinoObject o)
+        {
+            var atts = o.Attributes.Duplicate();
+            atts.ObjectId = o.Id;
+            atts.LayerIndex = stageToLive[atts.LayerIndex];
+            return atts;
+        }
+
         public void Dispose() => Document.Dispose();
     }
 }

@@ -1,6 +1,7 @@
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
+using Rhino.Input;
 using Rhino.Input.Custom;
 
 namespace CynoVel;

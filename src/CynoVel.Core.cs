@@ -22,6 +22,65 @@ public static partial class PatternCore{
  }
  internal static CoreResult FlattenAutomaticSeamPanel(P3[] points,int[][] faces,double poisson,System.Threading.CancellationToken cancellation){return Flatten(points,faces,"IsotropicSpring",poisson,0,null,-1,-1,true,true,cancellation);}
  /// <summary>
+ /// Checks the prepared mesh, then flattens it. The local methods solve each connected component
+ /// (faces joined through shared vertices) on its own and set the components side by side along
+ /// x, one longest 3D edge apart. The spring methods send the whole mesh, offset by half the
+ /// thickness, to the remote membrane solver as one panel, anchored by the grain edge when an
+ /// orthotropic material has both ends and by the reference anchors otherwise, exactly as
+ /// RemoteMembrane's batches key it. automaticPanel marks the automatic-seam panel, which reaches
+ /// that same solve (no material, no grain, boundaries preserved) inside its batch.
+ /// </summary>
+ static CoreResult Flatten(P3[] p,int[][] faces,string method,double poisson,double thickness,OrthotropicMaterial material,int grainStart,int grainEnd,bool preserveBoundaries,bool automaticPanel,System.Threading.CancellationToken cancellation){
+  if(p==null||faces==null)throw new ArgumentNullException(p==null?"p":"faces");
+  if(p.Length is <3 or >1500||faces.Length==0)throw new ArgumentException("Flattening requires faces and 3 to 1500 prepared vertices");
+  var list=new List<int[]>(faces);var use=new Dictionary<long,int>();var root=Enumerable.Range(0,p.Length).ToArray();
+  int Find(int v){while(root[v]!=v)v=root[v]=root[root[v]];return v;}
+  foreach(var f in list){
+   if(f==null||f.Length!=3||f.Any(i=>i<0||i>=p.Length)||f[0]==f[1]||f[1]==f[2]||f[2]==f[0])throw new ArgumentException("Faces must be triangles of valid vertex indices");
+   // The same scaled test as OPLMeshCheck; the negated form also rejects NaN coordinates.
+   var e0=p[f[1]]-p[f[0]];var e1=p[f[2]]-p[f[0]];double s=Math.Max(e0.Length,e1.Length);
+   if(!(s>=1e-12)||!(P3.Cross(e0,e1).Length>=1e-12*s*s))throw new ArgumentException("Degenerate triangle: check the mesh with OPLMeshCheck");
+   for(int k=0;k<3;k++){var e=EdgeKey(f[k],f[(k+1)%3]);use.TryGetValue(e,out int c);use[e]=c+1;}
+   root[Find(f[0])]=Find(f[1]);root[Find(f[1])]=Find(f[2]);
+  }
+  if(use.Values.Any(c=>c>2))throw new ArgumentException("Nonmanifold edge: check the mesh with OPLMeshCheck");
+  var open=use.Where(e=>e.Value==1).Select(e=>Find((int)(e.Key>>32))).ToHashSet();var groups=list.GroupBy(f=>Find(f[0])).ToList();
+  if(groups.Any(g=>!open.Contains(g.Key)))throw new ArgumentException("Closed component: add a seam before flattening");
+  var result=new CoreResult{Components=groups.Count,Converged=true};var target=p;
+  if(method is "IsotropicSpring" or "OrthotropicSpring"){
+   if(method=="OrthotropicSpring"&&material==null)throw new ArgumentException("OrthotropicSpring requires an orthotropic material");
+   target=ThicknessOffset.Apply(p,list,thickness);int a=grainStart,b=grainEnd;bool grain=material!=null&&a>=0&&b>=0;
+   if(!grain)ChooseReferenceAnchors(list,out a,out b);
+   var r=RemoteMembrane.Solve(target,list,material?.Poisson??poisson,material,a,b,grain,preserveBoundaries,cancellation);
+   result.UV=r.UV;result.Converged=r.Converged;result.Iterations=r.Iterations;result.EnergyPerYoung=r.AverageEnergyPerYoung;result.GradientMaximum=r.GradientMaximum;
+   result.BoundaryMaximumError=r.BoundaryMaximumError;result.QuadraticSteps=r.QuadraticCommitted?1:0;result.QuadraticResidualImprovements=r.QuadraticResidualImproved?1:0;
+  }else{
+   if(method is not ("Conformal" or "EdgeSpring" or "Projection" or "ReferenceConformal"))throw new ArgumentException("Unknown flattening method: "+method);
+   result.UV=new double[p.Length,2];double gap=use.Keys.Max(e=>(p[(int)(e>>32)]-p[(int)(e&uint.MaxValue)]).Length),cursor=double.NaN;
+   foreach(var g in groups){
+    // Each component is renumbered in ascending vertex order, so its anchors do not depend on
+    // the other components.
+    var vertices=g.SelectMany(f=>f).Distinct().OrderBy(v=>v).ToArray();var local=new Dictionary<int,int>();for(int i=0;i<vertices.Length;i++)local[vertices[i]]=i;
+    var q=vertices.Select(v=>p[v]).ToArray();var fl=g.Select(f=>new[]{local[f[0]],local[f[1]],local[f[2]]}).ToList();
+    ChooseAnchors(q,fl,out int a,out int b);if(method=="ReferenceConformal")ChooseReferenceAnchors(fl,out a,out b);
+    double[,] uv;
+    if(method=="Projection"){uv=Project(q,fl);RestoreArea(q,fl,uv);}
+    else{uv=Conformal(q,fl,a,b);RestoreScale(q,fl,uv);
+     // Scaling keeps anchor a at the origin and b on the x-axis, the frame Relax pins.
+     if(method=="EdgeSpring"){int it=Relax(q,fl,uv,a,b);result.Iterations+=it;if(it>=1000)result.Converged=false;}}
+    double min=double.PositiveInfinity,max=double.NegativeInfinity;for(int i=0;i<q.Length;i++){min=Math.Min(min,uv[i,0]);max=Math.Max(max,uv[i,0]);}
+    double shift=double.IsNaN(cursor)?0:cursor-min;cursor=max+shift+gap;
+    for(int i=0;i<q.Length;i++){result.UV[vertices[i],0]=uv[i,0]+shift;result.UV[vertices[i],1]=uv[i,1];}
+   }
+  }
+  // Metrics against the surface actually flattened: edge-length RMS change in percent over
+  // unique edges, the largest boundary length error, and triangles not positively oriented.
+  double sum=0;foreach(var e in use){int a=(int)(e.Key>>32),b=(int)(e.Key&uint.MaxValue);double l=(target[a]-target[b]).Length,d=Distance(result.UV,a,b);sum+=(d/l-1)*(d/l-1);
+   if(e.Value==1&&!(method is "IsotropicSpring" or "OrthotropicSpring"))result.BoundaryMaximumError=Math.Max(result.BoundaryMaximumError,Math.Abs(d-l));}
+  result.EdgeRmsPercent=100*Math.Sqrt(sum/use.Count);foreach(var f in list)if(!(SignedArea(result.UV,f)>0))result.FlippedTriangles++;
+  return result;
+ }
+ /// <summary>
  /// Boundary edges are used by exactly one face. SortedSet fixes the scan order, so the farthest
  /// pair is chosen deterministically and ties keep the first pair found.
  /// </summary>

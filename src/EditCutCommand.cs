@@ -158,8 +158,8 @@ public sealed class EditCutCommand : Command
         // Strict comparison keeps the first candidate among equally near ones.
         if (distance < best) { best = distance; picked = candidate; }
       }
-      double tolerance = Math.Max(ApplicationSettings.ModelAidSettings.MousePickboxRadius,
-        ApplicationSettings.ModelAidSettings.OsnapPickboxRadius);
+      double tolerance = Math.Max(Rhino.ApplicationSettings.ModelAidSettings.MousePickboxRadius,
+        Rhino.ApplicationSettings.ModelAidSettings.OsnapPickboxRadius);
       if (best <= tolerance) return true;
       // A miss prompts again; any non-point result ends the pick as cancelled.
       RhinoApp.WriteLine("Click directly on the required vertex");

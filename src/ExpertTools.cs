@@ -10,6 +10,7 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
+using System.IO;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Rhino.UI;
@@ -20,6 +21,41 @@ using System.Drawing.Drawing2D;
 using System.Runtime.InteropServices;
 
 namespace CynoVel;
+
+/// <summary>
+/// Options of the Pro tools that ExpertTools runs; each tool reads only its own. A null
+/// DocumentUnits means the DXF units were not chosen. WorkSet is set only in work set scope.
+/// </summary>
+internal sealed record ExpertToolOptions
+{
+    internal string Action { get; set; } = "";
+    internal double Limit { get; set; }
+    internal double Width { get; set; }
+    internal double Gap { get; set; }
+    internal double Tolerance { get; set; }
+    internal double MaxEdge { get; set; }
+    internal double MaxPerimeter { get; set; }
+    internal double TargetVertices { get; set; }
+    internal double MaxDeviation { get; set; }
+    internal bool Original { get; set; }
+    internal string File { get; set; } = "";
+    internal bool? DocumentUnits { get; set; }
+    internal bool Rows { get; set; }
+    internal bool Overwrite { get; set; }
+    internal string Language { get; set; } = "auto";
+    internal WorkingFamily[]? WorkSet { get; set; }
+
+    /// <summary>
+    /// Numbers come from the recipe; the hole, vertex and deviation limits are the mesh commands'
+    /// own defaults.
+    /// </summary>
+    internal static ExpertToolOptions Defaults(string toolId, BuildRecipe recipe) => new()
+    {
+        Action = toolId == "strain" ? ExpertTools.StrainActions[0] : "", Limit = recipe.StrainLimitPercent,
+        Width = recipe.WidthMm, Gap = recipe.GapMm, Tolerance = recipe.MeshToleranceMm, MaxEdge = recipe.MaxEdgeMm,
+        MaxPerimeter = 50, TargetVertices = 1500, MaxDeviation = 0.1
+    };
+}
 
 internal static class ExpertTools
 {

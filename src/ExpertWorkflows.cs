@@ -1,3 +1,4 @@
+using System.IO;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;

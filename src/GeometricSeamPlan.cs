@@ -581,23 +581,3 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
     static string SaveCurve(Curve edge)
     { using var copy = edge.DuplicateCurve(); return copy!.ToJSON(new SerializationOptions()); }
 }
-sealed class GeometricSeamMesh(string strategy, P3[] points, int[][] faces, SurfaceSeamPlan seams,
-    string[] cutPaths, double cutLength, double deviation)
-{
-    internal string Strategy { get; } = strategy;
-    internal P3[] Points { get; } = points;
-    internal int[][] Faces { get; } = faces;
-    internal SurfaceSeamPlan Seams { get; } = seams;
-    internal string[] CutPaths { get; } = cutPaths;
-    internal double CutLength { get; } = cutLength;
-    internal double Deviation { get; } = deviation;
-}
-sealed class GeometricSeamPreview(string strategy, int panelCount, string[] cutPaths,
-    bool meshPrepared, string reason)
-{
-    internal string Strategy { get; } = strategy;
-    internal int PanelCount { get; } = panelCount;
-    internal string[] CutPaths { get; } = cutPaths;
-    internal bool MeshPrepared { get; } = meshPrepared;
-    internal string Reason { get; } = reason;
-}

@@ -5,7 +5,7 @@ using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 
-public sealed class LinkedPatternData
+public sealed record LinkedPatternData
     { public int Version; public string GroupId, SourceId; public int Units;
       public double[][] SourceVertices;
       public int[][] SourceFaces, Triangles;

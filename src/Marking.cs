@@ -53,7 +53,7 @@ namespace CynoVel
             var viewport = doc.Views.ActiveView.ActiveViewport;
             // The nearest edge must lie within max(5, pickbox radius) screen pixels of the click,
             // so a click far from any edge is rejected instead of snapping to one.
-            if (viewport.WorldToClient(selected).DistanceTo(viewport.WorldToClient(bestPoint)) > Math.Max(5, ApplicationSettings.ModelAidSettings.MousePickboxRadius))
+            if (viewport.WorldToClient(selected).DistanceTo(viewport.WorldToClient(bestPoint)) > Math.Max(5, Rhino.ApplicationSettings.ModelAidSettings.MousePickboxRadius))
                 throw new ArgumentException("Pick directly on the required mesh edge");
             return true;
         }

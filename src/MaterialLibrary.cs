@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.IO;
 using System.Text;
 using Rhino;
 using Rhino.Commands;

@@ -33,7 +33,7 @@ sealed record BuildRecipe(
     double MaxEdgeMm,
     double StrainLimitPercent,
     bool ForceRebuildFrom3D,
-    CalculationMaterialMode MaterialMode = CalculationMaterialMode.Automatic,
+    CalculationMaterialMode MaterialMode = CalculationMaterialMode.Auto,
     MaterialSettings CatalogMaterial = null)
 {
     /// <summary>
@@ -59,4 +59,10 @@ sealed record BuildRecipe(
 }
 
 /// <summary>Expert cutting toggles. Default = both off.</summary>
+/// <summary>
+/// Auto keeps a saved orthotropic material and drops an isotropic one that differs from the recipe;
+/// Saved keeps every saved material; Recipe always uses the recipe.
+/// </summary>
+enum CalculationMaterialMode { Auto, Saved, Recipe }
+
 sealed record ExpertCutOptions(bool SourceSpace = false, bool Subdivide = false);

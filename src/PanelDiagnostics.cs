@@ -1,6 +1,7 @@
 namespace CynoVel;
 
 using System.Text.Json;
+using System.IO;
 
 /// <summary>
 /// Timing counters and a responsiveness sampler, kept in static state shared by every caller.

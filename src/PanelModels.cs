@@ -44,3 +44,25 @@ internal sealed record MaterialPreset(
     double Poisson,
     double ThicknessMm,
     bool PreserveBoundaries);
+
+// 流水线的段落,按面板上从上到下的顺序。
+internal enum PanelStage { Prepare, Material, Marks, Check, Dxf }
+
+// Pro 工具的分类,按面板上的顺序。
+internal enum ProCategory { Cuts, Marks, Analysis, Mesh, Materials, Links }
+
+internal enum PanelScreen { Workspace, Settings }
+
+/// <summary>
+/// Flags of the topology overlay; Off shows nothing.
+/// </summary>
+[Flags]
+internal enum TopologyDisplay { Off = 0, Edges = 1, Seams = 2, SplitPoints = 4 }
+
+/// <summary>
+/// The related-objects editor lists these in declaration order. RelatedObjects sorts its
+/// entries by kind, and All means no kind filter.
+/// </summary>
+internal enum RelatedScope { Current, WorkSet, External }
+internal enum RelatedKind { All, Source, Prepared, Pattern, CutOutline, SewingOutline, PieceTag, Notch, NotchTag, Grain, Strain, Trace, Guide }
+internal enum RelatedAction { Find, Show, Hide, Rename, Paint }

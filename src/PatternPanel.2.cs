@@ -9,6 +9,7 @@ using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.UI;
 using MessageBox = System.Windows.MessageBox;
+using Widget = Eto.Widget;
 
 namespace CynoVel
 {
@@ -19,7 +20,7 @@ namespace CynoVel
       // Bumping visibilityEpoch makes every dispatcher callback queued before this reset stale.
       // Render then requeues instead of drawing old state, and the deferred pin in
       // AppActiveChanged is skipped.
-      proMarkTool = null; proMarkSettings.Clear(); proMaterialTool = null; proMaterialSettings.Clear(); proToolSettings.Clear(); proToolEditors.Clear(); proToolReports.Clear(); session.PreferredMeshId = Guid.Empty; workSet = Array.Empty<WorkingFamily>(); useWorkSet = false; relatedScope = RelatedScope.Current; relatedKind = RelatedKind.All; relatedReport = null; topologyDisplay = TopologyDisplay.None; topologyOverlay.Clear(); savedHighlight.Clear(); useSavedMaterials = false; catalogMaterialName = null; catalogMaterial = null; patternMode = null; CancelCalculation(); visibilityEpoch++;
+      proMarkTool = null; proMarkSettings.Clear(); proMaterialTool = null; proMaterialSettings.Clear(); proToolSettings.Clear(); proToolEditors.Clear(); proToolReports.Clear(); session.PreferredMeshId = Guid.Empty; workSet = Array.Empty<WorkingFamily>(); useWorkSet = false; relatedScope = RelatedScope.Current; relatedKind = RelatedKind.All; relatedReport = null; topologyDisplay = TopologyDisplay.Off; topologyOverlay.Clear(); savedHighlight.Clear(); useSavedMaterials = false; catalogMaterialName = null; catalogMaterial = null; patternMode = null; CancelCalculation(); visibilityEpoch++;
       session.LockedSurfaceId = Guid.Empty; session.PreparedMeshId = Guid.Empty; session.PatternIds = Array.Empty<Guid>(); session.Metrics = null; session.LastElapsedSeconds = 0; syncedAnchorId = Guid.Empty; tag = ""; dxfPath = ""; lastSavedDxfPath = ""; dialogApprovedPath = "";
       // With clearContext false the old context is kept, so BuildContent, which draws nothing
       // without a context, can still build the reset workspace.

@@ -491,7 +491,7 @@ namespace CynoVel
             proToolEditors.Clear();
             proToolReports.Clear();
             relatedReport = null;
-            topologyDisplay = TopologyDisplay.None;
+            topologyDisplay = TopologyDisplay.Off;
             topologyOverlay.Clear();
             useSavedMaterials = false;
             catalogMaterialName = null;
@@ -548,7 +548,7 @@ namespace CynoVel
                 Val(PanelCatalog.Gap), Val(PanelCatalog.Tolerance),
                 Val(PanelCatalog.MaxEdge),
                 Val(PanelCatalog.StrainLimit), forceRebuildFrom3D,
-                useSavedMaterials ? CalculationMaterialMode.SavedMaterials : CalculationMaterialMode.BasicPreset,
+                useSavedMaterials ? CalculationMaterialMode.Saved : CalculationMaterialMode.Recipe,
                 catalogMaterial?.Copy());
         }
 

@@ -144,7 +144,7 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
         if(spec.Id=="export")
         {
             body.Items.Add(Labeled(T("dxf.mode"),ComboChoice(new[]{T("dxf.modeCurrent"),T("dxf.modeRows")},options.Rows?1:0,v=>options.Rows=v==1)));
-            body.Items.Add(Labeled(T("dxf.units"),ComboChoice(new[]{T("dxf.mm"),T("dxf.docUnits",context!.Document.ModelUnitSystem)},options.DocumentUnits?1:0,v=>options.DocumentUnits=v==1)));
+            body.Items.Add(Labeled(T("dxf.units"),ComboChoice(new[]{T("dxf.mm"),T("dxf.docUnits",context!.Document.ModelUnitSystem)},options.DocumentUnits!=false?1:0,v=>options.DocumentUnits=v==1)));
             // The file text is trimmed on every keystroke, so stored paths never carry surrounding
             // spaces.
             var path=new TextBox{Text=options.File,ToolTip=T("pro.tools.file"),Enabled=!busy};body.Items.Add(Labeled(T("pro.tools.file"),path));path.TextChanged+=(_,__)=>options.File=path.Text.Trim();
@@ -205,7 +205,7 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
     {
         // The overlay is drawn only on the workspace screen with at least one flag set. In every
         // other state it is cleared.
-        if(screen==PanelScreen.Workspace&&topologyDisplay!=TopologyDisplay.None)topologyOverlay.Update(context?.Document,context?.Family,topologyDisplay);else topologyOverlay.Clear();
+        if(screen==PanelScreen.Workspace&&topologyDisplay!=TopologyDisplay.Off)topologyOverlay.Update(context?.Document,context?.Family,topologyDisplay);else topologyOverlay.Clear();
     }
     private Control BuildTopologyEditor(Action close)
     {

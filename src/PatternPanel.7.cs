@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using Eto.Drawing;
 using Eto.Forms;
-using CynoVel.Resources;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.UI;
 using Color = Eto.Drawing.Color;
 using FontStyle = Eto.Drawing.FontStyle;
-using FontWeight = Eto.Drawing.FontWeight;
 namespace CynoVel {
 public sealed partial class PatternPanel : Panel, IPanel {
     private sealed partial class jz {

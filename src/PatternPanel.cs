@@ -2,13 +2,14 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Eto.Drawing;
 using Eto.Forms;
-using OpenCutLab.Cutter;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.DocObjects.Tables;
 using Rhino.Geometry;
 using Rhino.UI;
+using Command = Rhino.Commands.Command;
+using Font = Eto.Drawing.Font;
 using Timer = System.Windows.Threading.DispatcherTimer;
 
 namespace CynoVel;

@@ -147,4 +147,13 @@ public sealed class CoreResult{public double[,] UV;public int Components;public 
 public int FlippedTriangles;public int Iterations;public bool Converged;public double EnergyPerYoung;
 public double GradientMaximum;public double BoundaryMaximumError;
 public int QuadraticSteps,QuadraticResidualImprovements;}
+/// <summary>
+/// Warp, weft and shear stiffness in N/m, Poisson for the warp direction. The stiffnesses must be
+/// finite and positive, and the plane-stress stiffness positive definite: Poisson²·Weft &lt; Warp.
+/// </summary>
+public sealed class OrthotropicMaterial{public double Warp{get;}public double Weft{get;}public double Shear{get;}public double Poisson{get;}
+public OrthotropicMaterial(double warp,double weft,double shear,double poisson){
+if(!(warp>0&&weft>0&&shear>0)||!double.IsFinite(warp)||!double.IsFinite(weft)||!double.IsFinite(shear)||!double.IsFinite(poisson)||poisson*poisson*weft>=warp)
+ throw new ArgumentException("Invalid orthotropic material parameters.");
+Warp=warp;Weft=weft;Shear=shear;Poisson=poisson;}}
 }

@@ -19,7 +19,7 @@ namespace CynoVel
         {
             using var picker = new GetObject();
             picker.SetCommandPrompt("Select a linked pattern to edit");
-            picker.GeometryFilter = Rhino.DocObjects.ObjectType.MeshObject;
+            picker.GeometryFilter = Rhino.DocObjects.ObjectType.Mesh;
             picker.SubObjectSelect = false;
             var spaceOption = picker.AddOptionList("Space", new[] {"Pattern", "Source"}, 0);
             var editOption = picker.AddOptionList("Action",

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 
@@ -67,6 +68,18 @@ namespace Rhino.Display
         }
     }
 
+    /// <summary>A named display mode; only the standard ones exist and nothing is drawn with them.</summary>
+    public sealed class DisplayModeDescription
+    {
+        DisplayModeDescription(Guid id, string name) { Id = id; EnglishName = name; }
+        public static Guid ShadedId { get; } = new Guid("8cd5ee51-30ce-4f0a-9f43-7d2ae1b4bb1d");
+        public static Guid WireframeId { get; } = new Guid("1cc6fb1c-3bb6-48f0-a1b8-ecb1ab3bfa32");
+        public Guid Id { get; }
+        public string EnglishName { get; }
+        public static DisplayModeDescription GetDisplayMode(Guid id) =>
+            id == ShadedId ? new DisplayModeDescription(id, "Shaded") : id == WireframeId ? new DisplayModeDescription(id, "Wireframe") : null;
+    }
+
     public class DisplayMaterial : IDisposable
     {
         public DisplayMaterial() { }
@@ -124,9 +137,21 @@ namespace Rhino.Display
     public abstract class DisplayConduit
     {
         public bool Enabled { get; set; }
+        /// <summary>The objects the conduit's object events are limited to.</summary>
+        protected IReadOnlyCollection<Guid> ObjectIdFilter { get; private set; } = Array.Empty<Guid>();
+        public void SetObjectIdFilter(IEnumerable<Guid> ids) { ObjectIdFilter = ids.ToArray(); }
         protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e) { }
         protected virtual void ObjectCulling(CullObjectEventArgs e) { }
         protected virtual void PostDrawObjects(DrawEventArgs e) { }
         protected virtual void DrawForeground(DrawEventArgs e) { }
+    }
+}
+
+public static class DisplayAttributes
+{
+    extension(ObjectAttributes attributes)
+    {
+        /// <summary>Asks for a display mode in every viewport. Nothing is drawn here, so only the request is accepted.</summary>
+        public bool SetDisplayModeOverride(Rhino.Display.DisplayModeDescription mode) => mode != null;
     }
 }

@@ -1,5 +1,6 @@
 // Stand-in for Rhino's DXF exporter (part of the host program, not rebuilt): writes the headless
-// document's lines, polylines and texts on their layers to a plain ASCII DXF.
+// document's lines, polylines and texts on their layers to a plain ASCII DXF: lines as LINE,
+// polylines as LWPOLYLINE, colours by layer, unflattened, as the plug-in's export asks.
 using System;
 using System.Globalization;
 using System.IO;
@@ -15,10 +16,18 @@ namespace Rhino.FileIO
         public enum AutocadVersion { Acad12 = 0, Acad14 = 1, Acad2000 = 2, Acad2004 = 3, Acad2007 = 4, Acad2010 = 5, Acad2013 = 6, Acad2018 = 7 }
         public enum ExportPolylineMode { ExportPolylinesAsPolylineEntity = 0, ExportPolylinesAsLines = 1 }
         public enum ExportPolycurveMode { ExportPolycurvesAsPolylineEntity = 0, ExportPolycurvesAsSplineEntity = 1 }
+        public enum ExportLineMode { SaveAsLineEntity = 0, SaveAsPolylineEntity = 1 }
+        public enum FlattenMode { Unflatten = 0, FlattenToPlane = 1 }
+        public enum ColorMethodType { SaveAsLayerInformation = 0, SaveAsObjectColor = 1 }
         public AutocadVersion Version { get; set; } = AutocadVersion.Acad2007;
         public bool UseLWPolylines { get; set; }
         public ExportPolylineMode ExportPolylinesAs { get; set; }
         public ExportPolycurveMode ExportPolycurvesAs { get; set; }
+        public ExportLineMode ExportLinesAs { get; set; }
+        public FlattenMode Flatten { get; set; }
+        public ColorMethodType ColorMethod { get; set; }
+        public bool Simplify { get; set; }
+        public bool SplitPolycurves { get; set; }
     }
 
     public static class FileDwg
@@ -50,7 +59,7 @@ namespace Rhino.FileIO
                         Pair(1, entity.PlainText.Replace('\n', ' '));
                         Pair(50, Math.Atan2(plane.XAxis.Y, plane.XAxis.X) * 180 / Math.PI);
                         break;
-                    case Curve curve when curve.TryGetPolyline(out var polyline) || (polyline = CurveGeometry.Sample(curve, 0.01)) != null:
+                    case Curve curve when curve.TryGetPolyline(out var polyline) || curve.ToPolyline(doc.ModelAbsoluteTolerance, 0, 0, 0).TryGetPolyline(out polyline):
                         bool closed = polyline.IsClosed && polyline.Count > 3;
                         var points = closed ? polyline.Take(polyline.Count - 1).ToArray() : polyline.ToArray();
                         if (points.Length == 2 && !closed)

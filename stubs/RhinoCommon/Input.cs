@@ -260,6 +260,9 @@ namespace Rhino.Input.Custom
         public bool Constrain(Mesh mesh, bool allowPickingPointOffObject) { constrainMesh = mesh; constrainCurve = null; return mesh != null; }
         public bool Constrain(Curve curve, bool allowPickingPointOffObject) { constrainCurve = curve; constrainMesh = null; return curve != null; }
         public void AddSnapPoints(IEnumerable<Point3d> points) => snaps.AddRange(points);
+        /// <summary>The point a drag starts from; with no view to drag in, it only answers BasePoint.</summary>
+        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { BasePoint = basePoint; }
+        public Point3d BasePoint { get; private set; } = Point3d.Unset;
         public void AddSnapPoints(Point3d[] points) => snaps.AddRange(points);
         public void ClearSnapPoints() => snaps.Clear();
         public event EventHandler<GetPointMouseEventArgs> MouseMove;

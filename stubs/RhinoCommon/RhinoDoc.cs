@@ -26,7 +26,7 @@ namespace Rhino
             IsHeadless = headless;
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
-            DimStyles = new DimStyleTable();
+            DimStyles = new DimStyleTable(!headless);
             Strings = new StringTable();
             Views = new ViewTable(this);
             open.Add(this);
@@ -123,10 +123,8 @@ namespace Rhino
             var layerMap = new Dictionary<int, int>();
             foreach (var layer in file.AllLayers)
             {
-                var copy = new Layer { Name = layer.Name, Color = layer.Color, IsVisible = layer.IsVisible, IsLocked = layer.IsLocked, Id = layer.Id };
-                int parent = layer.ParentLayerId == Guid.Empty ? -1 : doc.Layers.FindId(layer.ParentLayerId)?.Index ?? -1;
-                if (parent >= 0) copy.ParentLayerId = layer.ParentLayerId;
-                layerMap[layer.Index] = doc.Layers.Add(copy);
+                int index = doc.Layers.FindByFullPath(layer.Name, -1);
+                layerMap[layer.Index] = index >= 0 && layer.ParentLayerId == Guid.Empty ? index : doc.Layers.Add(layer);
             }
             for (int i = 0; i < file.Strings.Count; i++)
             {
@@ -155,8 +153,7 @@ namespace Rhino
             var layerMap = new Dictionary<int, int>();
             foreach (var layer in Layers)
             {
-                var copy = new Layer { Name = layer.Name, Color = layer.Color, IsVisible = layer.IsVisible, IsLocked = layer.IsLocked, Id = layer.Id, ParentLayerId = layer.ParentLayerId };
-                file.AllLayers.Add(copy);
+                file.AllLayers.Add(layer);
                 layerMap[layer.Index] = file.AllLayers.Count - 1;
             }
             foreach (var (section, entry, value) in Strings.All()) file.Strings.SetString(section, entry, value);
@@ -201,6 +198,8 @@ namespace Rhino.DocObjects
         public ObjectAttributes Attributes { get; internal set; }
         public uint RuntimeSerialNumber { get; }
         public bool IsDeleted { get; internal set; }
+        /// <summary>Objects of worksessions and linked blocks; this host has neither.</summary>
+        public bool IsReference => false;
         public bool IsHidden => Attributes.Mode == ObjectMode.Hidden;
         public bool IsLocked => Attributes.Mode == ObjectMode.Locked;
         public bool Visible => !IsDeleted && !IsHidden && (Document.Layers.FindIndex(Attributes.LayerIndex)?.IsVisible ?? true);
@@ -329,17 +328,17 @@ namespace Rhino.DocObjects.Tables
         public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet) => obj != null && ModifyAttributes(obj.Id, newAttributes, quiet);
         public bool ModifyAttributes(ObjRef objref, ObjectAttributes newAttributes, bool quiet) => objref != null && ModifyAttributes(objref.ObjectId, newAttributes, quiet);
 
-        public bool Delete(Guid objectId, bool quiet)
+        public bool Delete(Guid objectId, bool quiet) => Delete(FindId(objectId), quiet, false);
+        public bool Delete(ObjRef objref, bool quiet) => objref != null && Delete(FindId(objref.ObjectId), quiet, false);
+        /// <summary>Locked objects are only deleted with ignoreModes, as in Rhino.</summary>
+        public bool Delete(RhinoObject obj, bool quiet, bool ignoreModes = false)
         {
-            var obj = FindId(objectId);
-            if (obj == null) return false;
+            if (obj == null || obj.IsDeleted || (obj.IsLocked && !ignoreModes)) return false;
             if (obj.Selection != 0) { obj.Selection = 0; doc.RaiseSelect(false, new[] { obj }); }
             obj.IsDeleted = true;
             doc.RaiseDelete(obj);
             return true;
         }
-        public bool Delete(RhinoObject obj, bool quiet) => obj != null && Delete(obj.Id, quiet);
-        public bool Delete(ObjRef objref, bool quiet) => objref != null && Delete(objref.ObjectId, quiet);
         public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.Count(id => Delete(id, quiet));
 
         public bool Undelete(uint runtimeSerialNumber)
@@ -423,10 +422,7 @@ namespace Rhino.DocObjects.Tables
             if (layer.Id == Guid.Empty) layer.Id = Guid.NewGuid();
             layers.Add(layer);
             layer.Index = layers.Count - 1;
-            indices[layer] = layer.Index;
         }
-        readonly Dictionary<Layer, int> indices = new Dictionary<Layer, int>(ReferenceEqualityComparer.Instance);
-        internal int IndexOf(Layer layer) => indices.TryGetValue(layer, out int i) ? i : -1;
 
         public int Count => layers.Count;
         public Layer this[int index] => index >= 0 && index < layers.Count ? layers[index] : null;
@@ -442,12 +438,30 @@ namespace Rhino.DocObjects.Tables
 
         public int Add(Layer layer)
         {
-            if (layer == null || string.IsNullOrEmpty(layer.Name) || indices.ContainsKey(layer)) return -1;
-            if (layer.Id != Guid.Empty && layers.Any(l => l.Id == layer.Id)) layer.Id = Guid.NewGuid();
+            if (layer == null || string.IsNullOrEmpty(layer.Name)) return -1;
             if (layers.Any(l => string.Equals(l.Name, layer.Name, StringComparison.OrdinalIgnoreCase) && l.ParentLayerId == layer.ParentLayerId)) return -1;
-            Attach(layer);
-            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Added, layer.Index, layer));
-            return layer.Index;
+            // The table keeps its own copy: callers dispose the layer they pass.
+            var copy = new Layer();
+            copy.CopyAttributesFrom(layer);
+            copy.Name = layer.Name;
+            copy.Id = layer.Id == Guid.Empty || layers.Any(l => l.Id == layer.Id) ? Guid.NewGuid() : layer.Id;
+            Attach(copy);
+            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Added, copy.Index, copy));
+            return copy.Index;
+        }
+        /// <summary>Removes a layer no object uses; only the last layer can go, so other indices stay valid.</summary>
+        public bool Delete(int layerIndex, bool quiet)
+        {
+            if (layerIndex != layers.Count - 1 || layerIndex == CurrentLayerIndex || doc.Objects.Any(o => o.Attributes.LayerIndex == layerIndex)) return false;
+            var layer = layers[layerIndex];
+            layers.RemoveAt(layerIndex);
+            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Deleted, layerIndex, layer));
+            return true;
+        }
+        public int Add(string layerName, System.Drawing.Color layerColor)
+        {
+            using var layer = new Layer { Name = layerName, Color = layerColor };
+            return Add(layer);
         }
         public bool Modify(Layer newSettings, int layerIndex, bool quiet)
         {
@@ -488,7 +502,8 @@ namespace Rhino.DocObjects.Tables
     {
         readonly List<DimensionStyle> styles = new List<DimensionStyle>();
         int current;
-        internal DimStyleTable() { styles.Add(new DimensionStyle { Name = "Default", TextHeight = 1 }); }
+        /// <summary>A headless document starts with no style, so a caller can copy in styles of any name.</summary>
+        internal DimStyleTable(bool withDefault) { if (withDefault) styles.Add(new DimensionStyle { Name = "Default", TextHeight = 1 }); }
         public DimensionStyle Current => styles[current];
         public int CurrentIndex => current;
         public int Count => styles.Count;
@@ -496,8 +511,10 @@ namespace Rhino.DocObjects.Tables
         public int Add(DimensionStyle dimstyle, bool reference)
         {
             if (dimstyle == null || styles.Any(s => s.Name == dimstyle.Name)) return -1;
-            if (dimstyle.Id == Guid.Empty) dimstyle.Id = Guid.NewGuid();
-            styles.Add(dimstyle);
+            // The table keeps its own copy: callers dispose the style they pass.
+            var copy = dimstyle.Duplicate();
+            if (copy.Id == Guid.Empty) copy.Id = Guid.NewGuid();
+            styles.Add(copy);
             return styles.Count - 1;
         }
         public int Add(string name) => Add(new DimensionStyle { Name = name, TextHeight = 1 }, false);

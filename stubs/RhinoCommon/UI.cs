@@ -87,25 +87,16 @@ namespace Rhino.ApplicationSettings
     }
 }
 
-namespace Rhino.Runtime
+public static class HostExtensions
 {
-    public static class HostUtilsExtensions
+    extension(Rhino.Runtime.HostUtils)
     {
-        extension(HostUtils)
-        {
-            public static bool RunningInDarkMode => false;
-        }
+        public static bool RunningInDarkMode => false;
     }
-}
 
-namespace Rhino.UI
-{
-    public static class LocalizationExtensions
+    extension(Rhino.UI.Localization)
     {
-        extension(Localization)
-        {
-            /// <summary>The host's language: the LCID of the process's UI culture.</summary>
-            public static int CurrentLanguageId => System.Globalization.CultureInfo.CurrentUICulture.LCID;
-        }
+        /// <summary>The host's language: the LCID of the process's UI culture.</summary>
+        public static int CurrentLanguageId => System.Globalization.CultureInfo.CurrentUICulture.LCID;
     }
 }
