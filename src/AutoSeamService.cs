@@ -411,7 +411,7 @@ namespace CynoVel {
       foreach(var face in input.Faces)mesh.Faces.AddFace(face[0],face[1],face[2]);
       mesh.Normals.ComputeNormals();return mesh;
     }
-    private static void StageGeneralPieces(Rhino.RhinoDoc target,AutoSeamJob job,AutoSeamCandidate candidate,LinkedPatternData data,System.Guid outputSource){
+    private static Guid[] StageGeneralPieces(Rhino.RhinoDoc target,AutoSeamJob job,AutoSeamCandidate candidate,LinkedPatternData data,System.Guid outputSource){
       var input=job.General;
       var sourceObject=target.Objects.FindId(input.Anchor);
       // A source mesh is written when a new mesh is needed, the output id differs from the source,
@@ -447,14 +447,51 @@ namespace CynoVel {
       }
       data.CutPaths=candidate.Paths.Select(LinkedCuts.Canonical).ToArray();
       data.AllowanceWidthMm=job.Recipe.AllowanceMm;data.FullWidthAllowance=true;
-      int layer=PanelOperations.ResolveVisibleLayerIndex(target,sourceObject);
+      int layer=PanelOperations.ResolveVisibleLayerIndex(target,sourceObject);var ids=new System.Collections.Generic.List<Guid>();
       foreach(var piece in candidate.Pieces){
         using var mesh=LinkedPattern.MakeMesh(piece.Uv,piece.Topology.Triangles);
         using var attributes=new Rhino.DocObjects.ObjectAttributes{Name="JalteRo automatic piece",LayerIndex=layer};
         attributes.SetUserString("CynoVel.SourceId",outputSource.ToString());
-        LinkedPattern.Write(attributes,LinkedPattern.Subset(data,piece.Topology));
-        if(target.Objects.AddMesh(mesh,attributes)==Guid.Empty)throw new System.InvalidOperationException("Could not stage the automatic piece.");
+        // The grain is the piece's own oriented edge, which the width check measured across.
+        var pieceData=LinkedPattern.Subset(data,piece.Topology);pieceData.GrainStart=piece.GrainA;pieceData.GrainEnd=piece.GrainB;
+        LinkedPattern.Write(attributes,pieceData);attributes.SetUserString("CynoVel.AutoSeams.MeshStamp",LinkedOutline.Fingerprint(target,mesh));
+        var id=target.Objects.AddMesh(mesh,attributes);if(id==Guid.Empty)throw new System.InvalidOperationException("Could not stage the automatic piece.");
+        ids.Add(id);
       }
+      return ids.ToArray();
+    }
+    /// <summary>
+    /// Applies a candidate of these results in one stage: the previous family goes with its
+    /// outlines and marks, the pieces come with allowance, paired notches and layout, and every
+    /// piece saves the rules with the generated paths, marks and placement that a later
+    /// replacement compares against.
+    /// </summary>
+    internal static Guid[] Apply(Rhino.RhinoDoc doc,AutoSeamResults results,AutoSeamCandidate candidate){
+      var job=results.Job;
+      if(job.General==null||!results.Candidates.Contains(candidate))throw new System.ArgumentException("The layout does not belong to this calculation.");
+      job.Snapshot.Validate(doc);
+      // A refined layout moves the points, so it goes to the refined source.
+      var outputSource=candidate.Refinement==null?job.Source:job.RefinedSource;
+      var data=LinkedPattern.Create(candidate.Geometry?.Points??candidate.Refinement?.Points??job.Points,candidate.Geometry?.Faces??job.Faces,outputSource,doc.ModelUnitSystem);
+      data.AutoSeams=PatternJson.Read<AutoSeamDefinition>(PatternJson.Write(job.Rules));data.Marks=AutomaticNotches(job,candidate).ToArray();
+      using var stage=new CalculationStage(doc);var target=stage.Document;
+      PanelOperations.DeletePatternFamilyObjects(target,PanelOperations.FreshObjects(target,job.Previous));
+      var ids=StageGeneralPieces(target,job,candidate,data,outputSource);
+      PanelOperations.ApplyAllowanceDirect(target,ids,job.Recipe.AllowanceMm);
+      LinkedMarks.Update(target,LinkedMarks.Gather(target,target.Objects.FindId(ids[0])));
+      PanelOperations.ApplyLayoutDirect(target,ids,job.Recipe.WidthMm,job.Recipe.GapMm,job.General.Anchor);
+      var pieces=PanelOperations.FreshObjects(target,ids);var links=pieces.Select(o=>LinkedPattern.Read(target,o)).ToArray();
+      var paths=PathSignature(LinkedCuts.Union(links));
+      for(int i=0;i<pieces.Length;i++){
+        links[i].AutoSeams.GeneratedPaths=paths;links[i].AutoSeams.GeneratedMarks=PatternJson.Write((links[i].Marks??[]).OrderBy(x=>x.Id).ToArray());
+        using var attributes=pieces[i].Attributes.Duplicate();LinkedPattern.Write(attributes,links[i]);
+        attributes.SetUserString("CynoVel.AutoSeams.PlacementStamp",LinkedOutline.Fingerprint(target,pieces[i].Geometry));
+        if(!target.Objects.ModifyAttributes(pieces[i].Id,attributes,true))throw new System.InvalidOperationException("Could not save the automatic seam rules.");
+      }
+      // The document must still be the one the job was captured from when the stage is applied.
+      job.Snapshot.Validate(doc);
+      stage.Apply(true);doc.Views.Redraw();
+      return ids;
     }
     internal static AutoSeamJob Capture(Rhino.RhinoDoc doc,Guid sourceId,AutoSeamDefinition rules,BuildRecipe recipe,int[] counts){
       var source=doc.Objects.FindId(sourceId);SourceFreshness.RequireCurrent(doc,source);

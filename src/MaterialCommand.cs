@@ -16,7 +16,7 @@ public sealed class MaterialCommand : Command
     {
         using var get = new GetObject();
         get.SetCommandPrompt("Select the linked pattern that will store the material preset");
-        get.GeometryFilter = ObjectType.Curve;
+        get.GeometryFilter = ObjectType.Mesh;
         get.SubObjectSelect = false;
         // On cancel or no selection, this returns the getter's own result instead of Failure.
         if (get.Get() != GetResult.Object) return get.CommandResult();

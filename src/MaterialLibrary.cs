@@ -182,7 +182,7 @@ public sealed class MaterialsCommand : Command
     {
         var get = new Rhino.Input.Custom.GetObject();
         get.SetCommandPrompt(prompt);
-        get.GeometryFilter = Rhino.DocObjects.ObjectType.Curve;
+        get.GeometryFilter = Rhino.DocObjects.ObjectType.Mesh;
         get.SubObjectSelect = false;
         return get;
     }

@@ -10,6 +10,32 @@ internal static class OpenShellSeamPlanner
  private sealed record SectionFrame(Point3d Center, Vector3d Depth, Vector3d Midline);
 
  /// <summary>
+ /// Plans a three-rim fork. "fork" splits the stem and then both branches across depth, "balance"
+ /// splits across depth only. Each strategy yields the first depth offset that cuts cleanly: the
+ /// frame centre, then a twentieth of the extent to either side.
+ /// </summary>
+ internal static IEnumerable<GeometricSeamPlan> Generate(Brep source, int[] counts, double tolerance, CancellationToken cancellation)
+ {
+  var raw = source.DuplicateNakedEdgeCurves(true, false);
+  var rims = Curve.JoinCurves(raw, tolerance);
+  foreach (var curve in raw) curve.Dispose();
+  try
+  {
+   if (rims.Any(r => !r.IsClosed) || Bifurcation(rims, tolerance) is not { } frame) yield break;
+   var extent = source.GetBoundingBox(true).Diagonal.Length;
+   foreach (var fork in new[] { true, false })
+    foreach (var offset in new[] { 0, 0.05, -0.05 })
+    {
+     cancellation.ThrowIfCancellationRequested();
+     if (Cut(source, frame, offset * extent, extent, counts, tolerance, fork) is not { } plan) continue;
+     yield return plan;
+     break;
+    }
+  }
+  finally { foreach (var rim in rims) rim.Dispose(); }
+ }
+
+ /// <summary>
  /// An empty count list allows any panel count.
  /// </summary>
  static bool Allows(int[] counts, int n) => counts.Length == 0 || counts.Contains(n);

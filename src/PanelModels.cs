@@ -65,4 +65,4 @@ internal enum TopologyDisplay { Off = 0, Edges = 1, Seams = 2, SplitPoints = 4 }
 /// </summary>
 internal enum RelatedScope { Current, WorkSet, External }
 internal enum RelatedKind { All, Source, Prepared, Pattern, CutOutline, SewingOutline, PieceTag, Notch, NotchTag, Grain, Strain, Trace, Guide }
-internal enum RelatedAction { Find, Show, Hide, Rename, Paint }
+internal enum RelatedAction { Find, Show, Hide }

@@ -72,6 +72,32 @@ internal static partial class PanelOperations
     }
 
     /// <summary>
+    /// Re-reads the objects by id, because held instances go stale after Replace. Missing and
+    /// deleted objects are skipped.
+    /// </summary>
+    internal static RhinoObject[] FreshObjects(RhinoDoc doc, IEnumerable<Guid> ids) =>
+        ids.Select(id => doc.Objects.FindId(id)).Where(o => o != null && !o.IsDeleted).ToArray();
+
+    /// <summary>
+    /// Runs one Pro tool. Mark, material and ExpertTools options go to their own runner; the
+    /// other tools (the cuts) run their command on the family's live pieces with the cut options.
+    /// </summary>
+    internal static PanelOutcome RunPro(RhinoDoc doc, PanelContext ctx, ProToolSpec spec, BuildRecipe recipe,
+        ExpertCutOptions cut, ExpertMarkOptions mark, ExpertMaterialOptions material, ExpertToolOptions tools)
+    {
+        if (mark != null) return ExpertMarks.Run(doc, ctx, spec, recipe, mark);
+        if (material != null) return ExpertMaterials.Run(doc, ctx, spec, material);
+        if (tools != null) return ExpertTools.Run(doc, ctx, spec, tools);
+        var ids = FreshObjects(doc, ctx.Family.Patterns.Select(p => p.Id)).Select(p => p.Id).ToArray();
+        if (string.IsNullOrEmpty(spec.Command) || ids.Length == 0) return new PanelOutcome(Result.Failure, "state.needPattern");
+        // Only the commands that have a Space or Subdivide option are given one.
+        var options = spec.MacroOptions;
+        if (cut.SourceSpace && spec.Command is "OPLCut" or "OPLCurveCut" or "OPLSplitPoint") options += " _Space=Source";
+        if (cut.Subdivide && spec.Command is "OPLPlaneCut" or "OPLCurveCut") options += " _Subdivide=Yes";
+        return RunOnIds(doc, ids, options.Trim(), spec.Multiple, spec.Command);
+    }
+
+    /// <summary>
     /// Finds the mesh the command created by comparing meshes linked to the source through the
     /// `link` user string before and after the run. Exactly one new linked mesh counts as success.
     /// None, or more than one, is a Failure even when the command itself succeeded.

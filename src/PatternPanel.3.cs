@@ -55,14 +55,14 @@ namespace CynoVel
                 if (guided)
                 {
                     AutoSeamDialog.ShowGuided(targetDocument, target.Id, recipe, text,
-                        (seamIds, limit) => QueueAutoSeamApply(targetDocument, targetAnchor, seamIds, limit),
-                        () => EnsureFreshPreviewForAutoSeams(targetDocument, targetAnchor),
+                        (seamIds, limit) => ApplyReadyPatterns(targetDocument, targetAnchor, seamIds, limit),
+                        () => IsPatternTargetCurrent(targetDocument, targetAnchor),
                         ownerHwnd);
                 }
                 else
                 {
                     AutoSeamDialog.ShowFor(targetDocument, target.Id, recipe, text,
-                        (seamIds, limit) => QueueAutoSeamApply(targetDocument, targetAnchor, seamIds, limit),
+                        (seamIds, limit) => ApplyReadyPatterns(targetDocument, targetAnchor, seamIds, limit),
                         ownerHwnd);
                 }
             }
@@ -114,11 +114,11 @@ namespace CynoVel
             {
                 Padding = new Padding(0, 8, 0, 0), Content = Card(body, SoftSurface, CardBorder, 10, 8), Visible = advancedOpen };
             // Clicking anywhere on the bar toggles it.
-            var toggle = Btn(AdvLabel(), null, false, true);
+            var toggle = Btn(AdvancedToggleText(), () => { }, false, true);
             toggle.Click += (s, e) =>
             {
                 advancedOpen = !advancedOpen;
-                ((Label)toggle.Content).Text = AdvLabel();
+                toggle.Text = AdvancedToggleText();
                 bodyCard.Visible = advancedOpen;
             };
             var column = Col(0);
@@ -192,7 +192,7 @@ namespace CynoVel
         Control BuildResultWindow()
         {
             var map = Col(6);
-            map.Items.Add(Txt(T("result.header"), strong: true));
+            map.Items.Add(Txt(T("result.header"), bold: true));
             var result = session.Metrics;
             if (result == null)
             {
@@ -223,6 +223,7 @@ namespace CynoVel
             return Card(map, CardBg, CardBorder, 12, 10);
         }
 
+#if false // Left out: the mark-manager drawer needs a Pro-mark preview layer that exists nowhere.
         /// <summary>
         /// Always-visible Pro Tools section for managing and adding marks.
         /// </summary>
@@ -358,6 +359,7 @@ namespace CynoVel
             column.Items.Add(bodyStack);
             return Card(column, CardBg, CardBorder, 10, 8);
         }
+#endif
 
         Control Labeled(string caption, Control input) =>
             ColWith(Txt(caption, muted: true), input);
@@ -463,8 +465,8 @@ namespace CynoVel
                 if (candidate == null) return new PanelOutcome(Result.Cancel, "state.cancel");
                 LockCandidate(activeDoc, candidate);
                 return new PanelOutcome(Result.Success, "start.selected", new[] { candidate.Id },
-                    StatusArgs: new object[] { ObjectDisplayName(candidate) });
-            }, recordUndo: true);
+                    Arguments: new object[] { ObjectDisplayName(candidate) });
+            }, allowSessionChange: true);
         }
 
         /// <summary>
@@ -673,10 +675,19 @@ namespace CynoVel
             PanelActionCommand.Set(serial, document =>
                 RunCalculation(document, recipe, cancellation, owner, jobSerial, lockedId, epoch, actionCaption, dispatcher));
             // Posting waits until the dispatcher reaches ContextIdle, after the current UI work
-            // and the Render above. The calculation then runs as a posted Rhino command.
+            // and the Render above. The calculation then runs as the _OPLPanelAction command.
             dispatch = dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(() =>
-                RhinoApp.PostUiCommand(serial, PanelActionCommand.Command, true)));
+                RhinoApp.RunScript(serial, "_OPLPanelAction", false)));
         }
+
+        /// <summary>
+        /// Runs inside _OPLPanelAction: binds the values captured by ExecuteBuild to one run and
+        /// prepares it; the run solves in the background and commits through a second dispatch.
+        /// </summary>
+        void RunCalculation(RhinoDoc document, BuildRecipe recipe, CancellationToken cancellation, long owner,
+            uint jobSerial, Guid lockedId, long epoch, string actionCaption, Dispatcher dispatcher) =>
+            new CalculationRun { cds = this, recipe = recipe, cancellation = cancellation, owner = owner, jobSerial = jobSerial,
+                lockedId = lockedId, epoch = epoch, actionCaption = actionCaption, dispatcher = dispatcher }.Prepare(document);
 
         void FinishBuildFailure(string key, object[] args, RhinoDoc doc)
         {
@@ -697,7 +708,7 @@ namespace CynoVel
             // The limit is read when the action is queued, not when it runs.
             double limit = Val(PanelCatalog.StrainLimit);
             QueueAction(T(enable ? "work.strainMap" : "work.strainMapHide"), false,
-                (doc, ctx) => PanelOperations.ToggleStrainMap(doc, ctx.Family.Patterns, limit, enable), recordUndo: false);
+                (doc, ctx) => PanelOperations.ToggleStrainMap(doc, ctx.Family.Patterns, limit, enable), allowSessionChange: false);
         }
     }
 }

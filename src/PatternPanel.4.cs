@@ -123,28 +123,28 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
             // user may deliberately diverge a following tool afterwards.
             options.Rows=rows;options.DocumentUnits=documentUnits;
         }
-        var body=Col(6);
+        var body=Col(6);var form=new ProCommandForm{panel=this,body=body,o=options,spec=spec};
         body.Items.Add(Txt(T(spec.TitleKey),bold:true));
         if(WorkingFamilies.Supports(spec.Id))body.Items.Add(BuildWorkSetControls());
         if(spec.Id=="strain")
         {
-            body.Items.Add(Labeled(T("pro.mark.action"),ComboChoice(ExpertTools.StrainActions,options.Action,v=>options.Action=v)));
-            body.Items.Add(Labeled(PanelCatalog.StrainLimit.Label,Num(options.Limit,1,.001,1000,v=>options.Limit=v)));
+            form.AddChoice("pro.mark.action",ExpertTools.StrainActions.Select(form.ActionText).ToArray(),Array.IndexOf(ExpertTools.StrainActions,options.Action),form.SetStrainAction);
+            form.AddNumber(PanelCatalog.StrainLimit.Label,options.Limit,.001,1000,form.SetLimit);
         }
-        if(spec.Id=="layout"){body.Items.Add(Labeled(PanelCatalog.Width.Label,Num(options.Width,4,0,1e9,v=>options.Width=v)));body.Items.Add(Labeled(PanelCatalog.Gap.Label,Num(options.Gap,4,0,1e9,v=>options.Gap=v)));}
+        if(spec.Id=="layout"){form.AddNumber(PanelCatalog.Width.Label,options.Width,0,1e9,form.SetWidth);form.AddNumber(PanelCatalog.Gap.Label,options.Gap,0,1e9,form.SetGap);}
         if(ExpertTools.MeshTool(spec.Id))
         {
-            body.Items.Add(Labeled(T("pro.tools.source"),ComboChoice(new[]{T("pro.tools.currentMesh"),T("pro.tools.original")},options.Original?1:0,v=>options.Original=v==1)));
-            if(spec.Id=="prepare"){body.Items.Add(Labeled(PanelCatalog.Tolerance.Label,Num(options.Tolerance,6,1e-6,1000,v=>options.Tolerance=v)));body.Items.Add(Labeled(PanelCatalog.MaxEdge.Label,Num(options.MaxEdge,2,0,1e6,v=>options.MaxEdge=v)));}
-            if(spec.Id=="closeHole")body.Items.Add(Labeled(T("field.hole"),Num(options.MaxPerimeter,3,.001,1e6,v=>options.MaxPerimeter=v)));
+            form.AddChoice("pro.tools.source",new[]{T("pro.tools.currentMesh"),T("pro.tools.original")},options.Original?1:0,form.SetOriginal);
+            if(spec.Id=="prepare"){form.AddNumber(PanelCatalog.Tolerance.Label,options.Tolerance,1e-6,1000,form.SetTolerance);form.AddNumber(PanelCatalog.MaxEdge.Label,options.MaxEdge,0,1e6,form.SetMaxEdge);}
+            if(spec.Id=="closeHole")form.AddNumber("field.hole",options.MaxPerimeter,.001,1e6,form.SetMaxPerimeter);
             // The target is rounded to an int. Math.Round rounds halves to even, so 2.5 becomes 2
             // and 3.5 becomes 4.
-            if(spec.Id=="reduce"){body.Items.Add(Labeled(T("pro.tools.vertices"),Num(options.TargetVertices,0,3,1500,v=>options.TargetVertices=(int)Math.Round(v))));body.Items.Add(Labeled(T("pro.tools.deviation"),Num(options.MaxDeviation,9,1e-9,1e6,v=>options.MaxDeviation=v)));}
+            if(spec.Id=="reduce"){form.AddNumber("pro.tools.vertices",options.TargetVertices,3,1500,v=>form.SetTargetVertices(Math.Round(v)));form.AddNumber("pro.tools.deviation",options.MaxDeviation,1e-9,1e6,form.SetMaxDeviation);}
         }
         if(spec.Id=="export")
         {
-            body.Items.Add(Labeled(T("dxf.mode"),ComboChoice(new[]{T("dxf.modeCurrent"),T("dxf.modeRows")},options.Rows?1:0,v=>options.Rows=v==1)));
-            body.Items.Add(Labeled(T("dxf.units"),ComboChoice(new[]{T("dxf.mm"),T("dxf.docUnits",context!.Document.ModelUnitSystem)},options.DocumentUnits!=false?1:0,v=>options.DocumentUnits=v==1)));
+            form.AddChoice("dxf.mode",new[]{T("dxf.modeCurrent"),T("dxf.modeRows")},options.Rows?1:0,form.SetRows);
+            form.AddChoice("dxf.units",new[]{T("dxf.mm"),T("dxf.docUnits",context!.Document.ModelUnitSystem)},options.DocumentUnits!=false?1:0,form.SetDocumentUnits);
             // The file text is trimmed on every keystroke, so stored paths never carry surrounding
             // spaces.
             var path=new TextBox{Text=options.File,ToolTip=T("pro.tools.file"),Enabled=!busy};body.Items.Add(Labeled(T("pro.tools.file"),path));path.TextChanged+=(_,__)=>options.File=path.Text.Trim();
@@ -158,11 +158,11 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
                 // choice below, not by dialog approval.
                 if(dialog.ShowDialog(this)==DialogResult.Ok){options.File=dialog.FileName;if(!options.File.EndsWith(".dxf",StringComparison.OrdinalIgnoreCase))options.File+=".dxf";path.Text=options.File;}
             },enabled:!busy));
-            body.Items.Add(Labeled(T("pro.tools.overwrite"),ComboChoice(new[]{T("pro.material.no"),T("pro.material.yes")},options.Overwrite?1:0,v=>options.Overwrite=v==1)));
+            form.AddChoice("pro.tools.overwrite",new[]{T("pro.material.no"),T("pro.material.yes")},options.Overwrite?1:0,form.SetOverwrite);
         }
-        body.Items.Add(Txt(T("pro.tools.hint."+spec.Id),small:true));
-        if(proToolReports.TryGetValue(spec.Id,out var report))body.Items.Add(ColWith(Txt(T("pro.tools.lastReport"),bold:true),Txt(report,small:true)));
-        body.Items.Add(Btn(T("pro.mark.apply"),()=>LaunchProTool(spec.Id),true,!busy));
+        body.Items.Add(Txt(T("pro.tools.hint."+spec.Id),muted:true));
+        if(proToolReports.TryGetValue(spec.Id,out var report))body.Items.Add(ColWith(Txt(T("pro.tools.lastReport"),bold:true),Txt(report,muted:true)));
+        body.Items.Add(Btn(T("pro.mark.apply"),form.Launch,true,!busy));
         body.Items.Add(Btn(T("pro.mark.close"),close,false,!busy));
         return Card(body,SoftSurface,CardBorder);
     }
@@ -174,7 +174,8 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
         // Batch reports and the topology overlay describe the old scope, so they are dropped when
         // the scope changes.
         scope.SelectedIndexChanged+=(_,__)=>{useWorkSet=scope.SelectedIndex==1;ClearBatchReports();topologyOverlay.Clear();Render();};
-        Rebuild();return block;
+        new BatchListView{list=list,panel=this,scope=scope}.RenderList();return block;
+#if false // Left out: the thumbnail list needs family previews, colours and a colour scheme that exist nowhere.
         void Rebuild()
         {
             // Each rebuild recaptures the work set from the document and replaces the field that
@@ -196,6 +197,7 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
             if(workSet.Length==0)body.Items.Add(Txt(T("state.none"),small:true,color:context.Scheme.MediumText));
             list.Content=body;
         }
+#endif
     }
     /// <summary>
     /// These are the reports that depend on the batch scope.
@@ -210,7 +212,7 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
     private Control BuildTopologyEditor(Action close)
     {
         var body=Col(6);
-        body.Items.Add(Txt(T("topology.scope"),small:true));
+        body.Items.Add(Txt(T("topology.scope"),muted:true));
         foreach(var kind in new[]{TopologyDisplay.Edges,TopologyDisplay.Seams,TopologyDisplay.SplitPoints})
         {
             var check=new CheckBox{Text=T("topology."+kind),TextColor=Fg,Enabled=!busy,Checked=topologyDisplay.HasFlag(kind)};
@@ -235,8 +237,8 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
         var body=ColWith(Labeled(T("related.scope"),scope),Labeled(T("related.kind"),kind));
         // In work set scope the hint shows the number of families and the total piece count across
         // them.
-        body.Items.Add(Txt(T(relatedScope==RelatedScope.WorkSet?"batch.count":"related.hint",workSet.Length,workSet.Sum(f=>f.PieceIds.Length)),small:true));
-        if(relatedReport is not null)body.Items.Add(Txt(relatedReport,small:true));
+        body.Items.Add(Txt(T(relatedScope==RelatedScope.WorkSet?"batch.count":"related.hint",workSet.Length,workSet.Sum(f=>f.PieceIds.Length)),muted:true));
+        if(relatedReport is not null)body.Items.Add(Txt(relatedReport,muted:true));
         foreach(var action in Enum.GetValues<RelatedAction>())
         {
             body.Items.Add(Btn(T("related.action."+action),()=>RunRelated(action),action==RelatedAction.Find,!busy));
@@ -256,22 +258,15 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
             // The run is cancelled if the panel was deactivated while the action was waiting.
             if(!Active)return new(RhResult.Cancel,T("state.cancel"));
             // Captured families are rebound to the live document before any geometry is read.
-            var live=ctx.Document;var design=captured.Select(f=>f.WithDocument(live)).ToArray();var recipe=SnapshotRecipe(false);
-            // When the preview is hidden, the generated readable hatch has no
-            // Topology/Related role. Recover the same outline only for relationship
-            // analysis; every generated part is unioned before attribute painting.
-            var hatches=scope!=RelatedScope.External&&design.Length>0&&design[0].Hatch.Length==0?PanelOperations.Inflate(design,recipe.Mode,recipe.Radius,recipe.Corner,recipe.OffsetCapID,recipe.Precise,recipe.Quads,recipe.Equalise,recipe.Max,recipe.Denominator,recipe.Min,recipe.Divergence!.Value,recipe.DivergencePercent!.Value,recipe.UnitDelta,recipe.SeedMm,seams:new Seams()):Array.Empty<Brep>();
+            // Seeds are re-read in the live document: the captured work set, the captured selection,
+            // or the current part's source, prepared mesh and pieces.
+            var live=ctx.Document;
+            var seeds=scope==RelatedScope.WorkSet?WorkingFamilies.Resolve(live,captured):scope==RelatedScope.External?PanelOperations.FreshObjects(live,selection)
+                :ctx.Family.Patterns.Concat(new[]{ctx.Family.OriginalSource,ctx.Family.PreparedMesh}.OfType<RhinoObject>()).ToArray();
+            var outcome=RelatedObjects.Run(live,seeds,true,kind,action,text!);
             // A report is stored only for Find. The other actions return a status message instead.
-            var related=RelatedTopology.For(live,scope,kind,design,hatches,selection);if(action==RelatedAction.Find)relatedReport=RelatedTopology.Summary(related,T("pro.tools.summary"));
-            // Find produces no failures. Rename and Paint return failure keys that are checked
-            // below.
-            var failures=action==RelatedAction.Rename?RelatedTopology.Rename(live,related,recipe.Tag):action==RelatedAction.Paint?RelatedTopology.Paint(live,related,design.Select(f=>f.Source.Id).Concat(design.Select(f=>f.Clean.Id)),recipe.TopologyColour,selection):[];
-            // When several failures occur, the first match in the order tag, layer, colour is
-            // reported.
-            if(failures.Contains("tag"))return new(RhResult.Failure,T("topology.failure.tag"));
-            if(failures.Contains("layer"))return new(RhResult.Failure,T("pro.before.layer"));
-            if(failures.Contains("colour"))return new(RhResult.Failure,T("topology.failure.color"));
-            return new(RhResult.Success,action==RelatedAction.Find?relatedReport!:"Related "+action);
+            if(action==RelatedAction.Find&&outcome.Result==RhResult.Success)relatedReport=T(outcome.Message!,outcome.Arguments!)+"\n"+outcome.Detail;
+            return outcome;
         },false);
     }
     private Control BuildExpertMaterialEditor(ProToolSpec spec,Action close)
@@ -281,21 +276,23 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
         var actions=ExpertMaterials.Actions(spec.Id);
         // If the stored action is not in this tool's list, the first action is used.
         var action=MakeDropDown(actions.Select(a=>T("pro.material.action."+a)),Math.Max(0,Array.IndexOf(actions,o.Action)),T("pro.mark.action"));action.Enabled=!busy;
-        body.Items.Add(Labeled(T("pro.mark.action"),action));var fields=Col(5);var hint=Txt(T("pro.material.hint"),small:true);var run=Btn(T("pro.mark.apply"),ApplyExpertMaterial,true,!busy);
-        action.SelectedIndexChanged+=(_,__)=>{o.Action=actions[Math.Max(0,action.SelectedIndex)];BuildFields();};BuildFields();
-        body.Items.Add(fields);body.Items.Add(hint);body.Items.Add(run);body.Items.Add(Btn(T("pro.mark.close"),close,false,!busy));
+        var form=new MaterialForm{cgf=this,fields=Col(5),o=o,spec=spec,action=action,actions=actions,hint=Txt(T("pro.material.hint"),muted:true)};
+        body.Items.Add(Labeled(T("pro.mark.action"),action));form.run=Btn(T("pro.mark.apply"),form.LaunchTool,true,!busy);
+        action.SelectedIndexChanged+=form.OnActionChanged;form.ShowAction();
+        body.Items.Add(form.fields);body.Items.Add(form.hint);body.Items.Add(form.run);body.Items.Add(Btn(T("pro.mark.close"),close,false,!busy));
         // This runs only once per request, only for the materials tool, and only when the body is
         // backed by WPF.
         if(revealMaterialEditor&&spec.Id=="materials"&&body.ControlObject is System.Windows.FrameworkElement element)
         {
             // Reveal only the newly produced material-card row, without
             // enabling panel autoscroll.
-            revealMaterialEditor=false;
+            revealMaterialEditor=false;form.element=element;
             // Loaded priority defers the call until layout has run, so BringIntoView has a
             // position to scroll to.
-            element.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,new Action(element.BringIntoView));
+            element.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded,new Action(form.BringIntoViewIfVisible));
         }
         return Card(body,SoftSurface,CardBorder);
+#if false // Left out: these material fields name options no ExpertMaterialOptions has; MaterialForm builds the fields.
         void BuildFields()
         {
             // Fields are cleared before rebuilding, so switching the action does not stack old
@@ -314,11 +311,12 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
             default:break;
             }
         }
+#endif
     }
     private Control BuildExpertMarkEditor(ProToolSpec spec,Action close)
     {
         // Mark tools need at least one pattern. Otherwise only a hint is shown.
-        if(context?.Family.HasPatterns!=true)return Txt(T("state.needPattern"),small:true);
+        if(context?.Family.HasPatterns!=true)return Txt(T("state.needPattern"),muted:true);
         if(!proMarkSettings.TryGetValue(spec.Id,out var o)){proMarkSettings[spec.Id]=o=ExpertMarkOptions.Default(spec.Id);}
         // The allowance width is seeded from the panel value only when it is unset, so a width the
         // user chose is kept.
@@ -326,11 +324,12 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
         var body=Col(6);body.Items.Add(Txt(T(spec.TitleKey),bold:true));
         var actions=ExpertMarks.Actions(spec.Id);
         var action=MakeDropDown(actions.Select(a=>T("pro.mark.action."+a)),Math.Max(0,Array.IndexOf(actions,o.Action)),T("pro.mark.action"));action.Enabled=!busy;
-        body.Items.Add(Labeled(T("pro.mark.action"),action));var fields=Col(5);
-        action.SelectedIndexChanged+=(_,__)=>{o.Action=actions[Math.Max(0,action.SelectedIndex)];BuildFields();};BuildFields();
-        body.Items.Add(fields);body.Items.Add(Txt(T("pro.mark.hint."+spec.Id),small:true));
-        body.Items.Add(Btn(T("pro.mark.apply"),ApplyExpertMark,true,!busy));body.Items.Add(Btn(T("pro.mark.close"),close,false,!busy));
+        body.Items.Add(Labeled(T("pro.mark.action"),action));var form=new MarkForm{panel=this,fields=Col(5),spec=spec,o=o,action=action,actions=actions};
+        action.SelectedIndexChanged+=form.OnActionChanged;form.BuildFields();
+        body.Items.Add(form.fields);body.Items.Add(Txt(T("pro.mark.hint."+spec.Id),muted:true));
+        body.Items.Add(Btn(T("pro.mark.apply"),form.LaunchTool,true,!busy));body.Items.Add(Btn(T("pro.mark.close"),close,false,!busy));
         return Card(body,SoftSurface,CardBorder);
+#if false // Left out: these mark fields name options no ExpertMarkOptions has; MarkForm builds the fields.
         void BuildFields()
         {
             fields.Items.Clear();
@@ -349,6 +348,7 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
             case "Edge":case "Allowance":fields.Items.Add(Labeled(T("field.width"),Num(o.WidthMm!.Value,1,0.001,1e9,v=>o.WidthMm=v)));break;
             }
         }
+#endif
     }
     private string ObjectDisplayName(RhinoObject? obj)
     {

@@ -42,11 +42,12 @@ public sealed partial class PatternPanel : Panel, IPanel
         long epoch = visibilityEpoch;
         // The queued callback gets the locked surface and visibility epoch as they are now, so it
         // can tell whether they changed before it ran.
-        PanelActionCommand.Set(serial, document => RunQueuedAction(document, caption, run, allowSessionChange, lockedId, epoch));
+        var queued = new PanelRun { panel = this, epoch = epoch, allowSessionChange = allowSessionChange, lockedId = lockedId, run = run, caption = caption, needsViewportFocus = needsViewportFocus };
+        PanelActionCommand.Set(serial, queued.Execute);
         Dispatcher dispatcher = ((System.Windows.FrameworkElement)ControlObject).Dispatcher;
         // ContextIdle runs after WPF's render pass, so the "running" status painted by the Render
         // above shows before the action starts.
-        dispatch = dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(() => StartQueuedAction(caption, needsViewportFocus, epoch)));
+        dispatch = dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(queued.Dispatch));
     }
 
     private void AddValueRow(StackLayout stack, string caption, string value, Color? valColor = null)
@@ -450,5 +451,71 @@ public sealed partial class PatternPanel : Panel, IPanel
             FillExpertBody(bodyStack, listHost, hasTarget);
         bodyStack.Visible = proOpen;
         toggle.Text = ExpertToggleText();
+    }
+
+    /// <summary>
+    /// The main screen: header, status, the part and its material, calculation and DXF, then the
+    /// parameter drawer and the Pro tools.
+    /// </summary>
+    private void BuildWorkspaceScreen(StackLayout root)
+    {
+        PanelFamily family = context!.Family;
+        bool hasTarget = family.HasActiveWork;
+        root.Items.Add(Row(Grow(Txt(hasTarget ? DisplayName(family) : T("panel"), false, true, null, Bold14Font)),
+            new TableCell(Btn(T("settings.title"), ReturnToSettings, false, !busy, null), false)));
+        BuildStatusBannerHost(root);
+        StackLayout work = Col(8);
+        work.Items.Add(Btn(T("start.title"), SelectSurfaceInteractive, !hasTarget, !busy, T("start.hint")));
+        if (hasTarget)
+        {
+            // Dropdown layout as ApplyMaterialChoice reads it: presets, document catalogue, the
+            // saved materials, then creating a new one.
+            MaterialSettings[] catalog = DocumentMaterials.Read(context.Document).Materials.ToArray();
+            int firstCatalogIndex = PanelCatalog.Presets.Length, savedIndex = firstCatalogIndex + catalog.Length;
+            IEnumerable<string> labels = PanelCatalog.Presets.Select(p => T(p.NameKey)).Concat(catalog.Select(m => m.DisplayLabel))
+                .Append(family.HasPatterns ? AssignedMaterialSummary().Split('\n')[0] : T("pro.material.missingAssigned")).Append(T("pro.material.create"));
+            int selected = useSavedMaterials ? savedIndex : catalogMaterialName != null
+                ? (Array.FindIndex(catalog, m => m.Label == catalogMaterialName) is int at and >= 0 ? firstCatalogIndex + at : -1)
+                : Array.FindIndex(PanelCatalog.Presets, p => p.Id == presetId);
+            DropDown matDrop = MakeDropDown(labels, selected, T("pro.material.entry"));
+            matDrop.Enabled = !busy;
+            matDrop.SelectedIndexChanged += (_, _) => ApplyMaterialChoice(matDrop, savedIndex + 1, savedIndex, firstCatalogIndex, catalog);
+            work.Items.Add(Labeled(T("pro.material.entry"), matDrop));
+            work.Items.Add(NumberBox(PanelCatalog.Allowance, true));
+            // The guided pattern is offered only where CanGuide allows it; otherwise the whole
+            // piece is calculated.
+            bool guidable = CanGuide(SnapshotRecipe(false));
+            if (guidable)
+            {
+                DropDown modes = MakeDropDown(new[] { T("work.calculate"), T("auto.title"), T("auto.guided.title") }, (int)(patternMode ?? PatternMode.Whole), T("auto.guided.options"));
+                modes.Enabled = !busy;
+                modes.SelectedIndexChanged += (_, _) => ApplyPatternMode(modes);
+                work.Items.Add(modes);
+            }
+            work.Items.Add(Btn(T("work.calculate"), () =>
+            {
+                if (guidable && patternMode == PatternMode.Manual) OpenAutoSeams(false);
+                else RunPrimaryBuild(guidable && patternMode == PatternMode.Automatic);
+            }, true, !busy && !family.HasAutomaticLayout, null));
+            if (busy || progressPhase != ProgressPhase.Idle)
+                work.Items.Add(BuildProgressWidget());
+            if (family.HasPatterns)
+                work.Items.Add(Btn(T("work.saveDxf"), ExecuteExportDxf, false, !busy, null));
+            // The last saved file opens in the file browser; the second button copies its path.
+            if (!string.IsNullOrEmpty(lastSavedDxfPath))
+                work.Items.Add(Row(Grow(Btn(System.IO.Path.GetFileName(lastSavedDxfPath), RevealSavedDxf, false, true, lastSavedDxfPath)),
+                    new TableCell(Btn("⧉", CopySavedDxfPath, false, true, lastSavedDxfPath), false)));
+        }
+        root.Items.Add(Card(work, CardBg, CardBorder, 12, 12));
+        if (hasTarget)
+            root.Items.Add(Card(BuildAdvancedDrawer(), CardBg, CardBorder, 10, 8));
+        // The Pro body is filled when first opened, or now when the drawer is already open.
+        var bodyStack = new StackLayout { Spacing = 8, HorizontalContentAlignment = HorizontalAlignment.Stretch, Visible = proOpen };
+        StackLayout listHost = Col(8);
+        Button? toggle = null;
+        toggle = Btn(ExpertToggleText(), () => ToggleExpert(bodyStack, listHost, toggle!, hasTarget), false, true, null);
+        if (proOpen)
+            FillExpertBody(bodyStack, listHost, hasTarget);
+        root.Items.Add(Card(ColWith(toggle, bodyStack), CardBg, CardBorder, 10, 8));
     }
 }

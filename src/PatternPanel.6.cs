@@ -12,6 +12,17 @@ namespace CynoVel
     {
         private sealed partial class CalculationRun
         {
+            // What ExecuteBuild captured: the panel, its calculation id and document, the lock,
+            // epoch and recipe, the cancel token, the panel's dispatcher and the status caption.
+            public PatternPanel cds;
+            public long owner, epoch;
+            public uint jobSerial;
+            public Guid lockedId;
+            public BuildRecipe recipe;
+            public CancellationToken cancellation;
+            public Dispatcher dispatcher;
+            public string actionCaption;
+
             internal bool IsCurrent()
             {
                 // A run stays current only while the panel still holds this calculation id and
@@ -354,7 +365,7 @@ namespace CynoVel
 
         private sealed partial class MaterialForm
         {
-            public PatternPanel panel;
+            public PatternPanel cgf;
             public Eto.Forms.StackLayout fields;
             public ExpertMaterialOptions o;
             public ProToolSpec spec;
@@ -364,7 +375,7 @@ namespace CynoVel
             public string[] actions;
             public System.Windows.FrameworkElement element;
 
-            internal string ActionText(string a) => panel.T(a == "Create" ? "pro.material.create" : "pro.action." + a);
+            internal string ActionText(string a) => cgf.T(a == "Create" ? "pro.material.create" : "pro.action." + a);
         }
     }
 }

@@ -11,7 +11,7 @@ using Color = Eto.Drawing.Color;
 using FontStyle = Eto.Drawing.FontStyle;
 namespace CynoVel {
 public sealed partial class PatternPanel : Panel, IPanel {
-    private sealed partial class jz {
+    private sealed partial class MaterialForm {
         /// <summary>
         /// Rebuilds every row from o for the current action, so it is called again whenever a
         /// choice changes which rows exist or what they show.

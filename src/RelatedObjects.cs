@@ -230,8 +230,8 @@ internal static class RelatedObjects
         RhinoObject[] affected = [.. targets
             .Where(entry => LayerAllows(doc, entry.Object) && !entry.Object.IsLocked && !entry.Object.IsReference)
             .Select(e => e.Object)];
-        // Show only frames objects that are already visible; it changes no visibility.
-        if (action == RelatedAction.Show)
+        // Find only frames objects that are already visible; it changes no visibility.
+        if (action == RelatedAction.Find)
         {
             RhinoObject[] visible = [.. affected.Where(obj => !obj.IsHidden && obj.Visible)];
             if (visible.Length == 0) return new PanelOutcome(Rhino.Commands.Result.Failure, "related.noVisible", null, null, null, [targets.Length], null, default);

@@ -10,7 +10,7 @@ using Rhino.Geometry;
 
 public static class CurveGeometry
 {
-    const int StepsPerSpan = 32;
+    const int StepsPerSpan = 128;
 
     /// <summary>Parameters and cumulative lengths sampled along each span; exact for polylines.</summary>
     static (double[] T, double[] S) LengthTable(Curve curve)

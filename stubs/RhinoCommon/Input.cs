@@ -242,7 +242,6 @@ namespace Rhino.Input.Custom
                     if (!Accepts(obj)) { RhinoApp.WriteLine($"{obj.Id} is not an acceptable object"); continue; }
                     if (picked.Any(p => p.ObjectId == obj.Id) || Full()) continue;
                     picked.Add(new ObjRef(obj));
-                    obj.Select(true);
                 }
                 // A single-object get, or a full multiple get, ends at once; otherwise Enter ends it.
                 return Full() ? GetResult.Object : null;
