@@ -88,13 +88,8 @@ public sealed class EditCutCommand : Command
         // Targets come from all visible meshes of the same source and group, not only from the
         // selection.
         var targetPicks = TargetVertices(doc, selected[0].Data);
-        if (!Pick(doc, "Select the replacement endpoint", targetPicks, out var picked))
-        {
-          var restore = DeleteCutCommand.Gather(doc, selected, path, path);
-          DeleteCutCommand.Rebuild(doc, restore, path, path);
-          doc.Views.Redraw();
-          return Result.Cancel;
-        }
+        // Nothing has changed yet, so a cancelled pick leaves the document as it was.
+        if (!Pick(doc, "Select the replacement endpoint", targetPicks, out var picked)) return Result.Cancel;
         target = picked.Source;
       }
       var points = LinkedPattern.ParentPoints(selected[0].Data, doc);

@@ -275,17 +275,18 @@ public sealed class MeshPrepareCommand : Command
     }
 
     /// <summary>
-    /// Boundary edges are those used by exactly one face. They are returned as sorted coordinate
-    /// pairs, so meshes with different vertex indexing compare with SequenceEqual.
+    /// Boundary edges are those used by exactly one face. They are counted and returned as sorted
+    /// coordinate pairs, so meshes with different vertex indexing, or duplicate vertices along a
+    /// seam, compare with SequenceEqual.
     /// </summary>
     internal static (Point3d A, Point3d B)[] Boundary(Mesh mesh)
     {
         var points = mesh.Vertices.ToPoint3dArray();
-        var edgeUse = new Dictionary<(int, int), int>();
+        var edgeUse = new Dictionary<(Point3d, Point3d), int>();
         void Add(int a, int b)
         {
-            // The index pair is normalized so both winding directions count as one edge.
-            var edge = (Math.Min(a, b), Math.Max(a, b));
+            // The coordinate pair is normalized so both winding directions count as one edge.
+            var edge = points[a].CompareTo(points[b]) <= 0 ? (points[a], points[b]) : (points[b], points[a]);
             edgeUse.TryGetValue(edge, out var count);
             edgeUse[edge] = count + 1;
         }
@@ -297,11 +298,6 @@ public sealed class MeshPrepareCommand : Command
             // The closing edge runs D to A for a quad and C to A for a triangle.
             Add(face.IsQuad ? face.D : face.C, face.A);
         }
-        return edgeUse.Where(e => e.Value == 1).Select(e =>
-            {
-                var a = points[e.Key.Item1];
-                var b = points[e.Key.Item2];
-                return a.CompareTo(b) <= 0 ? (a, b) : (b, a);
-            }).OrderBy(e => e.Item1).ThenBy(e => e.Item2).ToArray();
+        return edgeUse.Where(e => e.Value == 1).Select(e => e.Key).OrderBy(e => e.Item1).ThenBy(e => e.Item2).ToArray();
     }
 }

@@ -468,7 +468,7 @@ internal static partial class PanelOperations
             if (saved is { IsOrthotropic: true } && data.GrainNeedsReview)
                 throw new SourceCheckException("grain.required", "Assign or remove the lost grain reference before calculation.");
             pieces.Add(new CalculationPieceInput(patternObject.Id, data, parentPoints,
-                initial, orthotropic, false, saved));
+                initial, orthotropic, alreadyMatches, saved));
         }
         return new CalculationJob(recipe, prepObjId, sourceId,
             patternIds, visibleLayerIndex, sourceBox,

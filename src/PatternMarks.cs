@@ -92,7 +92,7 @@ namespace CynoVel
             {
                 var loop = loops[loopIndex0].Cut; for (int i = 0; i < loop.Length; i++)
                 {
-                    var a = loop[i]; var b = loop[(i + 1) % loop.Length]; double sx = b.X - a.X, sy = b.Y - a.Y, den = uy * sy - ux * sx; if (Math.Abs(den) < 1e-14) continue;
+                    var a = loop[i]; var b = loop[(i + 1) % loop.Length]; double sx = b.X - a.X, sy = b.Y - a.Y, den = ux * sy - uy * sx; if (Math.Abs(den) < 1e-14) continue;
                     double l = ((a.X - p0.X) * sy - (a.Y - p0.Y) * sx) / den, s = ((a.X - p0.X) * uy - (a.Y - p0.Y) * ux) / den;
                     // Keeps the smallest l above tolerance whose s lies on the segment, with 1e-10
                     // slack at the ends. The s passed to the caller is clamped to [0, 1].

@@ -214,8 +214,12 @@ namespace Rhino.Input.Custom
 
         bool Accepts(RhinoObject obj) =>
             obj != null && obj.IsSelectable() &&
-            (GeometryFilter == ObjectType.AnyObject || GeometryFilter == ObjectType.None || (GeometryFilter & obj.ObjectType) != 0) &&
+            (GeometryFilter == ObjectType.AnyObject || GeometryFilter == ObjectType.None || (GeometryFilter & Kind(obj)) != 0) &&
             (customFilter == null || customFilter(obj, obj.Geometry, ComponentIndex.Unset));
+
+        /// <summary>As Rhino filters them, a one-face Brep is also a surface and one of more faces a polysurface.</summary>
+        static ObjectType Kind(RhinoObject obj) =>
+            obj.Geometry is Brep brep ? ObjectType.Brep | (brep.Faces.Count == 1 ? ObjectType.Surface : ObjectType.PolysrfFilter) : obj.ObjectType;
 
         public GetResult Get() => GetMultiple(1, 1);
 

@@ -18,6 +18,7 @@ namespace Rhino
         static readonly List<RhinoDoc> open = new List<RhinoDoc>();
         static uint nextSerial = 1;
         static RhinoDoc active;
+        bool undoing;
         internal readonly List<(string Description, EventHandler<CustomUndoEventArgs> Handler, object Tag)> UndoRecords = new();
 
         RhinoDoc(bool headless)
@@ -65,7 +66,8 @@ namespace Rhino
         public bool AddCustomUndoEvent(string description, EventHandler<CustomUndoEventArgs> undoEvent, object tag)
         {
             if (undoEvent == null) return false;
-            UndoRecords.Add((description, undoEvent, tag));
+            // A record made while undoing is the redo step; this host keeps no redo list.
+            if (!undoing) UndoRecords.Add((description, undoEvent, tag));
             return true;
         }
 
@@ -75,7 +77,9 @@ namespace Rhino
             if (UndoRecords.Count == 0) return false;
             var record = UndoRecords[^1];
             UndoRecords.RemoveAt(UndoRecords.Count - 1);
-            record.Handler(this, new CustomUndoEventArgs(this, record.Description, record.Tag));
+            undoing = true;
+            try { record.Handler(this, new CustomUndoEventArgs(this, record.Description, record.Tag)); }
+            finally { undoing = false; }
             return true;
         }
 
@@ -162,7 +166,9 @@ namespace Rhino
                 var attributes = obj.Attributes.Duplicate();
                 attributes.ObjectId = obj.Id;
                 attributes.LayerIndex = layerMap.TryGetValue(attributes.LayerIndex, out int index) ? index : 0;
-                file.Objects.Add(obj.Geometry, attributes);
+                // File3dm's generic Add refuses annotations, so texts go through AddText.
+                if (obj.Geometry is TextEntity text) file.Objects.AddText(text.PlainText, text.Plane, text.TextHeight, "Arial", false, false, text.Justification, attributes);
+                else file.Objects.Add(obj.Geometry, attributes);
             }
             Modified = false;
             return file.Write(path, 8);
@@ -503,8 +509,9 @@ namespace Rhino.DocObjects.Tables
         readonly List<DimensionStyle> styles = new List<DimensionStyle>();
         int current;
         /// <summary>A headless document starts with no style, so a caller can copy in styles of any name.</summary>
-        internal DimStyleTable(bool withDefault) { if (withDefault) styles.Add(new DimensionStyle { Name = "Default", TextHeight = 1 }); }
-        public DimensionStyle Current => styles[current];
+        internal DimStyleTable(bool withDefault) { if (withDefault) styles.Add(new DimensionStyle { Name = "Default", TextHeight = 1, Id = Guid.NewGuid() }); }
+        // A headless document asked for its current style before any was copied in gets Rhino's default.
+        public DimensionStyle Current { get { if (styles.Count == 0) styles.Add(new DimensionStyle { Name = "Default", TextHeight = 1, Id = Guid.NewGuid() }); return styles[current]; } }
         public int CurrentIndex => current;
         public int Count => styles.Count;
         public DimensionStyle this[int index] => styles[index];

@@ -1,6 +1,5 @@
 using CynoVel;
 using Rhino;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
 
@@ -57,10 +56,15 @@ public class AutoSeamTests
         return new AutoSeamResults(job, [new AutoSeamCandidate(pieces.Length, plan.Paths, pieces, 0, 0, 0, 0) { Geometry = geometry }], [], 0);
     }
 
-    static Guid[] ApplyMesh(RhinoDoc doc, Guid source, AutoSeamDefinition rules)
+    static AutoSeamResults MeshResults(RhinoDoc doc, Guid source, AutoSeamDefinition rules)
     {
         var job = Capture(doc, source, rules, 2);
-        var results = Flattened(job, SurfaceSeamPartition.Generate(job.Points, job.Faces, job.Rules, job.Counts, default).First(p => p.Pieces.Length == 2));
+        return Flattened(job, SurfaceSeamPartition.Generate(job.Points, job.Faces, job.Rules, job.Counts, default).First(p => p.Pieces.Length == 2));
+    }
+
+    static Guid[] ApplyMesh(RhinoDoc doc, Guid source, AutoSeamDefinition rules)
+    {
+        var results = MeshResults(doc, source, rules);
         return AutoSeamService.Apply(doc, results, results.Candidates[0]);
     }
 
@@ -102,12 +106,14 @@ public class AutoSeamTests
         var second = ApplyMesh(doc, source, new AutoSeamDefinition());
         Assert.All(first, id => Assert.Null(doc.Objects.FindId(id)));
         Assert.Equal(second.Length, CalculationSnapshot.Objects(doc).Count(PanelContext.IsPattern));
-        // A piece moved by hand no longer matches its placement stamp.
+        // A piece moved by hand no longer matches its placement stamp: Apply refuses the results
+        // captured before the move, and a new capture refuses the family.
+        var results = MeshResults(doc, source, new AutoSeamDefinition());
         using var moved = (Mesh)doc.Objects.FindId(second[0]).Geometry.Duplicate();
         moved.Translate(5, 0, 0);
         Assert.True(doc.Objects.Replace(second[0], moved));
-        var error = Assert.Throws<ArgumentException>(() => ApplyMesh(doc, source, new AutoSeamDefinition()));
-        Assert.Contains("moved or edited", error.Message);
+        Assert.Throws<SourceCheckException>(() => AutoSeamService.Apply(doc, results, results.Candidates[0]));
+        Assert.Contains("moved or edited", Assert.Throws<ArgumentException>(() => MeshResults(doc, source, new AutoSeamDefinition())).Message);
     }
 
     [Fact]
@@ -116,14 +122,15 @@ public class AutoSeamTests
         using var doc = Document();
         using var surface = NurbsSurface.CreateRuledSurface(new LineCurve(new Point3d(0, 0, 0), new Point3d(400, 0, 60)), new LineCurve(new Point3d(0, 400, 60), new Point3d(400, 400, 0)));
         var source = doc.Objects.AddSurface(surface);
-        var job = Capture(doc, source, new AutoSeamDefinition(), 2);
+        // One section panel: the stand-in meshes a face over its whole domain, so split faces do not tessellate.
+        var job = Capture(doc, source, new AutoSeamDefinition(), 1);
         using var brep = (Brep)Rhino.Runtime.CommonObject.FromJSON(job.General!.BrepJson);
         using var plan = GeometricSeamPlan.Generate(brep, job.Counts, job.Snapshot.Tolerance, default).First(p => p.Strategy == "sections");
         var geometry = plan.Tessellate(Recipe.MeshToleranceMm, job.Snapshot.Tolerance, Recipe.MaxEdgeMm, default, false);
-        var results = Flattened(job with { Points = geometry.Points, Faces = geometry.Faces }, geometry.Plan, geometry);
-        var ids = AutoSeamService.Apply(doc, results with { Job = job }, results.Candidates[0]);
-        Assert.Equal(2, ids.Length);
-        var family = doc.Objects.FindId(Guid.Parse(Data(doc, ids[0]).SourceId));
+        var results = Flattened(job, geometry.Plan, geometry);
+        var data = Data(doc, Assert.Single(AutoSeamService.Apply(doc, results, results.Candidates[0])));
+        Assert.Equal(3000, data.AutoSeams!.MaterialWidthMm);
+        var family = doc.Objects.FindId(Guid.Parse(data.SourceId));
         Assert.Equal("sections", family.Attributes.GetUserString(AutoSeamService.GeometryStrategyKey));
         Assert.Equal(source.ToString(), family.Attributes.GetUserString("CynoVel.PreparedFrom"));
         // The next preparation reuses the generated family.
