@@ -19,4 +19,11 @@ public class HostTests
         foreach (var name in new[] { "OPLFlatten", "OPLMeshCheck", "OPLCut", "OPLExport", "OPLPanel", "JalteRo", "OPLPanelAction" })
             Assert.Contains(name, names);
     }
+
+    [Fact]
+    public void UiTextIsEmbeddedWithEnglishFallback()
+    {
+        Assert.Equal(new PanelText("en").Get("panel"), new PanelText("de").Get("panel"));
+        Assert.NotEqual("panel", new PanelText("en").Get("panel"));
+    }
 }

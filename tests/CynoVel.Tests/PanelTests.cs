@@ -18,7 +18,7 @@ public class PanelTests(ITestOutputHelper log)
         return doc;
     }
 
-    static Guid AddSource(RhinoDoc doc, string name, double x = 0, bool quads = false)
+    internal static Guid AddSource(RhinoDoc doc, string name, double x = 0, bool quads = false)
     {
         using var mesh = new Mesh();
         for (int i = 0; i <= 8; i++) for (int j = 0; j <= 8; j++) mesh.Vertices.Add(x + j * 50, i * 50, (Math.Pow(j * 50 - 200, 2) + Math.Pow(i * 50 - 200, 2)) / 2000);
@@ -124,5 +124,38 @@ public class PanelTests(ITestOutputHelper log)
         var session = new WorkSession { LockedSurfaceId = source };
         var sctx = PanelContext.ReadSession(doc, session);
         log.WriteLine($"session prepared={session.PreparedMeshId} patterns={session.PatternIds.Length} fam={sctx.Family.Patterns.Length}");
+    }
+
+    [Fact]
+    public void Explore3()
+    {
+        using var doc = Document();
+        var source = AddSource(doc, "A");
+        var pattern = Flatten(doc, source);
+        var mesh = (Mesh)doc.Objects.FindId(pattern).Geometry;
+        var box = mesh.GetBoundingBox(true);
+        using var guide = new PolylineCurve(Enumerable.Range(1, 6).Select(j => new Point3d(j * 50, 100, (Math.Pow(j * 50 - 200, 2) + 10000) / 2000)));
+        var guideId = doc.Objects.AddCurve(guide);
+        // boundary point: midpoint of a naked edge
+        var naked = mesh.GetNakedEdges()[0];
+        var mid = (naked[0] + naked[1]) / 2;
+        var v0 = mesh.Vertices.Point3dAt(0); var v1 = mesh.Vertices.Point3dAt(1);
+        log.WriteLine($"mid {mid} v0 {v0} v1 {v1}");
+        PanelOperations.TestProInput = c => c switch { "OPLNotch" => $"{mid.X},{mid.Y},0", "OPLGrain" => $"{(v0.X+v1.X)/2},{(v0.Y+v1.Y)/2},0", "OPLTrace" => $"_SelID {guideId}", _ => null };
+        try {
+        foreach (var tool in new[] { "allowance", "tag", "notch", "grain", "trace", "marks" })
+        {
+            try
+            {
+                var ctx = Context(doc, pattern);
+                var o = ExpertMarkOptions.Default(tool);
+                if (tool is "tag" or "notch") { o.HeightMm = 5; o.Caption = "T1"; o.Center = true; }
+                var r = PanelOperations.RunPro(doc, ctx, Spec(tool), Recipe, new(), o, null, null);
+                log.WriteLine($"{tool}: {r}");
+            }
+            catch (Exception e) { log.WriteLine($"{tool}: EX {e}"); }
+        }
+        } finally { PanelOperations.TestProInput = null; }
+        Dump(doc);
     }
 }
