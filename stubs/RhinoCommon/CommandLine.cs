@@ -18,9 +18,9 @@ namespace Rhino.Input
     {
         sealed class Frame
         {
-            public readonly Queue<string> Tokens;
+            public readonly LinkedList<string> Tokens;
             public readonly RhinoDoc Document;
-            public Frame(IEnumerable<string> tokens, RhinoDoc doc) { Tokens = new Queue<string>(tokens); Document = doc; }
+            public Frame(IEnumerable<string> tokens, RhinoDoc doc) { Tokens = new LinkedList<string>(tokens); Document = doc; }
         }
         static readonly Stack<Frame> frames = new Stack<Frame>();
         static readonly Dictionary<string, Command> commands = new Dictionary<string, Command>(StringComparer.OrdinalIgnoreCase);
@@ -53,8 +53,14 @@ namespace Rhino.Input
         {
             if (frames.Count == 0) return null;
             var tokens = frames.Peek().Tokens;
-            return tokens.Count > 0 ? tokens.Dequeue() : null;
+            if (tokens.Count == 0) return null;
+            string token = tokens.First.Value;
+            tokens.RemoveFirst();
+            return token;
         }
+
+        /// <summary>Puts a token back to be read next: the value of `Name=Value` for a plain option answers the option's own prompt.</summary>
+        internal static void PushFront(string token) { if (frames.Count > 0) frames.Peek().Tokens.AddFirst(token); }
         internal static bool IsEnter(string token) => token.Length == 0 || string.Equals(token, "_Enter", StringComparison.OrdinalIgnoreCase) || token == "Enter";
         internal static bool IsCancel(string token) => string.Equals(token, "_Cancel", StringComparison.OrdinalIgnoreCase) || token == "Cancel";
         internal static string Unquote(string token) =>

@@ -87,7 +87,6 @@ namespace Rhino.Display
         public DisplayMaterial(Color diffuse, double transparency) { Diffuse = diffuse; Transparency = transparency; }
         public Color Diffuse { get; set; }
         public double Transparency { get; set; }
-        public bool IsTwoSided { get; set; }
         public void Dispose() { }
     }
 

@@ -26,7 +26,6 @@ namespace Rhino.DocObjects
         public RhinoDoc Document { get; }
         public RhinoObject RhinoObject { get; }
         public ObjectAttributes OldAttributes { get; }
-        public ObjectAttributes NewAttributes => RhinoObject.Attributes;
     }
 
     public class RhinoObjectSelectionEventArgs : EventArgs
@@ -63,7 +62,6 @@ namespace Rhino.Commands
     {
         internal CommandEventArgs(Command command, RhinoDoc doc, Result result) { CommandEnglishName = command.EnglishName; CommandId = command.Id; Document = doc; CommandResult = result; }
         public string CommandEnglishName { get; }
-        public string CommandLocalName => CommandEnglishName;
         public Guid CommandId { get; }
         public RhinoDoc Document { get; }
         public uint DocumentRuntimeSerialNumber => Document?.RuntimeSerialNumber ?? 0;
@@ -86,6 +84,5 @@ namespace Rhino.Commands
         public RhinoDoc Document { get; }
         public string ActionDescription { get; }
         public object Tag { get; }
-        public bool CreatedByRedo => false;
     }
 }

@@ -80,7 +80,6 @@ namespace Rhino.Input.Custom
         public void SetCommandPrompt(string prompt) { Prompt = prompt; }
         public void AcceptNothing(bool enable) { acceptNothing = enable; }
         public CommandLineOption Option() => picked;
-        public void ClearCommandOptions() => options.Clear();
         public GetResult Result() => lastResult;
 
         CommandLineOption Add(string name)
@@ -153,6 +152,7 @@ namespace Rhino.Input.Custom
                 if (index < 0) throw new CommandLineException($"{option.EnglishName}: expected one of {string.Join(", ", option.ListValues)}");
                 option.CurrentListOptionIndex = index;
             }
+            else if (value != null) CommandLine.PushFront("\"" + value + "\"");
             picked = option;
             return true;
         }
@@ -200,17 +200,11 @@ namespace Rhino.Input.Custom
         bool preselect = true;
         public ObjectType GeometryFilter { get; set; } = ObjectType.AnyObject;
         public bool SubObjectSelect { get; set; } = true;
-        public bool GroupSelect { get; set; }
-        public bool DeselectAllBeforePostSelect { get; set; } = true;
-        public bool OneByOnePostSelect { get; set; }
         public int ObjectCount => picked.Count;
         public ObjRef Object(int index) => picked[index];
-        public ObjRef[] Objects() => picked.ToArray();
         public void SetCustomGeometryFilter(GetObjectGeometryFilter filter) { customFilter = filter; }
         public void EnablePreSelect(bool enable, bool ignoreUnacceptablePreselectedObjects) { preselect = enable; }
         public void EnablePostSelect(bool enable) { }
-        public void EnableSelPrevious(bool enable) { }
-        public void DisablePreSelect() { preselect = false; }
 
         bool Accepts(RhinoObject obj) =>
             obj != null && obj.IsSelectable() &&
@@ -267,9 +261,6 @@ namespace Rhino.Input.Custom
         public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { BasePoint = basePoint; }
         public Point3d BasePoint { get; private set; } = Point3d.Unset;
         public void AddSnapPoints(Point3d[] points) => snaps.AddRange(points);
-        public void ClearSnapPoints() => snaps.Clear();
-        public event EventHandler<GetPointMouseEventArgs> MouseMove;
-        public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
 
         public GetResult Get() => Read(token =>
         {
@@ -285,8 +276,6 @@ namespace Rhino.Input.Custom
         }, () => null);
     }
 
-    public class GetPointMouseEventArgs : EventArgs { public Point3d Point { get; internal set; } }
-    public class GetPointDrawEventArgs : EventArgs { public Point3d CurrentPoint { get; internal set; } }
 
     internal sealed class CommandLineException : Exception { public CommandLineException(string message) : base(message) { } }
 }
@@ -298,15 +287,10 @@ namespace Rhino.DocObjects
     {
         readonly RhinoObject obj;
         public ObjRef(RhinoObject rhinoObject) { obj = rhinoObject; }
-        public ObjRef(RhinoDoc doc, Guid id) { obj = doc.Objects.FindId(id); }
         public Guid ObjectId => obj?.Id ?? Guid.Empty;
         public RhinoObject Object() => obj;
-        public GeometryBase Geometry() => obj?.Geometry;
         public Mesh Mesh() => obj?.Geometry as Mesh;
         public Curve Curve() => obj?.Geometry as Curve;
-        public Brep Brep() => obj?.Geometry switch { Brep b => b, Extrusion e => e.ToBrep(), Surface s => s.ToBrep(), _ => null };
-        public Surface Surface() => obj?.Geometry switch { Brep b when b.Faces.Count == 1 => b.Faces[0], Surface s => s, _ => null };
-        public TextEntity TextEntity() => obj?.Geometry as TextEntity;
         public void Dispose() { }
     }
 }

@@ -52,7 +52,6 @@ namespace Rhino.PlugIns
         readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         public string GetString(string key, string defaultValue) => values.TryGetValue(key, out var v) ? v : defaultValue;
         public void SetString(string key, string value) => values[key] = value;
-        public bool GetBool(string key, bool defaultValue) => values.TryGetValue(key, out var v) && bool.TryParse(v, out bool b) ? b : defaultValue;
         public void SetBool(string key, bool value) => values[key] = value.ToString();
         public int GetInteger(string key, int defaultValue) => TryGetInteger(key, out int i) ? i : defaultValue;
         public bool TryGetInteger(string key, out int value)

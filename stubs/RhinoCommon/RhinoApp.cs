@@ -9,9 +9,7 @@ namespace Rhino
     {
         public static void WriteLine(string message) => Console.Out.WriteLine(message);
         public static void WriteLine(string format, params object[] args) => Console.Out.WriteLine(format, args);
-        public static void Write(string message) => Console.Out.Write(message);
 
-        public static bool RunScript(string script, bool echo) => CommandLine.Run(RhinoDoc.ActiveDoc, script, echo);
         public static bool RunScript(uint documentSerialNumber, string script, bool echo) =>
             CommandLine.Run(RhinoDoc.FromRuntimeSerialNumber(documentSerialNumber), script, echo);
 

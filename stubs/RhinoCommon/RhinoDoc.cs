@@ -57,7 +57,6 @@ namespace Rhino
         public ViewTable Views { get; }
         public UnitSystem ModelUnitSystem { get; set; } = UnitSystem.Millimeters;
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
-        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180;
         public bool Modified { get; set; }
         public int InCommand(bool bIgnoreScriptRunnerCommands) => Command.Running;
         public string Name { get; set; } = "";
@@ -223,13 +222,8 @@ namespace Rhino.DocObjects
             if (changed) Document.RaiseSelect(on, new[] { this });
             return Selection;
         }
-        public bool CommitChanges() => true;
-        public Mesh[] GetMeshes(MeshType meshType) => Geometry is Mesh m ? new[] { m } : Array.Empty<Mesh>();
-        public string ShortDescription(bool plural) => Geometry?.GetType().Name.ToLowerInvariant() ?? "object";
         public override string ToString() => $"{ObjectType} {Id}";
     }
-
-    public enum MeshType { Default = 0, Render = 1, Analysis = 2, Preview = 3, Any = 4 }
 
     public sealed class ObjectEnumeratorSettings
     {
@@ -239,11 +233,6 @@ namespace Rhino.DocObjects
         public bool DeletedObjects { get; set; }
         public bool NormalObjects { get; set; } = true;
         public bool SelectedObjectsFilter { get; set; }
-        public bool VisibleFilter { get; set; }
-        public bool IncludeLights { get; set; }
-        public bool IncludeGrips { get; set; }
-        public bool IncludePhantoms { get; set; }
-        public bool ReferenceObjects { get; set; } = true;
         public int LayerIndexFilter { get; set; } = -1;
         public string NameFilter { get; set; }
     }
@@ -274,28 +263,19 @@ namespace Rhino.DocObjects.Tables
         }
 
         Guid AddOwned(GeometryBase geometry, ObjectAttributes attributes) => AddInternal(geometry, attributes, attributes?.ObjectId ?? Guid.Empty)?.Id ?? Guid.Empty;
-        public Guid Add(GeometryBase geometry) => AddOwned(geometry?.Duplicate(), null);
         public Guid Add(GeometryBase geometry, ObjectAttributes attributes) => AddInternal(geometry?.Duplicate(), attributes, attributes?.ObjectId ?? Guid.Empty)?.Id ?? Guid.Empty;
         public Guid AddMesh(Mesh mesh) => AddOwned(mesh?.DuplicateMesh(), null);
-        public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => AddOwned(mesh?.DuplicateMesh(), attributes);
         public Guid AddCurve(Curve curve) => AddOwned(curve?.DuplicateCurve(), null);
-        public Guid AddCurve(Curve curve, ObjectAttributes attributes) => AddOwned(curve?.DuplicateCurve(), attributes);
-        public Guid AddPolyline(IEnumerable<Point3d> points) => AddOwned(new PolylineCurve(points), null);
-        public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes) => AddOwned(new PolylineCurve(points), attributes);
         public Guid AddLine(Point3d from, Point3d to) => AddOwned(new LineCurve(from, to), null);
-        public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes) => AddOwned(new LineCurve(from, to), attributes);
-        public Guid AddLine(Line line, ObjectAttributes attributes) => AddOwned(new LineCurve(line), attributes);
-        public Guid AddText(TextEntity text) => AddOwned(text?.Duplicate(), null);
-        public Guid AddText(TextEntity text, ObjectAttributes attributes) => AddOwned(text?.Duplicate(), attributes);
-        public Guid AddPoint(Point3d point) => AddOwned(new Point(point), null);
-        public Guid AddPoint(Point3d point, ObjectAttributes attributes) => AddOwned(new Point(point), attributes);
-        public Guid AddBrep(Brep brep) => AddOwned(brep?.DuplicateBrep(), null);
         public Guid AddBrep(Brep brep, ObjectAttributes attributes) => AddOwned(brep?.DuplicateBrep(), attributes);
-        public Guid AddSurface(Surface surface, ObjectAttributes attributes = null) => AddOwned(surface?.ToBrep(), attributes);
+        public Guid AddSurface(Surface surface) => AddOwned(surface?.ToBrep(), null);
+        public Guid AddMesh(Mesh mesh, ObjectAttributes attributes) => AddOwned(mesh?.DuplicateMesh(), attributes);
+        public Guid AddCurve(Curve curve, ObjectAttributes attributes) => AddOwned(curve?.DuplicateCurve(), attributes);
+        public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes) => AddOwned(new PolylineCurve(points), attributes);
+        public Guid AddLine(Point3d from, Point3d to, ObjectAttributes attributes) => AddOwned(new LineCurve(from, to), attributes);
+        public Guid AddText(TextEntity text, ObjectAttributes attributes) => AddOwned(text?.Duplicate(), attributes);
 
         public RhinoObject FindId(Guid id) => objects.FirstOrDefault(o => o.Id == id && !o.IsDeleted);
-        internal RhinoObject FindAny(Guid id) => objects.FirstOrDefault(o => o.Id == id);
-        public RhinoObject Find(uint runtimeSerialNumber) => objects.FirstOrDefault(o => o.RuntimeSerialNumber == runtimeSerialNumber);
         public int Count => objects.Count(o => !o.IsDeleted);
 
         public bool Replace(Guid objectId, GeometryBase geometry)
@@ -316,9 +296,6 @@ namespace Rhino.DocObjects.Tables
         public bool Replace(Guid objectId, Mesh mesh) => Replace(objectId, (GeometryBase)mesh);
         public bool Replace(Guid objectId, Curve curve) => Replace(objectId, (GeometryBase)curve);
         public bool Replace(Guid objectId, TextEntity text) => Replace(objectId, (GeometryBase)text);
-        public bool Replace(Guid objectId, Polyline polyline) => Replace(objectId, new PolylineCurve(polyline));
-        public bool Replace(ObjRef objref, Mesh mesh) => Replace(objref.ObjectId, mesh);
-        public bool Replace(ObjRef objref, Curve curve) => Replace(objref.ObjectId, curve);
         readonly List<RhinoObject> retired = new List<RhinoObject>();
 
         public bool ModifyAttributes(Guid objectId, ObjectAttributes newAttributes, bool quiet)
@@ -331,11 +308,8 @@ namespace Rhino.DocObjects.Tables
             doc.RaiseModify(obj, old);
             return true;
         }
-        public bool ModifyAttributes(RhinoObject obj, ObjectAttributes newAttributes, bool quiet) => obj != null && ModifyAttributes(obj.Id, newAttributes, quiet);
-        public bool ModifyAttributes(ObjRef objref, ObjectAttributes newAttributes, bool quiet) => objref != null && ModifyAttributes(objref.ObjectId, newAttributes, quiet);
 
         public bool Delete(Guid objectId, bool quiet) => Delete(FindId(objectId), quiet, false);
-        public bool Delete(ObjRef objref, bool quiet) => objref != null && Delete(FindId(objref.ObjectId), quiet, false);
         /// <summary>Locked objects are only deleted with ignoreModes, as in Rhino.</summary>
         public bool Delete(RhinoObject obj, bool quiet, bool ignoreModes = false)
         {
@@ -345,7 +319,6 @@ namespace Rhino.DocObjects.Tables
             doc.RaiseDelete(obj);
             return true;
         }
-        public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.Count(id => Delete(id, quiet));
 
         public bool Undelete(uint runtimeSerialNumber)
         {
@@ -357,14 +330,10 @@ namespace Rhino.DocObjects.Tables
             doc.RaiseUndelete(obj);
             return true;
         }
-        public bool Undelete(RhinoObject obj) => obj != null && Undelete(obj.RuntimeSerialNumber);
 
         public bool Select(Guid objectId) => Select(objectId, true);
-        public bool Select(Guid objectId, bool select) => FindId(objectId) is RhinoObject o && o.Select(select) != 0 == select;
-        public bool Select(Guid objectId, bool select, bool syncHighlight) => Select(objectId, select);
         public int Select(IEnumerable<Guid> objectIds) => objectIds.Count(id => Select(id, true));
-        public int Select(IEnumerable<Guid> objectIds, bool select) => objectIds.Count(id => Select(id, select));
-        public bool Select(ObjRef objref, bool select) => objref != null && Select(objref.ObjectId, select);
+        public bool Select(Guid objectId, bool select) => FindId(objectId) is RhinoObject o && o.Select(select) != 0 == select;
         public int UnselectAll() => UnselectAll(false);
         public int UnselectAll(bool ignorePersistentSelections)
         {
@@ -374,12 +343,9 @@ namespace Rhino.DocObjects.Tables
             return selected.Length;
         }
 
-        public bool Hide(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Hidden);
-        public bool Hide(RhinoObject obj, bool ignoreLayerMode) => obj != null && SetMode(obj.Id, ObjectMode.Hidden);
-        public bool Show(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Normal);
-        public bool Show(RhinoObject obj, bool ignoreLayerMode) => obj != null && SetMode(obj.Id, ObjectMode.Normal);
         public bool Lock(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Locked);
-        public bool Unlock(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Normal);
+        public bool Hide(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Hidden);
+        public bool Show(Guid objectId, bool ignoreLayerMode) => SetMode(objectId, ObjectMode.Normal);
         bool SetMode(Guid id, ObjectMode mode)
         {
             var obj = FindId(id);
@@ -405,9 +371,6 @@ namespace Rhino.DocObjects.Tables
                 (settings.ObjectTypeFilter == ObjectType.AnyObject || (settings.ObjectTypeFilter & o.ObjectType) != 0)).ToArray();
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
             objects.Where(o => !o.IsDeleted && o.Selection != 0).ToArray();
-        public IEnumerable<RhinoObject> FindByObjectType(ObjectType filter) => GetObjectList(filter);
-        public RhinoObject[] FindByLayer(Layer layer) => objects.Where(o => !o.IsDeleted && o.Attributes.LayerIndex == layer.Index).ToArray();
-        public RhinoObject MostRecentObject() => objects.LastOrDefault(o => !o.IsDeleted);
 
         public IEnumerator<RhinoObject> GetEnumerator() => objects.Where(o => !o.IsDeleted).ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -433,7 +396,6 @@ namespace Rhino.DocObjects.Tables
         public int Count => layers.Count;
         public Layer this[int index] => index >= 0 && index < layers.Count ? layers[index] : null;
         public int CurrentLayerIndex { get; private set; }
-        public Layer CurrentLayer => layers[CurrentLayerIndex];
         public bool SetCurrentLayerIndex(int layerIndex, bool quiet)
         {
             if (layerIndex < 0 || layerIndex >= layers.Count) return false;
@@ -486,7 +448,6 @@ namespace Rhino.DocObjects.Tables
         }
         public Layer FindId(Guid layerId) => layers.FirstOrDefault(l => l.Id == layerId);
         public Layer FindIndex(int index) => this[index];
-        public Layer FindName(string layerName) => layers.FirstOrDefault(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
         public int FindByFullPath(string layerPath, int notFoundReturnValue)
         {
             for (int i = 0; i < layers.Count; i++)
@@ -512,9 +473,6 @@ namespace Rhino.DocObjects.Tables
         internal DimStyleTable(bool withDefault) { if (withDefault) styles.Add(new DimensionStyle { Name = "Default", TextHeight = 1, Id = Guid.NewGuid() }); }
         // A headless document asked for its current style before any was copied in gets Rhino's default.
         public DimensionStyle Current { get { if (styles.Count == 0) styles.Add(new DimensionStyle { Name = "Default", TextHeight = 1, Id = Guid.NewGuid() }); return styles[current]; } }
-        public int CurrentIndex => current;
-        public int Count => styles.Count;
-        public DimensionStyle this[int index] => styles[index];
         public int Add(DimensionStyle dimstyle, bool reference)
         {
             if (dimstyle == null || styles.Any(s => s.Name == dimstyle.Name)) return -1;
@@ -524,20 +482,10 @@ namespace Rhino.DocObjects.Tables
             styles.Add(copy);
             return styles.Count - 1;
         }
-        public int Add(string name) => Add(new DimensionStyle { Name = name, TextHeight = 1 }, false);
         public bool SetCurrent(int index, bool quiet)
         {
             if (index < 0 || index >= styles.Count) return false;
             current = index;
-            return true;
-        }
-        public DimensionStyle FindName(string name) => styles.FirstOrDefault(s => s.Name == name);
-        public DimensionStyle FindId(Guid id) => styles.FirstOrDefault(s => s.Id == id);
-        public DimensionStyle FindIndex(int index) => index >= 0 && index < styles.Count ? styles[index] : null;
-        public bool Modify(DimensionStyle newSettings, int index, bool quiet)
-        {
-            if (index < 0 || index >= styles.Count) return false;
-            styles[index] = newSettings;
             return true;
         }
         public IEnumerator<DimensionStyle> GetEnumerator() => styles.GetEnumerator();
@@ -550,7 +498,6 @@ namespace Rhino.DocObjects.Tables
         readonly SortedDictionary<string, string> values = new SortedDictionary<string, string>(StringComparer.Ordinal);
         static string Key(string section, string entry) => section + "\\" + entry;
         public int Count => values.Count;
-        public int DocumentDataCount => values.Count;
         public string GetValue(string section, string entry) => values.TryGetValue(Key(section, entry), out var v) ? v : null;
         public string GetValue(string key) => values.TryGetValue(key, out var v) ? v : null;
         public string SetString(string section, string entry, string value)
@@ -565,10 +512,6 @@ namespace Rhino.DocObjects.Tables
             if (value == null) values.Remove(key); else values[key] = value;
             return old;
         }
-        public void Delete(string section, string entry) => values.Remove(Key(section, entry));
-        public void Delete(string key) => values.Remove(key);
-        public string[] GetEntryNames(string section) =>
-            values.Keys.Where(k => k.StartsWith(section + "\\", StringComparison.Ordinal)).Select(k => k.Substring(section.Length + 1)).ToArray();
         internal IEnumerable<(string Section, string Entry, string Value)> All()
         {
             foreach (var pair in values)
@@ -585,11 +528,7 @@ namespace Rhino.DocObjects.Tables
         readonly RhinoView top;
         internal ViewTable(RhinoDoc doc) { top = new RhinoView(doc); }
         public RhinoView ActiveView { get => top; set { } }
-        public int RedrawCount { get; private set; }
-        public void Redraw() => RedrawCount++;
-        public bool RedrawEnabled { get; set; } = true;
-        public RhinoView[] GetViewList(bool includeStandardViews, bool includePageViews) => new[] { top };
-        public RhinoView Find(Guid mainViewportId) => top.MainViewport.Id == mainViewportId ? top : null;
+        public void Redraw() { }
         public IEnumerator<RhinoView> GetEnumerator() => ((IEnumerable<RhinoView>)new[] { top }).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }

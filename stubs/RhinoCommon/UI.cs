@@ -10,8 +10,6 @@ namespace Rhino.UI
     public enum PanelType { PerDoc = 0, System = 1, PersistAndHide = 2 }
     public enum ShowPanelReason { Show = 0, ShowOnDeactivate = 1, ShowOnActivate = 2 }
     public enum ShowMessageResult { None = 0, OK = 1, Cancel = 2, Abort = 3, Retry = 4, Ignore = 5, Yes = 6, No = 7 }
-    public enum ShowMessageButton { OK = 0, OKCancel = 1, AbortRetryIgnore = 2, YesNoCancel = 3, YesNo = 4, RetryCancel = 5 }
-    public enum ShowMessageIcon { None = 0, Error = 16, Question = 32, Warning = 48, Information = 64 }
     public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 4 }
 
     public interface IPanel
@@ -42,16 +40,8 @@ namespace Rhino.UI
         public static void ClosePanel(Guid panelId) => Requests.Add((Guid.Empty, panelId, false));
     }
 
-    public static class Dialogs
-    {
-        /// <summary>No one answers a message box here: it is written to the command line and answered None.</summary>
-        public static ShowMessageResult ShowMessage(string message, string title, ShowMessageButton buttons, ShowMessageIcon icon)
-        {
-            RhinoApp.WriteLine($"{title}: {message}");
-            return ShowMessageResult.None;
-        }
-        public static ShowMessageResult ShowMessage(string message, string title) => ShowMessage(message, title, ShowMessageButton.OK, ShowMessageIcon.None);
-    }
+    /// <summary>The host's message boxes; the plug-in names the type but shows none through it.</summary>
+    public static class Dialogs { }
 
     public class MouseCallbackEventArgs : EventArgs
     {
