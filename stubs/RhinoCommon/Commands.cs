@@ -43,10 +43,5 @@ namespace Rhino.Commands
 
         public static event EventHandler<CommandEventArgs> EndCommand;
         public static event EventHandler<UndoRedoEventArgs> UndoRedo;
-        internal static void RaiseUndoRedo(uint serial, bool isUndo)
-        {
-            UndoRedo?.Invoke(null, new UndoRedoEventArgs(serial, isUndo, false));
-            UndoRedo?.Invoke(null, new UndoRedoEventArgs(serial, isUndo, true));
-        }
     }
 }
