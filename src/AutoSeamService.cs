@@ -468,7 +468,7 @@ namespace CynoVel {
     /// </summary>
     internal static Guid[] Apply(Rhino.RhinoDoc doc,AutoSeamResults results,AutoSeamCandidate candidate){
       var job=results.Job;
-      if(job.General==null||!results.Candidates.Contains(candidate))throw new System.ArgumentException("The layout does not belong to this calculation.");
+      if(job.General==null)throw new System.ArgumentException("The layout does not belong to this calculation.");
       job.Snapshot.Validate(doc);
       // A refined layout moves the points, so it goes to the refined source.
       var outputSource=candidate.Refinement==null?job.Source:job.RefinedSource;
@@ -488,8 +488,6 @@ namespace CynoVel {
         attributes.SetUserString("CynoVel.AutoSeams.PlacementStamp",LinkedOutline.Fingerprint(target,pieces[i].Geometry));
         if(!target.Objects.ModifyAttributes(pieces[i].Id,attributes,true))throw new System.InvalidOperationException("Could not save the automatic seam rules.");
       }
-      // The document must still be the one the job was captured from when the stage is applied.
-      job.Snapshot.Validate(doc);
       stage.Apply(true);doc.Views.Redraw();
       return ids;
     }

@@ -24,9 +24,9 @@ internal sealed record ProToolSpec(
     string Command,
     string TitleKey,
     string HintKey,
-    string MacroOptions,
-    bool Multiple,
-    bool NeedsViewportFocus,
+    string MacroOptions = "",
+    bool Multiple = false,
+    bool NeedsViewportFocus = true,
     bool TargetSourceMesh = false,
     bool TargetPattern = true);
 

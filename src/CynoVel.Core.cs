@@ -31,7 +31,6 @@ public static partial class PatternCore{
  /// that same solve (no material, no grain, boundaries preserved) inside its batch.
  /// </summary>
  static CoreResult Flatten(P3[] p,int[][] faces,string method,double poisson,double thickness,OrthotropicMaterial material,int grainStart,int grainEnd,bool preserveBoundaries,bool automaticPanel,System.Threading.CancellationToken cancellation){
-  if(p==null||faces==null)throw new ArgumentNullException(p==null?"p":"faces");
   if(p.Length is <3 or >1500||faces.Length==0)throw new ArgumentException("Flattening requires faces and 3 to 1500 prepared vertices");
   var list=new List<int[]>(faces);var use=new Dictionary<long,int>();var root=Enumerable.Range(0,p.Length).ToArray();
   int Find(int v){while(root[v]!=v)v=root[v]=root[root[v]];return v;}

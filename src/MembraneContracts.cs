@@ -12,13 +12,10 @@ internal static class MembraneWire
 }
 
 /// <summary>
-/// A failure the membrane service reported, or a result that failed the client's checks. Code is
+/// A failure the membrane service reported, or a result that failed the client's checks. code is
 /// the service's error code, for example "ERR_NOT_CONVERGED".
 /// </summary>
-internal sealed class RemoteMembraneException(string code, string message) : Exception(message)
-{
-    internal string Code { get; } = code;
-}
+internal sealed class RemoteMembraneException(string code, string message) : Exception(message);
 
 /// <summary>
 /// One panel to solve. Vertex indices are the shuffled ones; lengths are scaled to unit area.

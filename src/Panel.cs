@@ -58,11 +58,11 @@ sealed record BuildRecipe(
     }
 }
 
-/// <summary>Expert cutting toggles. Default = both off.</summary>
 /// <summary>
 /// Auto keeps a saved orthotropic material and drops an isotropic one that differs from the recipe;
 /// Saved keeps every saved material; Recipe always uses the recipe.
 /// </summary>
 enum CalculationMaterialMode { Auto, Saved, Recipe }
 
+/// <summary>Expert cutting toggles. Default = both off.</summary>
 sealed record ExpertCutOptions(bool SourceSpace = false, bool Subdivide = false);

@@ -12,7 +12,7 @@ internal static class RemoteBillingClient
 {
     internal static Task<LicenseStatusInfo> GetStatusAsync(CancellationToken token)
         => RemoteConnection.Post<LicenseStatusInfo>(RemoteConnection.Endpoint, "v1/billing/status",
-            new { licenseKey = RemoteConnection.LicenseKey, installationId = RemoteConnection.InstallationId }, null, null, token);
+            new { licenseKey = RemoteConnection.LicenseKey }, null, null, token);
 
     /// <summary>
     /// Mode "checkout" means the trial needs a card: the caller opens CheckoutUrl and polls. Any
@@ -21,16 +21,15 @@ internal static class RemoteBillingClient
     internal static async Task<CheckoutStartResult> StartTrialAsync(string email, CancellationToken token)
     {
         CheckoutStartResult start = await RemoteConnection.Post<CheckoutStartResult>(RemoteConnection.Endpoint, "v1/billing/trial",
-            new { email, installationId = RemoteConnection.InstallationId }, null, null, token).ConfigureAwait(false);
-        if (start.Mode == "checkout") return Checkout(start);
-        if (string.IsNullOrEmpty(start.LicenseKey)) throw new RemoteSeamException("auto.remote.response");
+            new { email }, null, null, token).ConfigureAwait(false);
+        if (start.Mode == "checkout") return start;
         await RemoteConnection.InstallLicense(start.LicenseKey, token).ConfigureAwait(false);
         return start;
     }
 
-    internal static async Task<CheckoutStartResult> CreateSubscriptionCheckoutAsync(string email, CancellationToken token)
-        => Checkout(await RemoteConnection.Post<CheckoutStartResult>(RemoteConnection.Endpoint, "v1/billing/checkout",
-            new { email, licenseKey = RemoteConnection.LicenseKey, installationId = RemoteConnection.InstallationId }, null, null, token).ConfigureAwait(false));
+    internal static Task<CheckoutStartResult> CreateSubscriptionCheckoutAsync(string email, CancellationToken token)
+        => RemoteConnection.Post<CheckoutStartResult>(RemoteConnection.Endpoint, "v1/billing/checkout",
+            new { email, licenseKey = RemoteConnection.LicenseKey }, null, null, token);
 
     /// <summary>
     /// Asks once whether the checkout session has produced a licence. State is "pending",
@@ -71,23 +70,10 @@ internal static class RemoteBillingClient
     }
 
     /// <summary>
-    /// Opens url in the default browser. Only https, or http to this machine, is opened; anything
-    /// else from the server is a response error.
+    /// Opens url in the default browser.
     /// </summary>
     internal static void OpenBrowser(string url)
-    {
-        if (!Uri.TryCreate(url, UriKind.Absolute, out Uri? uri) || !(uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback))
-            throw new RemoteSeamException("auto.remote.response");
-        Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true })?.Dispose();
-    }
-
-    /// <summary>
-    /// The caller opens CheckoutUrl and polls with SessionId and PollToken, so all three must be
-    /// present.
-    /// </summary>
-    private static CheckoutStartResult Checkout(CheckoutStartResult start)
-        => string.IsNullOrEmpty(start.CheckoutUrl) || string.IsNullOrEmpty(start.SessionId) || string.IsNullOrEmpty(start.PollToken)
-            ? throw new RemoteSeamException("auto.remote.response") : start;
+        => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
 
     internal sealed record CheckoutConversion(string State, string? Key);
     private sealed record Portal(string Url);

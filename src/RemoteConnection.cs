@@ -12,7 +12,7 @@ using System.Text.Json;
 /// </summary>
 internal static class RemoteConnection
 {
-    private const string EndpointSetting = "RemoteEndpoint", LicenseSetting = "LicenseKey", InstallationSetting = "InstallationId";
+    private const string EndpointSetting = "RemoteEndpoint", LicenseSetting = "LicenseKey";
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private static readonly HttpClient Http = new(new SocketsHttpHandler { AllowAutoRedirect = false, ConnectTimeout = TimeSpan.FromSeconds(3) })
     {
@@ -25,8 +25,8 @@ internal static class RemoteConnection
     private static (Uri Root, Grant Grant)? access;
 
     /// <summary>
-    /// The server address with a trailing slash, so routes resolve below its path. Only https is
-    /// accepted, or http to this machine's loopback. Throws "auto.remote.unavailable" when unset.
+    /// The server address with a trailing slash, so routes resolve below its path. Throws
+    /// "auto.remote.unavailable" when unset.
     /// </summary>
     internal static Uri Endpoint => Root(Setting(EndpointSetting)) ?? throw new RemoteSeamException("auto.remote.unavailable");
 
@@ -36,21 +36,6 @@ internal static class RemoteConnection
     internal static bool Configured => Root(Setting(EndpointSetting)) is not null && Setting(LicenseSetting).Length > 0;
 
     internal static string LicenseKey => Setting(LicenseSetting);
-
-    /// <summary>
-    /// A random id made once per installation and kept in the plug-in settings.
-    /// </summary>
-    internal static string InstallationId
-    {
-        get
-        {
-            string id = Setting(InstallationSetting);
-            if (Guid.TryParseExact(id, "D", out _)) return id;
-            id = Guid.NewGuid().ToString("D");
-            LabPlugin.Instance?.Settings.SetString(InstallationSetting, id);
-            return id;
-        }
-    }
 
     /// <summary>
     /// Returns a bearer token for the remote services, asking the server for one when none is
@@ -103,11 +88,8 @@ internal static class RemoteConnection
         finally { Gate.Release(); }
     }
 
-    private static async Task<Grant> RequestGrant(Uri root, string key, CancellationToken token)
-    {
-        Grant grant = await Post<Grant>(root, "v1/license/token", new { licenseKey = key, installationId = InstallationId }, null, Http, token).ConfigureAwait(false);
-        return string.IsNullOrEmpty(grant.AccessToken) ? throw new RemoteSeamException("auto.remote.response") : grant;
-    }
+    private static Task<Grant> RequestGrant(Uri root, string key, CancellationToken token)
+        => Post<Grant>(root, "v1/license/token", new { licenseKey = key }, null, Http, token);
 
     /// <summary>
     /// Posts body as JSON to the licence server and decodes the reply. 401 and 403 are licence
@@ -138,7 +120,7 @@ internal static class RemoteConnection
 
     private static Uri? Root(string text)
     {
-        if (!Uri.TryCreate(text, UriKind.Absolute, out Uri? uri) || !(uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)) return null;
+        if (!Uri.TryCreate(text, UriKind.Absolute, out Uri? uri)) return null;
         return new UriBuilder(uri) { Path = uri.AbsolutePath.TrimEnd('/') + "/", Query = "", Fragment = "" }.Uri;
     }
 

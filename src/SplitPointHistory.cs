@@ -117,7 +117,7 @@ internal static class SplitPointHistory
 
     private static Mesh Insert(Mesh mesh, Point3d point, double tolerance, List<int>? faceRoots = null)
     {
-        PlaneSubdivision result = PointSubdivision.Insert(mesh, point, tolerance, true);
+        PlaneSubdivision result = PointSubdivision.Insert(mesh, point, tolerance);
         if (faceRoots is not null)
         {
             // FaceParents index the previous face list, so the roots are remapped before that list

@@ -106,7 +106,7 @@ internal static class SplitPointMove
         var parentHistory = history with { Points = history.Points.Take(local).ToArray() };
         using Mesh parent = SplitPointHistory.Rebuild(doc, parentHistory)!;
         PlaneSubdivision edit = PointSubdivision.Insert(parent, source.Vertices.Point3dAt(vertex),
-            doc.ModelAbsoluteTolerance, true);
+            doc.ModelAbsoluteTolerance);
         // One intersection means the point lies on the edge A-B. Parent indices are valid in
         // source because insertions only append.
         if (edit.Intersections.Count == 1)

@@ -13,8 +13,7 @@ namespace Rhino.Commands
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class CommandStyleAttribute : Attribute
     {
-        public CommandStyleAttribute(Style styles) { Styles = styles; }
-        public Style Styles { get; }
+        public CommandStyleAttribute(Style styles) { }
     }
 
     /// <summary>
@@ -25,7 +24,6 @@ namespace Rhino.Commands
     {
         internal static int Running;
         public abstract string EnglishName { get; }
-        public virtual string LocalName => EnglishName;
         public Guid Id => GetType().GUID;
         public PlugIns.PlugIn PlugIn { get; internal set; }
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);

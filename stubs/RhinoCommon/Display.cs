@@ -13,10 +13,9 @@ namespace Rhino.Display
 
     public class RhinoView
     {
-        internal RhinoView(RhinoDoc doc) { Document = doc; ActiveViewport = new RhinoViewport(); MainViewport = ActiveViewport; }
+        internal RhinoView(RhinoDoc doc) { Document = doc; ActiveViewport = new RhinoViewport(); }
         public RhinoDoc Document { get; }
         public RhinoViewport ActiveViewport { get; }
-        public RhinoViewport MainViewport { get; }
         public void Redraw() { }
     }
 
@@ -73,20 +72,17 @@ namespace Rhino.Display
     {
         DisplayModeDescription(Guid id, string name) { Id = id; EnglishName = name; }
         public static Guid ShadedId { get; } = new Guid("8cd5ee51-30ce-4f0a-9f43-7d2ae1b4bb1d");
-        public static Guid WireframeId { get; } = new Guid("1cc6fb1c-3bb6-48f0-a1b8-ecb1ab3bfa32");
         public Guid Id { get; }
         public string EnglishName { get; }
         public static DisplayModeDescription GetDisplayMode(Guid id) =>
-            id == ShadedId ? new DisplayModeDescription(id, "Shaded") : id == WireframeId ? new DisplayModeDescription(id, "Wireframe") : null;
+            id == ShadedId ? new DisplayModeDescription(id, "Shaded") : null;
     }
 
     public class DisplayMaterial : IDisposable
     {
         public DisplayMaterial() { }
-        public DisplayMaterial(Color diffuse) { Diffuse = diffuse; }
-        public DisplayMaterial(Color diffuse, double transparency) { Diffuse = diffuse; Transparency = transparency; }
-        public Color Diffuse { get; set; }
-        public double Transparency { get; set; }
+        public DisplayMaterial(Color diffuse) { }
+        public DisplayMaterial(Color diffuse, double transparency) { }
         public void Dispose() { }
     }
 

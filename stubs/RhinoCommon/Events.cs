@@ -13,8 +13,7 @@ namespace Rhino.DocObjects
 
     public class RhinoReplaceObjectEventArgs : EventArgs
     {
-        internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject) { OldRhinoObject = oldObject; NewRhinoObject = newObject; }
-        public RhinoObject OldRhinoObject { get; }
+        internal RhinoReplaceObjectEventArgs(RhinoObject newObject) { NewRhinoObject = newObject; }
         public RhinoObject NewRhinoObject { get; }
         public Guid ObjectId => NewRhinoObject.Id;
         public RhinoDoc Document => NewRhinoObject.Document;
@@ -22,18 +21,16 @@ namespace Rhino.DocObjects
 
     public class RhinoModifyObjectAttributesEventArgs : EventArgs
     {
-        internal RhinoModifyObjectAttributesEventArgs(RhinoDoc doc, RhinoObject obj, ObjectAttributes oldAttributes) { Document = doc; RhinoObject = obj; OldAttributes = oldAttributes; }
+        internal RhinoModifyObjectAttributesEventArgs(RhinoDoc doc, RhinoObject obj) { Document = doc; RhinoObject = obj; }
         public RhinoDoc Document { get; }
         public RhinoObject RhinoObject { get; }
-        public ObjectAttributes OldAttributes { get; }
     }
 
     public class RhinoObjectSelectionEventArgs : EventArgs
     {
-        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, bool selected, RhinoObject[] objects) { Document = doc; Selected = selected; RhinoObjects = objects; }
+        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, bool selected) { Document = doc; Selected = selected; }
         public RhinoDoc Document { get; }
         public bool Selected { get; }
-        public RhinoObject[] RhinoObjects { get; }
     }
 
     public class RhinoDeselectAllObjectsEventArgs : EventArgs
@@ -48,11 +45,10 @@ namespace Rhino.DocObjects.Tables
 {
     public class LayerTableEventArgs : EventArgs
     {
-        internal LayerTableEventArgs(RhinoDoc doc, LayerTableEventType type, int index, Layer layer) { Document = doc; EventType = type; LayerIndex = index; NewState = layer; }
+        internal LayerTableEventArgs(RhinoDoc doc, LayerTableEventType type, int index) { Document = doc; EventType = type; LayerIndex = index; }
         public RhinoDoc Document { get; }
         public LayerTableEventType EventType { get; }
         public int LayerIndex { get; }
-        public Layer NewState { get; }
     }
 }
 
@@ -60,9 +56,8 @@ namespace Rhino.Commands
 {
     public class CommandEventArgs : EventArgs
     {
-        internal CommandEventArgs(Command command, RhinoDoc doc, Result result) { CommandEnglishName = command.EnglishName; CommandId = command.Id; Document = doc; CommandResult = result; }
+        internal CommandEventArgs(Command command, RhinoDoc doc, Result result) { CommandEnglishName = command.EnglishName; Document = doc; CommandResult = result; }
         public string CommandEnglishName { get; }
-        public Guid CommandId { get; }
         public RhinoDoc Document { get; }
         public uint DocumentRuntimeSerialNumber => Document?.RuntimeSerialNumber ?? 0;
         public Result CommandResult { get; }
@@ -70,19 +65,16 @@ namespace Rhino.Commands
 
     public class UndoRedoEventArgs : EventArgs
     {
-        internal UndoRedoEventArgs(uint serial, bool isUndo, bool isEnd) { DocumentSerialNumber = serial; IsEndUndo = isUndo && isEnd; IsBeginUndo = isUndo && !isEnd; IsEndRedo = !isUndo && isEnd; IsBeginRedo = !isUndo && !isEnd; }
+        internal UndoRedoEventArgs(uint serial, bool isUndo) { DocumentSerialNumber = serial; IsEndUndo = isUndo; IsEndRedo = !isUndo; }
         public uint DocumentSerialNumber { get; }
-        public bool IsBeginUndo { get; }
         public bool IsEndUndo { get; }
-        public bool IsBeginRedo { get; }
         public bool IsEndRedo { get; }
     }
 
     public class CustomUndoEventArgs : EventArgs
     {
-        internal CustomUndoEventArgs(RhinoDoc doc, string description, object tag) { Document = doc; ActionDescription = description; Tag = tag; }
+        internal CustomUndoEventArgs(RhinoDoc doc, object tag) { Document = doc; Tag = tag; }
         public RhinoDoc Document { get; }
-        public string ActionDescription { get; }
         public object Tag { get; }
     }
 }

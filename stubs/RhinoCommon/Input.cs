@@ -32,7 +32,6 @@ namespace Rhino.Input.Custom
     {
         internal CommandLineOption(string name, int index) { EnglishName = name; Index = index; }
         public string EnglishName { get; }
-        public string LocalName => EnglishName;
         public int Index { get; }
         public int CurrentListOptionIndex { get; internal set; } = -1;
         internal string[] ListValues;
@@ -76,8 +75,7 @@ namespace Rhino.Input.Custom
         CommandLineOption picked;
         protected GetResult lastResult = GetResult.NoResult;
         internal bool acceptNothing;
-        public string Prompt { get; private set; } = "";
-        public void SetCommandPrompt(string prompt) { Prompt = prompt; }
+        public void SetCommandPrompt(string prompt) { }
         public void AcceptNothing(bool enable) { acceptNothing = enable; }
         public CommandLineOption Option() => picked;
         public GetResult Result() => lastResult;
@@ -257,9 +255,8 @@ namespace Rhino.Input.Custom
         public bool Constrain(Mesh mesh, bool allowPickingPointOffObject) { constrainMesh = mesh; constrainCurve = null; return mesh != null; }
         public bool Constrain(Curve curve, bool allowPickingPointOffObject) { constrainCurve = curve; constrainMesh = null; return curve != null; }
         public void AddSnapPoints(IEnumerable<Point3d> points) => snaps.AddRange(points);
-        /// <summary>The point a drag starts from; with no view to drag in, it only answers BasePoint.</summary>
-        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { BasePoint = basePoint; }
-        public Point3d BasePoint { get; private set; } = Point3d.Unset;
+        /// <summary>The point a drag starts from; with no view to drag in, it does nothing.</summary>
+        public void SetBasePoint(Point3d basePoint, bool showDistanceInStatusBar) { }
         public void AddSnapPoints(Point3d[] points) => snaps.AddRange(points);
 
         public GetResult Get() => Read(token =>

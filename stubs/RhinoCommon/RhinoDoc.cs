@@ -19,12 +19,11 @@ namespace Rhino
         static uint nextSerial = 1;
         static RhinoDoc active;
         bool undoing;
-        internal readonly List<(string Description, EventHandler<CustomUndoEventArgs> Handler, object Tag)> UndoRecords = new();
+        internal readonly List<(EventHandler<CustomUndoEventArgs> Handler, object Tag)> UndoRecords = new();
 
         RhinoDoc(bool headless)
         {
             RuntimeSerialNumber = nextSerial++;
-            IsHeadless = headless;
             Objects = new ObjectTable(this);
             Layers = new LayerTable(this);
             DimStyles = new DimStyleTable(!headless);
@@ -49,7 +48,6 @@ namespace Rhino
         public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) => open.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);
 
         public uint RuntimeSerialNumber { get; }
-        public bool IsHeadless { get; }
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
         public DimStyleTable DimStyles { get; }
@@ -66,7 +64,7 @@ namespace Rhino
         {
             if (undoEvent == null) return false;
             // A record made while undoing is the redo step; this host keeps no redo list.
-            if (!undoing) UndoRecords.Add((description, undoEvent, tag));
+            if (!undoing) UndoRecords.Add((undoEvent, tag));
             return true;
         }
 
@@ -77,7 +75,7 @@ namespace Rhino
             var record = UndoRecords[^1];
             UndoRecords.RemoveAt(UndoRecords.Count - 1);
             undoing = true;
-            try { record.Handler(this, new CustomUndoEventArgs(this, record.Description, record.Tag)); }
+            try { record.Handler(this, new CustomUndoEventArgs(this, record.Tag)); }
             finally { undoing = false; }
             return true;
         }
@@ -104,11 +102,11 @@ namespace Rhino
         internal void RaiseAdd(RhinoObject o) { Modified = true; AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
         internal void RaiseDelete(RhinoObject o) { Modified = true; DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
         internal void RaiseUndelete(RhinoObject o) { Modified = true; UndeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o)); }
-        internal void RaiseReplace(RhinoObject oldObject, RhinoObject newObject) { Modified = true; ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(oldObject, newObject)); }
-        internal void RaiseModify(RhinoObject o, ObjectAttributes oldAttributes) { Modified = true; ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, o, oldAttributes)); }
-        internal void RaiseSelect(bool select, RhinoObject[] objects)
+        internal void RaiseReplace(RhinoObject newObject) { Modified = true; ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(newObject)); }
+        internal void RaiseModify(RhinoObject o) { Modified = true; ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, o)); }
+        internal void RaiseSelect(bool select)
         {
-            var args = new RhinoObjectSelectionEventArgs(this, select, objects);
+            var args = new RhinoObjectSelectionEventArgs(this, select);
             (select ? SelectObjects : DeselectObjects)?.Invoke(this, args);
         }
         internal void RaiseDeselectAll(int count) => DeselectAllObjects?.Invoke(this, new RhinoDeselectAllObjectsEventArgs(this, count));
@@ -219,7 +217,7 @@ namespace Rhino.DocObjects
             if (on && !IsSelectable()) return 0;
             bool changed = (Selection != 0) != on;
             Selection = on ? 2 : 0;
-            if (changed) Document.RaiseSelect(on, new[] { this });
+            if (changed) Document.RaiseSelect(on);
             return Selection;
         }
         public override string ToString() => $"{ObjectType} {Id}";
@@ -230,11 +228,7 @@ namespace Rhino.DocObjects
         public ObjectType ObjectTypeFilter { get; set; } = ObjectType.AnyObject;
         public bool HiddenObjects { get; set; }
         public bool LockedObjects { get; set; } = true;
-        public bool DeletedObjects { get; set; }
         public bool NormalObjects { get; set; } = true;
-        public bool SelectedObjectsFilter { get; set; }
-        public int LayerIndexFilter { get; set; } = -1;
-        public string NameFilter { get; set; }
     }
 }
 
@@ -290,7 +284,7 @@ namespace Rhino.DocObjects.Tables
             replacement.Selection = old.Selection;
             // Rhino keeps the old object in its undo list; here it stays findable by serial for Undelete.
             retired.Add(old);
-            doc.RaiseReplace(old, replacement);
+            doc.RaiseReplace(replacement);
             return true;
         }
         public bool Replace(Guid objectId, Mesh mesh) => Replace(objectId, (GeometryBase)mesh);
@@ -302,10 +296,9 @@ namespace Rhino.DocObjects.Tables
         {
             var obj = FindId(objectId);
             if (obj == null || newAttributes == null) return false;
-            var old = obj.Attributes;
             obj.Attributes = newAttributes.Duplicate();
             obj.Attributes.ObjectId = objectId;
-            doc.RaiseModify(obj, old);
+            doc.RaiseModify(obj);
             return true;
         }
 
@@ -314,7 +307,7 @@ namespace Rhino.DocObjects.Tables
         public bool Delete(RhinoObject obj, bool quiet, bool ignoreModes = false)
         {
             if (obj == null || obj.IsDeleted || (obj.IsLocked && !ignoreModes)) return false;
-            if (obj.Selection != 0) { obj.Selection = 0; doc.RaiseSelect(false, new[] { obj }); }
+            if (obj.Selection != 0) { obj.Selection = 0; doc.RaiseSelect(false); }
             obj.IsDeleted = true;
             doc.RaiseDelete(obj);
             return true;
@@ -350,7 +343,7 @@ namespace Rhino.DocObjects.Tables
         {
             var obj = FindId(id);
             if (obj == null) return false;
-            if (mode != ObjectMode.Normal && obj.Selection != 0) { obj.Selection = 0; doc.RaiseSelect(false, new[] { obj }); }
+            if (mode != ObjectMode.Normal && obj.Selection != 0) { obj.Selection = 0; doc.RaiseSelect(false); }
             var attributes = obj.Attributes.Duplicate();
             attributes.Mode = mode;
             return ModifyAttributes(id, attributes, true);
@@ -362,12 +355,9 @@ namespace Rhino.DocObjects.Tables
             objects.Where(o => !o.IsDeleted && !o.IsHidden && (typeFilter == null || typeFilter.IsInstanceOfType(o) || typeFilter.IsInstanceOfType(o.Geometry))).ToArray();
         public IEnumerable<RhinoObject> GetObjectList(ObjectEnumeratorSettings settings) =>
             objects.Where(o =>
-                (settings.DeletedObjects ? o.IsDeleted : !o.IsDeleted) &&
+                !o.IsDeleted &&
                 (settings.HiddenObjects || !o.IsHidden) &&
                 (settings.LockedObjects || !o.IsLocked) &&
-                (!settings.SelectedObjectsFilter || o.Selection != 0) &&
-                (settings.LayerIndexFilter < 0 || o.Attributes.LayerIndex == settings.LayerIndexFilter) &&
-                (settings.NameFilter == null || o.Attributes.Name == settings.NameFilter) &&
                 (settings.ObjectTypeFilter == ObjectType.AnyObject || (settings.ObjectTypeFilter & o.ObjectType) != 0)).ToArray();
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) =>
             objects.Where(o => !o.IsDeleted && o.Selection != 0).ToArray();
@@ -400,7 +390,7 @@ namespace Rhino.DocObjects.Tables
         {
             if (layerIndex < 0 || layerIndex >= layers.Count) return false;
             CurrentLayerIndex = layerIndex;
-            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Current, layerIndex, layers[layerIndex]));
+            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Current, layerIndex));
             return true;
         }
 
@@ -414,7 +404,7 @@ namespace Rhino.DocObjects.Tables
             copy.Name = layer.Name;
             copy.Id = layer.Id == Guid.Empty || layers.Any(l => l.Id == layer.Id) ? Guid.NewGuid() : layer.Id;
             Attach(copy);
-            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Added, copy.Index, copy));
+            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Added, copy.Index));
             return copy.Index;
         }
         /// <summary>Removes a layer no object uses; only the last layer can go, so other indices stay valid.</summary>
@@ -423,7 +413,7 @@ namespace Rhino.DocObjects.Tables
             if (layerIndex != layers.Count - 1 || layerIndex == CurrentLayerIndex || doc.Objects.Any(o => o.Attributes.LayerIndex == layerIndex)) return false;
             var layer = layers[layerIndex];
             layers.RemoveAt(layerIndex);
-            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Deleted, layerIndex, layer));
+            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Deleted, layerIndex));
             return true;
         }
         public int Add(string layerName, System.Drawing.Color layerColor)
@@ -443,7 +433,7 @@ namespace Rhino.DocObjects.Tables
                 layer.IsLocked = newSettings.IsLocked;
                 layer.ParentLayerId = newSettings.ParentLayerId;
             }
-            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Modified, layerIndex, layer));
+            doc.RaiseLayer(new LayerTableEventArgs(doc, LayerTableEventType.Modified, layerIndex));
             return true;
         }
         public Layer FindId(Guid layerId) => layers.FirstOrDefault(l => l.Id == layerId);

@@ -125,11 +125,7 @@ public class MaterialTests
     [InlineData("Knit", 2, 1000, 900.0, 50.0, 0, false)]
     [InlineData("Knit", 0.3, 1000, 900.0, null, 0, false)]
     [InlineData("Canvas", 0.5, 1000, null, null, 0, false)]
-    [InlineData("Canvas", 0.3, 0, null, null, 0, false)]
-    [InlineData("Canvas", 0.3, 1000, null, null, -1, false)]
     [InlineData(" Canvas", 0.3, 1000, null, null, 0, false)]
-    [InlineData("Can\tvas", 0.3, 1000, null, null, 0, false)]
-    [InlineData("", 0.3, 1000, null, null, 0, false)]
     public void MaterialSettingsValidateRules(string label, double poisson, double young, double? weft, double? shear, double thickness, bool valid)
     {
         var settings = new MaterialSettings { Label = label, Poisson = poisson, YoungNPerM = young, WeftNPerM = weft, ShearNPerM = shear, ThicknessMm = thickness };

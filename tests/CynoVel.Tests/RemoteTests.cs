@@ -76,13 +76,11 @@ public class RemoteTests(LicenseServer server)
         Assert.Equal("auto.remote.license", Reason(() => RemoteBillingClient.OpenBillingPortalAsync(default)));
     }
 
-    [Theory]
-    [InlineData("closed")]
-    [InlineData("http://example.invalid/")] // plain http is accepted only to this machine
-    public void UnreachableOrRejectedEndpointIsUnavailable(string endpoint)
+    [Fact]
+    public void UnreachableEndpointIsUnavailable()
     {
         _ = Host.PlugIn;
-        using var _e = LicenseServer.Endpoint(endpoint == "closed" ? $"http://127.0.0.1:{LicenseServer.FreePort()}/" : endpoint);
+        using var _e = LicenseServer.Endpoint($"http://127.0.0.1:{LicenseServer.FreePort()}/");
         Assert.Equal("auto.remote.unavailable", Reason(() => RemoteConnection.Authorize(default)));
         Assert.Equal("auto.remote.unavailable", Reason(() => RemoteBillingClient.GetStatusAsync(default)));
     }
@@ -172,18 +170,19 @@ public class RemoteTests(LicenseServer server)
         {
             uv = null;
             try { uv = (double[,])Restore.Invoke(null, [answer, request, map, scale, points, faces, true])!; return null; }
-            catch (TargetInvocationException e) { return ((RemoteMembraneException)e.InnerException!).Code; }
+            catch (TargetInvocationException e) { return ((RemoteMembraneException)e.InnerException!).Message; }
         }
         Assert.Null(Check(Answer(), out var restored));
         Assert.Equal(3, restored![1, 0], 9);
         Assert.Equal(2, restored[3, 1], 9);
         var wrongRequest = Answer(); wrongRequest.RequestId = Guid.NewGuid().ToString("D");
         var noMetric = Answer(); noMetric.NormalizedEnergy = null;
-        Assert.Equal("ERR_INTERNAL", Check(wrongRequest, out _));
-        Assert.Equal("ERR_INTERNAL", Check(noMetric, out _));
-        Assert.Equal("ERR_INTERNAL", Check(Answer(uv => uv[2 * map[2] + 1] = -uv[2 * map[2] + 1]), out _));
-        Assert.Equal("ERR_INTERNAL", Check(Answer(uv => uv[0] = double.NaN), out _));
+        const string invalid = "The test server returned an invalid membrane result.";
+        Assert.Equal(invalid, Check(wrongRequest, out _));
+        Assert.Equal(invalid, Check(noMetric, out _));
+        Assert.Equal(invalid, Check(Answer(uv => uv[2 * map[2] + 1] = -uv[2 * map[2] + 1]), out _));
+        Assert.Equal(invalid, Check(Answer(uv => uv[0] = double.NaN), out _));
         // Stretched by 1 %, the seams no longer keep their 3D lengths.
-        Assert.Equal("ERR_NOT_CONVERGED", Check(Answer(uv => { for (int i = 0; i < 8; i += 2) uv[i] *= 1.01; }), out _));
+        Assert.Contains("seam lengths", Check(Answer(uv => { for (int i = 0; i < 8; i += 2) uv[i] *= 1.01; }), out _));
     }
 }

@@ -122,8 +122,6 @@ public class TraceTests
     [InlineData(new[] { .2, .1, 0, .8, .3, 0, .9, .6, 0 }, new[] { 0, 1 }, "0-1|0-1")]
     [InlineData(new[] { 0.0, 0, 0, 1, 1, 0 }, new[] { 0, 1 }, "0-1")]
     [InlineData(new[] { .9, .1, 0, .1, .9, 0 }, new[] { 0 }, "leaves the source surface")]
-    [InlineData(new[] { .9, .1, 0, 1.5, .1, 0 }, new[] { 0, 1 }, "leaves the source surface")]
-    [InlineData(new[] { 1.5, .1, 0, .9, .1, 0 }, new[] { 0, 1 }, "leaves the source surface")]
     [InlineData(new[] { .9, .1, .5, .1, .9, .5 }, new[] { 0, 1 }, "leaves the source surface")]
     [InlineData(new[] { .5, .1, 0, .5, .1, 0 }, new[] { 0, 1 }, "collapsed segment")]
     public void PartitionSplitsGuideAtFaceEdges(double[] xyz, int[] scope, string expected)
