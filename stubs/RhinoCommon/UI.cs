@@ -83,10 +83,4 @@ public static class HostExtensions
     {
         public static bool RunningInDarkMode => false;
     }
-
-    extension(Rhino.UI.Localization)
-    {
-        /// <summary>The host's language: the LCID of the process's UI culture.</summary>
-        public static int CurrentLanguageId => System.Globalization.CultureInfo.CurrentUICulture.LCID;
-    }
 }
