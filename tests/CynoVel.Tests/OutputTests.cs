@@ -73,7 +73,10 @@ public class OutputTests
         string log = Host.Run(doc, $"OPLNotch EdgeA=0 EdgeB=1 Position=0.5 _SelID {p[0]}");
         var notch = (Curve)Marks(doc, "Notch").Single().Geometry;
         Assert.True(notch.TryGetPolyline(out var line) && Math.Abs(line.Length - 10) < 1e-6, log);
-        Assert.Equal("N1", ((TextEntity)Marks(doc, "NotchTag").Single().Geometry).PlainText);
+        var label = (TextEntity)Marks(doc, "NotchTag").Single().Geometry;
+        Assert.Equal("N1", label.PlainText);
+        // The label's box is centred on the notch's line, beyond its outer end.
+        Assert.Equal(0, new Line(line[0], line[1]).DistanceTo(label.GetBoundingBox(true).Center, false), 6);
         Assert.Contains("exceeds the allowance", Host.Run(doc, $"OPLNotch LengthMm=15 _SelID {p[0]}"));
         Assert.Contains("one boundary mesh edge", Host.Run(doc, $"OPLNotch Action=Add EdgeA=0 EdgeB=9999 _SelID {p[0]}"));
     }
@@ -118,7 +121,7 @@ public class OutputTests
     public void ExportWritesLayersAndRefusesOverwriteAndOverlap()
     {
         var (doc, p) = Pieces();
-        Host.Run(doc, $"OPLNotch EdgeA=0 EdgeB=1 _SelID {p[0]}\nOPLGrain EdgeA=0 EdgeB=1 _SelID {p[0]}\nOPLTag Face=3 U=0.3 V=0.3 _SelID {p[0]}");
+        Host.Run(doc, $"OPLNotch EdgeA=0 EdgeB=1 _SelID {p[0]}\nOPLGrain EdgeA=0 EdgeB=1 _SelID {p[0]}\nOPLTag Face=3 U=0.3 V=0.3 _SelID {p[0]}\nOPLTag Face=3 U=0.3 V=0.3 _SelID {p[1]}");
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".dxf");
         try
         {
@@ -132,6 +135,13 @@ public class OutputTests
             Assert.Contains("File exists", Host.Run(doc, line));
             Assert.Contains("overlap", Host.Run(doc, line.Replace("File", "Overwrite=Yes Layout=Current File")));
             Assert.Contains("Choose a .dxf file", Host.Run(doc, line.Replace(".dxf", ".txt")));
+            // Row, after a layout that moved the second piece up: each tagged piece's cut outline starts at y = 0, the second 20 mm after the first.
+            Host.Run(doc, "OPLLayout GapMm=30 WidthMm=500 _SelName \"CynoVel cut piece\" _Enter\n" + line.Replace("File", "Overwrite=Yes File"));
+            pairs = File.ReadAllLines(path).Chunk(2).Select(c => (Code: int.Parse(c[0].Trim()), Value: c[1].Trim())).ToArray();
+            var cuts = pairs.Select((x, i) => (x, i)).Where(t => t.x.Value == "LWPOLYLINE" && pairs.Skip(t.i + 1).First(y => y.Code == 8).Value == "CUT")
+                .Select(t => pairs.Skip(t.i + 1).TakeWhile(y => y.Code != 0).ToArray()).Select(e => (X: e.Where(y => y.Code == 10).Select(y => double.Parse(y.Value)).ToArray(), Y: e.Where(y => y.Code == 20).Select(y => double.Parse(y.Value)).ToArray()))
+                .OrderBy(c => c.X.Min()).ToArray();
+            Assert.Equal((0, 0, 0, cuts[0].X.Max() + 20), (cuts[0].X.Min(), cuts[0].Y.Min(), cuts[1].Y.Min(), cuts[1].X.Min()));
         }
         finally { File.Delete(path); }
     }
