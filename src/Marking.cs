@@ -147,7 +147,7 @@ namespace CynoVel
                             int f = face.CurrentValue; double pu = u.CurrentValue, pv = v.CurrentValue;
                             // This mirrors the notch case: editing only U or V keeps the stored
                             // source face.
-                            if (f < 0 && !created && action != 3) f = Array.IndexOf(source.FaceSources, mark!.Face);
+                            if (f < 0 && !created && action != 3) { f = Array.IndexOf(source.FaceSources, mark!.Face); if (!touched.Contains(uOption)) pu = mark.U; if (!touched.Contains(vOption)) pv = mark.V; }
                             else if (f < 0)
                             {
                                 if (!MarkPick.Point(out var p, "Pick strictly inside the pattern piece")) return Result.Cancel;

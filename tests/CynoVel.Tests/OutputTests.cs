@@ -61,6 +61,10 @@ public class OutputTests
         Host.Run(doc, $"OPLTag Action=Move Index={front} Face=7 _SelID {p[0]}");
         var after = ((TextEntity)Marks(doc, "PieceTag").Single(t => ((TextEntity)t.Geometry).PlainText == "Front").Geometry).Plane.Origin;
         Assert.NotEqual(before.Min, after);
+        // Changing only U keeps the stored V.
+        Host.Run(doc, $"OPLTag Index={1 - front} U=0.5 _SelID {p[0]}");
+        var p1 = LinkedPattern.Read(doc, doc.Objects.FindId(p[0])).Marks.Single(m => m.Text == "P1");
+        Assert.Equal((0.5, 0.3), (p1.U, p1.V));
         Assert.Contains("definitions saved", Host.Run(doc, $"OPLTag Action=Delete Index={front} _SelID {p[0]}"));
         Assert.Equal("P1", ((TextEntity)Marks(doc, "PieceTag").Single().Geometry).PlainText);
         Assert.Contains("Tag point must be inside", Host.Run(doc, $"OPLTag Action=Add _SelID {p[0]} 99999,99999,0"));
