@@ -301,7 +301,7 @@ namespace CynoVel
                         activeMark, StringComparison.OrdinalIgnoreCase));
                     bool activeIsPattern = string.Equals(activeMark, "pattern", StringComparison.OrdinalIgnoreCase);
                     listHost.Items.Add(new Label { Text = T(activeIsPattern ? "mark.patternCount" : "mark.markCount",
-                            markGroups.First(p => string.Equals(p.Key, activeMark, StringComparison.OrdinalIgnoreCase)).Count()),
+                            markGroups.FirstOrDefault(p => string.Equals(p.Key, activeMark, StringComparison.OrdinalIgnoreCase))?.Count() ?? 0),
                         TextColor = Muted, Wrap = WrapMode.Word });
                     if (!activeIsPattern && activePreview != null)
                     {
