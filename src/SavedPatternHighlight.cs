@@ -162,7 +162,7 @@ internal sealed class SavedPatternHighlight : DisplayConduit
         {
             source = doc.Objects.FindId(id);
             // A visible pattern object lying in front of the patch hit also blocks the pick.
-            if (source?.Visible == true && source.Geometry is Mesh other && InFront(other)) return Guid.Empty;
+            if (id != owner && source?.Visible == true && source.Geometry is Mesh other && InFront(other)) return Guid.Empty;
         }
         return owner;
     }
