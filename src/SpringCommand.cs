@@ -125,7 +125,7 @@ public sealed class SpringCommand : Command
                 if (!solution.Converged) throw new InvalidOperationException("Spring did not converge");
                 // Alignment is a rotation and translation, so it does not change the orientation
                 // sign checked next.
-                Align(solution.UV, initial, orthotropic, grainStart, grainEnd);
+                Align(solution.UV, initial, anchorGrain, grainStart, grainEnd);
                 for (int triangle = 0; triangle < triangles.Count; triangle++)
                 {
                     var t = triangles[triangle];
