@@ -98,9 +98,9 @@ internal static class SurfaceSeamPartition
             // Pairs are keyed low id first, so the merge target is always the lower root and the
             // parent order set at 36 holds.
             if (candidate.Item2 < candidate.Item1) (candidate.Item1, candidate.Item2) = (candidate.Item2, candidate.Item1);
-            // A pair whose shared boundary holds a pinned edge is never queued, so pinned seams
-            // survive every merge.
-            if (regions[candidate.Item1].Adjacent[candidate.Item2].Any(fixedEdges.Contains)) return;
+            // A pair whose shared boundary holds a pinned edge is never queued, and any older entry
+            // for it goes stale, so pinned seams survive every merge.
+            if (regions[candidate.Item1].Adjacent[candidate.Item2].Any(fixedEdges.Contains)) { versions[candidate] = ++generation; return; }
             // Each new enqueue supersedes older entries for the pair; stale ones are skipped on
             // dequeue.
             int version = ++generation;

@@ -77,6 +77,9 @@ public class AutoSeamTests
         var source = AddSourceMesh(doc);
         // The pin runs up the middle column of vertices.
         var pin = Enumerable.Range(0, 9).Select(i => i * 9 + 4).ToArray();
+        // A short pin near the rim is kept through the merges as well.
+        int[] shortPin = [65, 66, 67, 68];
+        Assert.Contains(MeshResults(doc, source, new AutoSeamDefinition { MandatoryPaths = [shortPin] }).Candidates[0].Paths, p => LinkedCuts.Key(p) == LinkedCuts.Key(shortPin));
         var ids = ApplyMesh(doc, source, new AutoSeamDefinition { MandatoryPaths = [pin] });
         Assert.Equal(2, ids.Length);
         foreach (var id in ids)
