@@ -168,8 +168,7 @@ namespace CynoVel
     static void Retire(Control control)
     {
       var widget = control as Widget;
-      object handler = widget == null ? null : widget.ControlObject;
-      var element = handler as System.Windows.FrameworkElement;
+      var element = (widget == null ? null : widget.ControlObject) as System.Windows.FrameworkElement;
       // Controls without a WPF element are never disposed here.
       if (element == null) return;
       // ContextIdle runs after Loaded and render work, so the old content is disposed only after

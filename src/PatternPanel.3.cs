@@ -92,9 +92,9 @@ namespace CynoVel
                 keepEdges.CheckedChanged += (_, _) => preserveBoundaries = keepEdges.Checked == true;
                 body.Items.Add(keepEdges);
             }
-            var c = TagBox();
-            var d = NumberBox(PanelCatalog.StrainLimit, false);
-            body.Items.Add(wide ? (Control)Row(Grow(c), Grow(d)) : ColWith(c, d));
+            var tagBox = TagBox();
+            var strainLimitBox = NumberBox(PanelCatalog.StrainLimit, false);
+            body.Items.Add(wide ? (Control)Row(Grow(tagBox), Grow(strainLimitBox)) : ColWith(tagBox, strainLimitBox));
             body.Items.Add(PairedNumberRow(PanelCatalog.Tolerance, PanelCatalog.MaxEdge));
             body.Items.Add(PairedNumberRow(PanelCatalog.Width, PanelCatalog.Gap));
             // The item order is tied to the index mapping: 0 means rows, 1 means the current
@@ -686,7 +686,7 @@ namespace CynoVel
         /// </summary>
         void RunCalculation(RhinoDoc document, BuildRecipe recipe, CancellationToken cancellation, long owner,
             uint jobSerial, Guid lockedId, long epoch, string actionCaption, Dispatcher dispatcher) =>
-            new CalculationRun { cds = this, recipe = recipe, cancellation = cancellation, owner = owner, jobSerial = jobSerial,
+            new CalculationRun { panel = this, recipe = recipe, cancellation = cancellation, owner = owner, jobSerial = jobSerial,
                 lockedId = lockedId, epoch = epoch, actionCaption = actionCaption, dispatcher = dispatcher }.Prepare(document);
 
         void FinishBuildFailure(string key, object[] args, RhinoDoc doc)

@@ -276,7 +276,7 @@ public sealed partial class PatternPanel : Panel, Rhino.UI.IPanel
         var actions=ExpertMaterials.Actions(spec.Id);
         // If the stored action is not in this tool's list, the first action is used.
         var action=MakeDropDown(actions.Select(a=>T("pro.material.action."+a)),Math.Max(0,Array.IndexOf(actions,o.Action)),T("pro.mark.action"));action.Enabled=!busy;
-        var form=new MaterialForm{cgf=this,fields=Col(5),o=o,spec=spec,action=action,actions=actions,hint=Txt(T("pro.material.hint"),muted:true)};
+        var form=new MaterialForm{panel=this,fields=Col(5),o=o,spec=spec,action=action,actions=actions,hint=Txt(T("pro.material.hint"),muted:true)};
         body.Items.Add(Labeled(T("pro.mark.action"),action));form.run=Btn(T("pro.mark.apply"),form.LaunchTool,true,!busy);
         action.SelectedIndexChanged+=form.OnActionChanged;form.ShowAction();
         body.Items.Add(form.fields);body.Items.Add(form.hint);body.Items.Add(form.run);body.Items.Add(Btn(T("pro.mark.close"),close,false,!busy));

@@ -38,11 +38,9 @@ public sealed partial class PatternPanel : Panel, IPanel
         busy = true;
         Tell("state.running", caption);
         Render();
-        Guid lockedId = session.LockedSurfaceId;
-        long epoch = visibilityEpoch;
         // The queued callback gets the locked surface and visibility epoch as they are now, so it
         // can tell whether they changed before it ran.
-        var queued = new PanelRun { panel = this, epoch = epoch, allowSessionChange = allowSessionChange, lockedId = lockedId, run = run, caption = caption, needsViewportFocus = needsViewportFocus };
+        var queued = new PanelRun { panel = this, epoch = visibilityEpoch, allowSessionChange = allowSessionChange, lockedId = session.LockedSurfaceId, run = run, caption = caption, needsViewportFocus = needsViewportFocus };
         PanelActionCommand.Set(serial, queued.Execute);
         Dispatcher dispatcher = ((System.Windows.FrameworkElement)ControlObject).Dispatcher;
         // ContextIdle runs after WPF's render pass, so the "running" status painted by the Render
@@ -329,12 +327,12 @@ public sealed partial class PatternPanel : Panel, IPanel
             bool generalCategory = category is ProCategory.Analysis or ProCategory.Mesh or ProCategory.Links;
             // Cut tools have no editor host, so their buttons launch the tool directly. Each other
             // category has one host that shows one editor at a time.
-            Panel? markHost = category != ProCategory.Cuts ? new Panel() : null;
+            Panel? editorHost = category != ProCategory.Cuts ? new Panel() : null;
 
             void CloseToolEditor()
             {
                 proToolEditors.Remove(category);
-                markHost!.Content = null;
+                editorHost!.Content = null;
             }
 
             Control EditorFor(ProToolSpec spec)
@@ -347,25 +345,25 @@ public sealed partial class PatternPanel : Panel, IPanel
                     return BuildExpertMaterialEditor(spec, () =>
                     {
                         proMaterialTool = null;
-                        markHost!.Content = null;
+                        editorHost!.Content = null;
                     });
                 return BuildExpertMarkEditor(spec, () =>
                 {
                     proMarkTool = null;
-                    markHost!.Content = null;
+                    editorHost!.Content = null;
                 });
             }
 
-            if (markHost != null)
+            if (editorHost != null)
             {
-                listHost.Items.Add(markHost);
+                listHost.Items.Add(editorHost);
                 // When the list is rebuilt, for example while typing a search, the editor that was
                 // open is shown again from its stored id.
                 ProToolSpec? open = tools.FirstOrDefault(t => t.Id == (generalCategory
                     ? proToolEditors.GetValueOrDefault(category)
                     : materialCategory ? proMaterialTool : proMarkTool));
                 if (open != null)
-                    markHost.Content = EditorFor(open);
+                    editorHost.Content = EditorFor(open);
             }
 
             if (category == ProCategory.Cuts)
@@ -388,7 +386,7 @@ public sealed partial class PatternPanel : Panel, IPanel
             {
                 listHost.Items.Add(Btn(T(spec.TitleKey), () =>
                 {
-                    if (markHost == null)
+                    if (editorHost == null)
                     {
                         LaunchProTool(spec.Id);
                         return;
@@ -399,7 +397,7 @@ public sealed partial class PatternPanel : Panel, IPanel
                         proMaterialTool = spec.Id;
                     else
                         proMarkTool = spec.Id;
-                    markHost.Content = EditorFor(spec);
+                    editorHost.Content = EditorFor(spec);
                 }, false, !busy, spec.Command));
                 listHost.Items.Add(Txt(T(spec.HintKey), true, false, null, null));
             }

@@ -14,7 +14,7 @@ namespace CynoVel
         {
             // What ExecuteBuild captured: the panel, its calculation id and document, the lock,
             // epoch and recipe, the cancel token, the panel's dispatcher and the status caption.
-            public PatternPanel cds;
+            public PatternPanel panel;
             public long owner, epoch;
             public uint jobSerial;
             public Guid lockedId;
@@ -29,7 +29,7 @@ namespace CynoVel
                 // serial, is not disposed, is active, and has the same visibility epoch, workspace
                 // screen and locked surface. Every callback checks this first, so a stale run
                 // changes nothing.
-                return owner == cds.calculationId && cds.serial == jobSerial && !cds.disposed && cds.Active && epoch == cds.visibilityEpoch && cds.screen == PanelScreen.Workspace && cds.session.LockedSurfaceId == lockedId;
+                return owner == panel.calculationId && panel.serial == jobSerial && !panel.disposed && panel.Active && epoch == panel.visibilityEpoch && panel.screen == PanelScreen.Workspace && panel.session.LockedSurfaceId == lockedId;
             }
 
             internal void Prepare(RhinoDoc doc)
@@ -39,19 +39,18 @@ namespace CynoVel
                 try
                 {
                     if (!IsCurrent()) return;
-                    PanelContext context = PanelContext.ReadSession(doc, cds.session);
-                    job = PanelOperations.PrepareCalculationInput(doc, context, recipe);
+                    job = PanelOperations.PrepareCalculationInput(doc, PanelContext.ReadSession(doc, panel.session), recipe);
                 }
                 catch (SourceCheckException failure)
                 {
-                    cds.FinishBuildFailure(failure.Code, Array.Empty<object>(), null);
+                    panel.FinishBuildFailure(failure.Code, Array.Empty<object>(), null);
                     return;
                 }
                 catch (Exception failure)
                 {
                     PanelDiagnostics.LastFailure = failure.ToString();
                     RhinoApp.WriteLine("CynoVel: " + failure.Message);
-                    cds.FinishBuildFailure("state.failedReason", new object[] { failure.Message }, null);
+                    panel.FinishBuildFailure("state.failedReason", new object[] { failure.Message }, null);
                     return;
                 }
                 // Checked again so a run that went stale during preparation starts neither the
@@ -61,7 +60,7 @@ namespace CynoVel
                 // gives 2000 × 0.0005 = 1.0 s (clamped to 0.35–2.5), the other method 2000 ×
                 // 0.0022 = 4.4 s (clamped to 0.65–12).
                 expectedSeconds = recipe.Method == "Conformal" ? Math.Clamp(job.VertexCount * 0.0005, 0.35, 2.5) : Math.Clamp(job.VertexCount * 0.0022, 0.65, 12d);
-                cds.StartProgressAnimation(expectedSeconds);
+                panel.StartProgressAnimation(expectedSeconds);
                 // The continuation runs on any outcome, including cancellation before the task
                 // starts. Finish sorts these cases out on the UI thread.
                 Task.Run(() =>
@@ -80,33 +79,33 @@ namespace CynoVel
                 dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
                 {
                     if (!IsCurrent()) return;
-                    cds.remoteQueuePosition = position;
-                    cds.UpdateProgressWidgets();
+                    panel.remoteQueuePosition = position;
+                    panel.UpdateProgressWidgets();
                 }));
             }
 
             internal void DispatchCommit()
             {
                 // The pending dispatch has fired, so its handle is dropped.
-                cds.dispatch = null;
-                if (!IsCurrent() || !cds.busy) return;
+                panel.dispatch = null;
+                if (!IsCurrent() || !panel.busy) return;
                 // If the script did not run and the panel is still busy, the stored action is
                 // removed so it cannot fire later. The failure is reported only in that case.
-                if (!RhinoApp.RunScript(cds.serial, "_OPLPanelAction", false) && cds.busy)
+                if (!RhinoApp.RunScript(panel.serial, "_OPLPanelAction", false) && panel.busy)
                 {
-                    PanelActionCommand.Clear(cds.serial);
-                    cds.FinishBuildFailure("state.failed", new object[] { actionCaption }, null);
+                    PanelActionCommand.Clear(panel.serial);
+                    panel.FinishBuildFailure("state.failed", new object[] { actionCaption }, null);
                 }
             }
 
             internal void DispatchCommitAgain()
             {
-                cds.dispatch = null;
-                if (!IsCurrent() || !cds.busy) return;
-                if (!RhinoApp.RunScript(cds.serial, "_OPLPanelAction", false) && cds.busy)
+                panel.dispatch = null;
+                if (!IsCurrent() || !panel.busy) return;
+                if (!RhinoApp.RunScript(panel.serial, "_OPLPanelAction", false) && panel.busy)
                 {
-                    PanelActionCommand.Clear(cds.serial);
-                    cds.FinishBuildFailure("state.failed", new object[] { actionCaption }, null);
+                    PanelActionCommand.Clear(panel.serial);
+                    panel.FinishBuildFailure("state.failed", new object[] { actionCaption }, null);
                 }
             }
 
@@ -122,19 +121,19 @@ namespace CynoVel
             void Finish(RhinoDoc doc, CalculationJob job, Task<SolvedCalculationJob> t, Exception failure)
             {
                 if (!IsCurrent()) return;
-                cds.StopProgressTimer();
+                panel.StopProgressTimer();
                 // Only a cancellation that this run's own token requested counts as a user cancel.
                 // It resets progress to idle and reports no failure.
                 if (t.IsCanceled || failure is OperationCanceledException && cancellation.IsCancellationRequested)
                 {
-                    cds.progressPhase = ProgressPhase.Idle;
-                    cds.progressFraction = 0d;
-                    cds.remoteQueuePosition = 0;
-                    cds.busy = false;
-                    cds.calculationCancel?.Dispose();
-                    cds.calculationCancel = null;
-                    cds.Tell("state.cancel", Array.Empty<object>());
-                    cds.QueueRefresh();
+                    panel.progressPhase = ProgressPhase.Idle;
+                    panel.progressFraction = 0d;
+                    panel.remoteQueuePosition = 0;
+                    panel.busy = false;
+                    panel.calculationCancel?.Dispose();
+                    panel.calculationCancel = null;
+                    panel.Tell("state.cancel", Array.Empty<object>());
+                    panel.QueueRefresh();
                     return;
                 }
                 if (t.IsFaulted || t.IsCanceled)
@@ -142,23 +141,23 @@ namespace CynoVel
                     // A remote failure carries a text key, which is translated here. Other
                     // failures show their raw message, and a null failure shows the generic text.
                     string reason = failure is RemoteSeamException remote
-                        ? cds.T(remote.Reason)
-                        : failure?.Message ?? cds.T("progress.failed");
+                        ? panel.T(remote.Reason)
+                        : failure?.Message ?? panel.T("progress.failed");
                     PanelDiagnostics.LastFailure = failure?.ToString();
                     RhinoApp.WriteLine("CynoVel: " + reason);
-                    cds.FinishBuildFailure("state.failedReason", new object[] { reason }, doc);
+                    panel.FinishBuildFailure("state.failedReason", new object[] { reason }, doc);
                     return;
                 }
                 SolvedCalculationJob solved = t.Result;
-                cds.progressPhase = ProgressPhase.Finishing;
+                panel.progressPhase = ProgressPhase.Finishing;
                 // Progress holds at 94% until Commit reaches Done.
-                cds.progressFraction = 0.94;
-                cds.UpdateProgressWidgets();
+                panel.progressFraction = 0.94;
+                panel.UpdateProgressWidgets();
                 // The commit is stored under the serial and run later through the _OPLPanelAction
                 // script, so the document is changed from a command rather than from this
                 // dispatcher callback.
-                PanelActionCommand.Set(cds.serial, new Action<RhinoDoc>(commitDoc => Commit(commitDoc, job, solved)));
-                cds.dispatch = dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(DispatchCommit));
+                PanelActionCommand.Set(panel.serial, new Action<RhinoDoc>(commitDoc => Commit(commitDoc, job, solved)));
+                panel.dispatch = dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(DispatchCommit));
             }
 
             void Commit(RhinoDoc commitDoc, CalculationJob job, SolvedCalculationJob solved)
@@ -170,37 +169,37 @@ namespace CynoVel
                     // Results go into the session only if the run is still current after the
                     // document changed.
                     if (!IsCurrent()) return;
-                    cds.session.Metrics = metrics;
-                    cds.session.LastElapsedSeconds = metrics?.ElapsedSeconds ?? solved.ElapsedSeconds;
-                    cds.session.PatternIds = outcome.Selected ?? Array.Empty<Guid>();
-                    if (cds.session.PreferredMeshId != Guid.Empty && cds.session.PatternIds.Length != 0)
+                    panel.session.Metrics = metrics;
+                    panel.session.LastElapsedSeconds = metrics?.ElapsedSeconds ?? solved.ElapsedSeconds;
+                    panel.session.PatternIds = outcome.Selected ?? Array.Empty<Guid>();
+                    if (panel.session.PreferredMeshId != Guid.Empty && panel.session.PatternIds.Length != 0)
                     {
                         // Guid.Parse throws on a malformed SourceId. That lands in the general
                         // catch and is reported as a failure.
-                        cds.session.PreferredMeshId = Guid.Parse(LinkedPattern.Read(commitDoc, commitDoc.Objects.FindId(cds.session.PatternIds[0])).SourceId);
+                        panel.session.PreferredMeshId = Guid.Parse(LinkedPattern.Read(commitDoc, commitDoc.Objects.FindId(panel.session.PatternIds[0])).SourceId);
                     }
-                    cds.progressPhase = ProgressPhase.Done;
-                    cds.progressFraction = 1d;
+                    panel.progressPhase = ProgressPhase.Done;
+                    panel.progressFraction = 1d;
                     // Bumped once per successful commit.
-                    cds.modelRevision = cds.modelRevision + 1L;
+                    panel.modelRevision = panel.modelRevision + 1L;
                     if (!string.IsNullOrEmpty(outcome.Message))
-                        cds.Tell(outcome.Message, outcome.Arguments ?? new object[] { actionCaption });
+                        panel.Tell(outcome.Message, outcome.Arguments ?? new object[] { actionCaption });
                     else
-                        cds.Tell("state.done", new object[] { actionCaption });
+                        panel.Tell("state.done", new object[] { actionCaption });
                 }
                 catch (SourceCheckException failure)
                 {
-                    cds.progressPhase = ProgressPhase.Failed;
-                    cds.progressFraction = 0d;
-                    cds.Tell(failure.Code, Array.Empty<object>());
+                    panel.progressPhase = ProgressPhase.Failed;
+                    panel.progressFraction = 0d;
+                    panel.Tell(failure.Code, Array.Empty<object>());
                 }
                 catch (Exception failure)
                 {
                     PanelDiagnostics.LastFailure = failure.ToString();
                     RhinoApp.WriteLine("CynoVel: " + failure.Message);
-                    cds.progressPhase = ProgressPhase.Failed;
-                    cds.progressFraction = 0d;
-                    cds.Tell("state.failedReason", new object[] { failure.Message });
+                    panel.progressPhase = ProgressPhase.Failed;
+                    panel.progressFraction = 0d;
+                    panel.Tell("state.failedReason", new object[] { failure.Message });
                 }
                 finally
                 {
@@ -208,10 +207,10 @@ namespace CynoVel
                     // they now belong to the current state.
                     if (IsCurrent())
                     {
-                        cds.busy = false;
-                        cds.calculationCancel?.Dispose();
-                        cds.calculationCancel = null;
-                        cds.QueueRefresh();
+                        panel.busy = false;
+                        panel.calculationCancel?.Dispose();
+                        panel.calculationCancel = null;
+                        panel.QueueRefresh();
                     }
                 }
             }
@@ -365,7 +364,7 @@ namespace CynoVel
 
         private sealed partial class MaterialForm
         {
-            public PatternPanel cgf;
+            public PatternPanel panel;
             public Eto.Forms.StackLayout fields;
             public ExpertMaterialOptions o;
             public ProToolSpec spec;
@@ -375,7 +374,7 @@ namespace CynoVel
             public string[] actions;
             public System.Windows.FrameworkElement element;
 
-            internal string ActionText(string a) => cgf.T(a == "Create" ? "pro.material.create" : "pro.action." + a);
+            internal string ActionText(string a) => panel.T(a == "Create" ? "pro.material.create" : "pro.action." + a);
         }
     }
 }

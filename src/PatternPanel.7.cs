@@ -20,17 +20,17 @@ public sealed partial class PatternPanel : Panel, IPanel {
             fields.Items.Clear();
             if (o.Action == "Save" || o.Action == "Apply") {
                 // Index 0 means the whole family and index 1 means a single piece.
-                var scope = cgf.MakeDropDown(new[] { cgf.T("pro.material.family"), cgf.T("pro.material.piece") }, o.WholeFamily ? 0 : 1, cgf.T("pro.material.scope"));
-                scope.Enabled = !cgf.busy;
+                var scope = panel.MakeDropDown(new[] { panel.T("pro.material.family"), panel.T("pro.material.piece") }, o.WholeFamily ? 0 : 1, panel.T("pro.material.scope"));
+                scope.Enabled = !panel.busy;
                 scope.SelectedIndexChanged += (_, _) => o.WholeFamily = scope.SelectedIndex == 0;
-                fields.Items.Add(cgf.Labeled(cgf.T("pro.material.scope"), scope));
+                fields.Items.Add(panel.Labeled(panel.T("pro.material.scope"), scope));
             }
             if (o.Action == "Save" || o.Action == "Create") {
                 AddTextField("pro.material.name", o.Material.DisplayLabel, v => o.Material.Label = v.Trim());
                 AddTextField("pro.material.productCode", o.Material.ProductCode, v => o.Material.ProductCode = string.IsNullOrWhiteSpace(v) ? null : v.Trim());
                 AddTextField("pro.material.dataSource", o.Material.DataSource, v => o.Material.DataSource = string.IsNullOrWhiteSpace(v) ? null : v.Trim());
-                var mode = cgf.MakeDropDown(new[] { cgf.T("pro.material.isotropic"), cgf.T("pro.material.orthotropic") }, o.Material.IsOrthotropic ? 1 : 0, cgf.T("pro.material.model"));
-                mode.Enabled = !cgf.busy;
+                var mode = panel.MakeDropDown(new[] { panel.T("pro.material.isotropic"), panel.T("pro.material.orthotropic") }, o.Material.IsOrthotropic ? 1 : 0, panel.T("pro.material.model"));
+                mode.Enabled = !panel.busy;
                 mode.SelectedIndexChanged += (_, _) => {
                     // Choosing orthotropic seeds weft 2865 and shear 191 N/m, and isotropic clears
                     // both to null. The rebuild then adds or drops their rows.
@@ -38,7 +38,7 @@ public sealed partial class PatternPanel : Panel, IPanel {
                     o.Material.ShearNPerM = mode.SelectedIndex == 1 ? 191d : null;
                     BuildMaterialFields();
                 };
-                fields.Items.Add(cgf.Labeled(cgf.T("pro.material.model"), mode));
+                fields.Items.Add(panel.Labeled(panel.T("pro.material.model"), mode));
                 // Out-of-range or unparsable text is stored as NaN rather than keeping the
                 // previous value.
                 AddNumberField("pro.material.warp", o.Material.YoungNPerM, 1e-9, 1e15, v => o.Material.YoungNPerM = v);
@@ -49,38 +49,38 @@ public sealed partial class PatternPanel : Panel, IPanel {
                 AddNumberField("recipe.poisson", o.Material.Poisson, -10, 10, v => o.Material.Poisson = v);
                 // Zero thickness is accepted, unlike the stiffness fields.
                 AddNumberField("recipe.thickness", o.Material.ThicknessMm, 0, 1e6, v => o.Material.ThicknessMm = v);
-                var keep = cgf.MakeDropDown(new[] { cgf.T("pro.material.no"), cgf.T("pro.material.yes") }, o.Material.PreserveBoundaries ? 1 : 0, cgf.T("recipe.preserve"));
-                keep.Enabled = !cgf.busy;
+                var keep = panel.MakeDropDown(new[] { panel.T("pro.material.no"), panel.T("pro.material.yes") }, o.Material.PreserveBoundaries ? 1 : 0, panel.T("recipe.preserve"));
+                keep.Enabled = !panel.busy;
                 keep.SelectedIndexChanged += (_, _) => o.Material.PreserveBoundaries = keep.SelectedIndex == 1;
-                fields.Items.Add(cgf.Labeled(cgf.T("recipe.preserve"), keep));
+                fields.Items.Add(panel.Labeled(panel.T("recipe.preserve"), keep));
             } else if (o.Action == "Apply" || o.Action == "Delete") {
                 // The list is read once into an array, so dropdown indices map to this list until
                 // the next rebuild.
-                var materials = DocumentMaterials.Read(cgf.context.Document).Materials.ToArray();
+                var materials = DocumentMaterials.Read(panel.context.Document).Materials.ToArray();
                 // FindIndex gives -1 when o.Name matches no label, leaving nothing selected.
-                var select = cgf.MakeDropDown(materials.Select(m => m.DisplayLabel), Array.FindIndex(materials, m => m.Label == o.Name), cgf.T("pro.material.entry"));
-                select.Enabled = !cgf.busy;
+                var select = panel.MakeDropDown(materials.Select(m => m.DisplayLabel), Array.FindIndex(materials, m => m.Label == o.Name), panel.T("pro.material.entry"));
+                select.Enabled = !panel.busy;
                 select.SelectedIndexChanged += (_, _) => {
                     if (select.SelectedIndex >= 0) o.Name = materials[select.SelectedIndex].Label;
                 };
-                fields.Items.Add(cgf.Labeled(cgf.T("pro.material.entry"), select));
+                fields.Items.Add(panel.Labeled(panel.T("pro.material.entry"), select));
             } else if (o.Action == "Store") {
                 AddTextField("pro.material.storeName", o.Name, v => o.Name = v);
             } else if (o.Action == "Import" || o.Action == "Export") {
                 AddTextField("pro.material.file", o.File, v => o.File = v);
-                fields.Items.Add(cgf.Btn(cgf.T("pro.material.chooseFile"), ChooseFile, false, !cgf.busy, null));
+                fields.Items.Add(panel.Btn(panel.T("pro.material.chooseFile"), ChooseFile, false, !panel.busy, null));
             }
             // The replace choice is reset to no on every action change, so it never carries over.
             if (o.Action == "Create" || o.Action == "Store" || o.Action == "Import" || o.Action == "Export") {
-                var replace = cgf.MakeDropDown(new[] { cgf.T("pro.material.no"), cgf.T("pro.material.yes") }, o.Replace ? 1 : 0, cgf.T("pro.material.replace"));
-                replace.Enabled = !cgf.busy;
+                var replace = panel.MakeDropDown(new[] { panel.T("pro.material.no"), panel.T("pro.material.yes") }, o.Replace ? 1 : 0, panel.T("pro.material.replace"));
+                replace.Enabled = !panel.busy;
                 replace.SelectedIndexChanged += (_, _) => o.Replace = replace.SelectedIndex == 1;
-                fields.Items.Add(cgf.Labeled(cgf.T("pro.material.replace"), replace));
+                fields.Items.Add(panel.Labeled(panel.T("pro.material.replace"), replace));
             }
             // Read-only lines with one entry per material and no editing.
             if (o.Action == "List") {
-                foreach (var material in DocumentMaterials.Read(cgf.context.Document).Materials)
-                    fields.Items.Add(cgf.Txt(material.DisplayLabel + " · " + cgf.T(material.IsOrthotropic ? "pro.material.orthotropic" : "pro.material.isotropic"), true, false, null, null));
+                foreach (var material in DocumentMaterials.Read(panel.context.Document).Materials)
+                    fields.Items.Add(panel.Txt(material.DisplayLabel + " · " + panel.T(material.IsOrthotropic ? "pro.material.orthotropic" : "pro.material.isotropic"), true, false, null, null));
             }
         }
         /// <summary>
@@ -88,14 +88,14 @@ public sealed partial class PatternPanel : Panel, IPanel {
         /// For example, "abc" or 0 with min 1e-9 saves NaN.
         /// </summary>
         internal void AddNumberField(string key, double value, double min, double max, Action<double> save) {
-            var input = new TextBox { Text = value.ToString("G", cgf.text.Culture), ToolTip = cgf.T(key), Enabled = !cgf.busy };
-            input.TextChanged += (_, _) => save(cgf.text.Number(input.Text, min, max) ?? double.NaN);
-            fields.Items.Add(cgf.Labeled(cgf.T(key), input));
+            var input = new TextBox { Text = value.ToString("G", panel.text.Culture), ToolTip = panel.T(key), Enabled = !panel.busy };
+            input.TextChanged += (_, _) => save(panel.text.Number(input.Text, min, max) ?? double.NaN);
+            fields.Items.Add(panel.Labeled(panel.T(key), input));
         }
         internal void AddTextField(string key, string value, Action<string> save) {
-            var input = new TextBox { Text = value ?? "", ToolTip = cgf.T(key), Enabled = !cgf.busy };
+            var input = new TextBox { Text = value ?? "", ToolTip = panel.T(key), Enabled = !panel.busy };
             input.TextChanged += (_, _) => save(input.Text);
-            fields.Items.Add(cgf.Labeled(cgf.T(key), input));
+            fields.Items.Add(panel.Labeled(panel.T(key), input));
         }
         internal void ChooseFile() {
             // Import picks an existing file and every other action picks a save target.
@@ -103,7 +103,7 @@ public sealed partial class PatternPanel : Panel, IPanel {
                 dialog.Filters.Add(new Eto.Forms.FileFilter("JSON", ".json"));
                 // Active is checked again because the panel may have been deactivated while the
                 // modal dialog was open.
-                if (dialog.ShowDialog(cgf) != Eto.Forms.DialogResult.Ok || !cgf.Active) return;
+                if (dialog.ShowDialog(panel) != Eto.Forms.DialogResult.Ok || !panel.Active) return;
                 o.File = dialog.FileName;
                 // The rebuild makes the path box show the chosen file, since boxes only read o
                 // when created.
@@ -111,12 +111,12 @@ public sealed partial class PatternPanel : Panel, IPanel {
             }
         }
         internal void LaunchTool() {
-            cgf.LaunchProTool(spec.Id);
+            panel.LaunchProTool(spec.Id);
         }
         internal void ShowAction() {
             var creating = o.Action == "Create";
             hint.Visible = !creating;
-            run.Text = cgf.T(creating ? "pro.material.saveCatalog" : "pro.mark.apply");
+            run.Text = panel.T(creating ? "pro.material.saveCatalog" : "pro.mark.apply");
             BuildMaterialFields();
         }
         internal void OnActionChanged(object sender, EventArgs e) {

@@ -10,7 +10,6 @@ using Rhino.Geometry;
 using Rhino.UI;
 using Command = Rhino.Commands.Command;
 using Font = Eto.Drawing.Font;
-using Timer = System.Windows.Threading.DispatcherTimer;
 
 namespace CynoVel;
 
@@ -74,7 +73,7 @@ public sealed partial class PatternPanel : Panel, IPanel
     private Panel? statusCard;
     private ProgressBar? progressBar;
     private Label? progressLabel;
-    private Timer? progressTimer;
+    private System.Windows.Threading.DispatcherTimer? progressTimer;
     private Stopwatch? progressWatch;
     private ProgressPhase progressPhase;
     private double progressFraction;
@@ -652,8 +651,7 @@ public sealed partial class PatternPanel : Panel, IPanel
             highlightQueued = false;
             if (Active && !busy && screen == PanelScreen.Workspace)
             {
-                var document = RhinoDoc.FromRuntimeSerialNumber(serial);
-                savedHighlight.SyncSelection(document);
+                savedHighlight.SyncSelection(RhinoDoc.FromRuntimeSerialNumber(serial));
             }
         });
     }

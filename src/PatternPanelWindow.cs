@@ -54,8 +54,7 @@ public sealed class PatternPanelWindow : Eto.Forms.Form {
             Location = new Eto.Drawing.Point(defaultX, defaultY);
         }
 
-        uint serial = (doc ?? RhinoDoc.ActiveDoc)?.RuntimeSerialNumber ?? 0;
-        panel = new PatternPanel(serial);
+        panel = new PatternPanel((doc ?? RhinoDoc.ActiveDoc)?.RuntimeSerialNumber ?? 0);
         Content = panel;
 
         Shown += (_, _) => {
@@ -69,8 +68,7 @@ public sealed class PatternPanelWindow : Eto.Forms.Form {
             // Until this point SaveBounds ignores the size and location events raised while
             // constructing, so stored bounds are not overwritten.
             initialized = true;
-            uint shownSerial = RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? panel.CurrentSerial;
-            panel.PanelShown(shownSerial, ShowPanelReason.Show);
+            panel.PanelShown(RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? panel.CurrentSerial, ShowPanelReason.Show);
             SaveBounds();
         };
         LocationChanged += (_, _) => SaveBounds();
