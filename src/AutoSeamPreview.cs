@@ -3,7 +3,6 @@ using System.Linq;
 using Rhino;
 using Rhino.Display;
 using Rhino.Geometry;
-using Point3 = System.Drawing.Color;
 
 namespace CynoVel;
 
@@ -15,7 +14,7 @@ internal sealed class AutoSeamPreview : DisplayConduit, System.IDisposable
 {
 	private readonly uint serial;
 	private Mesh zone;
-	private Point3 seamColor;
+	private System.Drawing.Color seamColor;
 	private readonly List<Mesh> meshes = new();
 	private readonly List<Polyline> seams = new();
 	private readonly List<Polyline> pins = new();
@@ -145,8 +144,8 @@ internal sealed class AutoSeamPreview : DisplayConduit, System.IDisposable
 		{ e.Display.DrawMeshShaded(mesh, new DisplayMaterial(System.Drawing.Color.FromArgb(110, 165, 180), .35)); e.Display.DrawMeshWires(mesh, System.Drawing.Color.SlateGray); }
 		if (zone?.Faces.Count > 0) e.Display.DrawMeshShaded(zone, new DisplayMaterial(System.Drawing.Color.IndianRed, .10));
 		foreach (Curve curve in geometrySeams) e.Display.DrawCurve(curve, seamColor, 2);
-		foreach (Polyline line in seams) e.Display.DrawPolyline(line, Point3.DarkSlateGray, 2);
-		foreach (Polyline line in pins) e.Display.DrawPolyline(line, Point3.MediumPurple, 4);
+		foreach (Polyline line in seams) e.Display.DrawPolyline(line, System.Drawing.Color.DarkSlateGray, 2);
+		foreach (Polyline line in pins) e.Display.DrawPolyline(line, System.Drawing.Color.MediumPurple, 4);
 	}
 	public void Dispose()
 	{ Clear(); RhinoDoc.FromRuntimeSerialNumber(serial)?.Views.Redraw(); }

@@ -21,8 +21,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Control = Eto.Forms.Control;
-using MessageBox = Rhino.UI.Dialogs;
-using MessageDialogResult = Rhino.UI.ShowMessageResult;
 using Rhino.FileIO;
 
 namespace CynoVel
@@ -75,7 +73,7 @@ namespace CynoVel
         preview.ShowSections = sections.Checked == true;
         doc.Views.Redraw();
       };
-      pressure.ToolTip = T("inflation.pressureRange", 0, 10000d);
+      pressure.ToolTip = T("inflation.pressureRange", 0, InflationCore.MaximumPressurePa);
       pressure.TextChanged += (_, _) =>
       {
         // Any edit drops the last result, so Publish can never add an inflation solved at a
@@ -161,7 +159,7 @@ namespace CynoVel
     {
       if (running || closed) return;
       Discard();
-      var pressurePa = text.Number(pressure.Text, 0, 10000);
+      var pressurePa = text.Number(pressure.Text, 0, InflationCore.MaximumPressurePa);
       if (pressurePa == null)
       {
         status.Text = pressure.ToolTip;
@@ -361,9 +359,9 @@ namespace CynoVel
         var key = PatternCore.EdgeKey(a, b);
         if (midpoints.TryGetValue(key, out int existing)) return existing;
         // The limit counts the refined cloth points plus the non-cloth points appended after them,
-        // so the whole refined mesh stays under 25000 vertices. An edge seen before returns its
+        // so the whole refined mesh stays under InflationCore.MaximumVertices. An edge seen before returns its
         // midpoint without reaching this check.
-        if (points.Count + job.PointsMm.Length - job.ClothVertexCount >= 25000)
+        if (points.Count + job.PointsMm.Length - job.ClothVertexCount >= InflationCore.MaximumVertices)
           throw new ArgumentException(
             "Refined inflation mesh exceeds the solver vertex limit.");
         existing = points.Count;

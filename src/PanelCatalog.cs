@@ -3,7 +3,6 @@ namespace CynoVel;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using System.Text.Json;
-using Panel = Eto.Forms.Control;
 
 /// <summary>
 /// Fixed catalogue of the guided tools, material presets and advanced tools. Everything is static
@@ -38,8 +37,8 @@ internal static class PanelCatalog
         new("jersey", "preset.jersey", "preset.jerseyDesc", "Stretch Jersey", "IsotropicSpring", 1200, .32, .5, false),
         new("leather", "preset.leather", "preset.leatherDesc", "Leather 1.5mm", "IsotropicSpring", 4200, .25, 1.5, true),
         new("conformal", "preset.conformal", "preset.conformalDesc", "Conformal", "Conformal", 3170, .196, 0, false),
-        new("oxford600pu", "preset.oxford600pu", "preset.oxford600puDesc", "Oxford 600D PU", "IsotropicSpring", 40881.02460397709, .2, 0, true),
-        new("oxford600pvc", "preset.oxford600pvc", "preset.oxford600pvcDesc", "Oxford 600D PVC", "IsotropicSpring", 40881.02460397709, .2, 0, true),
+        new("oxford600pu", "preset.oxford600pu", "preset.oxford600puDesc", "Oxford 600D PU", "IsotropicSpring", MaterialSettings.Oxford600DProxyNPerM, .2, 0, true),
+        new("oxford600pvc", "preset.oxford600pvc", "preset.oxford600pvcDesc", "Oxford 600D PVC", "IsotropicSpring", MaterialSettings.Oxford600DProxyNPerM, .2, 0, true),
         new("poplin", "preset.poplin", "preset.poplinDesc", "Poplin", "IsotropicSpring", 3170, .196, 0, true),
         new("elastaneKnit", "preset.elastaneKnit", "preset.elastaneKnitDesc", "Elastane knit", "IsotropicSpring", 1200, .32, 0, false),
         new("polyRipstop", "preset.polyRipstop", "preset.polyRipstopDesc", "Polyester ripstop", "IsotropicSpring", 40881.02460397709, .2, 0, true),
