@@ -123,8 +123,8 @@ namespace CynoVel
             OptionToggle preserveBoundaries = new OptionToggle(false, "No", "Yes");
             go.AddOptionToggle("PreserveBoundaries", ref preserveBoundaries);
             OptionDouble warpN = new OptionDouble(3475.0, 1e-9, 1e15);
-            OptionDouble weftN = new OptionDouble(2865.0, 1e-9, 1e15);
-            OptionDouble shearN = new OptionDouble(191.0, 1e-9, 1e15);
+            OptionDouble weftN = new OptionDouble(MaterialSettings.DefaultWeft, 1e-9, 1e15);
+            OptionDouble shearN = new OptionDouble(MaterialSettings.DefaultShear, 1e-9, 1e15);
             OptionDouble warpPoisson = new OptionDouble(0.215, -10.0, 10.0);
             // -1 means no grain edge; any other value is a source-mesh vertex index.
             OptionInteger grainStart = new OptionInteger(-1, -1, int.MaxValue);

@@ -33,9 +33,9 @@ public sealed class MaterialCommand : Command
             var young = new OptionDouble(
                 current?.YoungNPerM ?? LinkedPattern.Number(attrs, "YoungNPerM", 3170), 1e-9, 1e15);
             var weft = new OptionDouble(
-                current?.WeftNPerM ?? LinkedPattern.Number(attrs, "WeftNPerM", 2865), 1e-9, 1e15);
+                current?.WeftNPerM ?? LinkedPattern.Number(attrs, "WeftNPerM", MaterialSettings.DefaultWeft), 1e-9, 1e15);
             var shear = new OptionDouble(
-                current?.ShearNPerM ?? LinkedPattern.Number(attrs, "ShearNPerM", 191), 1e-9, 1e15);
+                current?.ShearNPerM ?? LinkedPattern.Number(attrs, "ShearNPerM", MaterialSettings.DefaultShear), 1e-9, 1e15);
             // Without a preset, the toggle starts on only when the piece's Method is exactly
             // "OrthotropicSpring".
             var ortho = new OptionToggle(current?.IsOrthotropic ??

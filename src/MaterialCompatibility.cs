@@ -25,8 +25,8 @@ internal static class MaterialCompatibility
         if (!string.IsNullOrEmpty(preserve) && preserve is not ("Yes" or "No"))
             throw new ArgumentException("Invalid PreserveBoundaries value.");
         var values = new[] { Number(attrs, "Poisson", 0.196), Number(attrs, "YoungNPerM", 3170),
-            Number(attrs, "ThicknessMm", 0), Number(attrs, "WeftNPerM", 2865),
-            Number(attrs, "ShearNPerM", 191), preserve == "Yes" ? 1.0 : 0.0 };
+            Number(attrs, "ThicknessMm", 0), Number(attrs, "WeftNPerM", MaterialSettings.DefaultWeft),
+            Number(attrs, "ShearNPerM", MaterialSettings.DefaultShear), preserve == "Yes" ? 1.0 : 0.0 };
         var orthotropic = attrs.GetUserString("CynoVel.Method") == "OrthotropicSpring";
         // && binds before ||, so the Poisson range (-1, 0.5) is checked only for isotropic pieces.
         // The stiffness and thickness checks apply in both modes.

@@ -26,11 +26,11 @@ public sealed class SpringCommand : Command
         // These defaults match the fallbacks used below when a piece has no stored value.
         var poisson = new OptionDouble(0.196, -10, 10);
         var youngPerM = new OptionDouble(3170, 1e-9, 1e15);
-        var weftPerM = new OptionDouble(2865, 1e-9, 1e15);
-        var shearPerM = new OptionDouble(191, 1e-9, 1e15);
+        var weftPerM = new OptionDouble(MaterialSettings.DefaultWeft, 1e-9, 1e15);
+        var shearPerM = new OptionDouble(MaterialSettings.DefaultShear, 1e-9, 1e15);
         var thickness = new OptionDouble(0.0, 0.0, double.MaxValue);
         var preserveBoundaries = new OptionToggle(false, "No", "Yes");
-        int poOption = pick.AddOptionDouble("Poisson", ref poisson);
+        int poissonOption = pick.AddOptionDouble("Poisson", ref poisson);
         int youngOption = pick.AddOptionDouble("YoungNPerM", ref youngPerM);
         int weftOption = pick.AddOptionDouble("WeftNPerM", ref weftPerM);
         int shearOption = pick.AddOptionDouble("ShearNPerM", ref shearPerM);
@@ -65,19 +65,18 @@ public sealed class SpringCommand : Command
                 var preset = saved ? MaterialSettings.Read(current) ?? throw new ArgumentException("A selected piece has no saved material preset.") : null;
                 // A piece is orthotropic if its preset says so or its last Spring run was
                 // orthotropic. Weft and shear apply only to orthotropic pieces.
-                bool havePreset = preset?.IsOrthotropic == true || current.GetUserString("CynoVel.Method") == "OrthotropicSpring";
-                if (!havePreset && (changed.Contains(weftOption) || changed.Contains(shearOption)))
+                bool orthotropic = preset?.IsOrthotropic == true || current.GetUserString("CynoVel.Method") == "OrthotropicSpring";
+                if (!orthotropic && (changed.Contains(weftOption) || changed.Contains(shearOption)))
                     throw new ArgumentException("WeftNPerM and ShearNPerM require orthotropic Spring.");
                 // Precedence is the option changed in this run, then the saved preset, then the
                 // value stored on the piece, then the default.
-                double poissonValue = changed.Contains(poOption) ? poisson.CurrentValue : preset?.Poisson ?? LinkedPattern.Number(current, "Poisson", 0.196);
+                double poissonValue = changed.Contains(poissonOption) ? poisson.CurrentValue : preset?.Poisson ?? LinkedPattern.Number(current, "Poisson", 0.196);
                 double young = changed.Contains(youngOption) ? youngPerM.CurrentValue : preset?.YoungNPerM ?? LinkedPattern.Number(current, "YoungNPerM", 3170);
                 double thicknessValue = changed.Contains(thicknessOption) ? thickness.CurrentValue : preset?.ThicknessMm ?? LinkedPattern.Number(current, "ThicknessMm", 0);
                 bool preserve = changed.Contains(boundariesOption) ? preserveBoundaries.CurrentValue : preset?.PreserveBoundaries ?? current.GetUserString("CynoVel.PreserveBoundaries") == "Yes";
                 // The negated form also rejects NaN.
                 if (!(thicknessValue >= 0) || !(young > 0))
                     throw new ArgumentException("Invalid saved material parameters");
-                bool orthotropic = havePreset;
                 // The Poisson range check applies to isotropic pieces only.
                 if (!orthotropic && (!double.IsFinite(poissonValue) || poissonValue < -0.989 || poissonValue > 0.4999))
                     throw new ArgumentException("Poisson is outside the isotropic material range.");
@@ -85,8 +84,8 @@ public sealed class SpringCommand : Command
                     throw new ArgumentException("Grain reference was lost after a cut; assign OPLGrain before orthotropic Spring");
                 var material = orthotropic
                     ? new OrthotropicMaterial(young,
-                        changed.Contains(weftOption) ? weftPerM.CurrentValue : preset?.WeftNPerM ?? LinkedPattern.Number(current, "WeftNPerM", 2865),
-                        changed.Contains(shearOption) ? shearPerM.CurrentValue : preset?.ShearNPerM ?? LinkedPattern.Number(current, "ShearNPerM", 191),
+                        changed.Contains(weftOption) ? weftPerM.CurrentValue : preset?.WeftNPerM ?? LinkedPattern.Number(current, "WeftNPerM", MaterialSettings.DefaultWeft),
+                        changed.Contains(shearOption) ? shearPerM.CurrentValue : preset?.ShearNPerM ?? LinkedPattern.Number(current, "ShearNPerM", MaterialSettings.DefaultShear),
                         poissonValue)
                     : null;
                 if (thicknessValue > 0 && !LinkedPattern.StandardUnits(doc.ModelUnitSystem))
