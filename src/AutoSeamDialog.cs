@@ -230,10 +230,10 @@ internal sealed class AutoSeamDialog : Form {
   // Returns the index of the vertex closest to p. OrderBy is stable, so ties go to the lower
   // index.
   int Nearest(Point3d p)=>Enumerable.Range(0,pts.Length).OrderBy(i=>pts[i].DistanceToSquared(p)).First();
-  var chains=PatternTopology.ShortestPath(pts.Select(p=>new P3(p.X,p.Y,p.Z)).ToArray(),LinkedPattern.GetFaces(mesh),
+  var path=PatternTopology.ShortestPath(pts.Select(p=>new P3(p.X,p.Y,p.Z)).ToArray(),LinkedPattern.GetFaces(mesh),
    Nearest(b.Value),Nearest(t.Value));
   // Each pick replaces all earlier pins with a single path from bottom to top.
-  rules.MandatoryPaths=new[]{chains};DiscardCalculation();ShowPreview();RefreshRules();
+  rules.MandatoryPaths=new[]{path};DiscardCalculation();ShowPreview();RefreshRules();
  }
  void PickZone(){
   var p=Pick(T("auto.pickZone")); if(p==null)return;var mesh=Source();var mp=mesh.ClosestMeshPoint(p.Value,0);if(mp==null)return;

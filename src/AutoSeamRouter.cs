@@ -71,8 +71,8 @@ internal static class AutoSeamRouteGenerator
         foreach (int i in Enumerable.Range(0,points.Length).OrderBy(i=>rowOf[i]).ThenBy(i=>angle[i])) rank[i]=n++;
         var paths=new List<int[]>{ pinned };
         // Each sector spans 90% of the seam spacing, so neighbouring sectors never overlap. For
-        // count 4, half is about 0.707 rad. height2 is a fifth of the mean row spacing.
-        double half=Math.Tau/count*.45,height2=height/(rows.Count-1)*.2;
+        // count 4, half is about 0.707 rad. turnWeight is a fifth of the mean row spacing.
+        double half=Math.Tau/count*.45,turnWeight=height/(rows.Count-1)*.2;
         for (int s=1;s<count;s++)
         {
             double target=Math.Tau/count*s;
@@ -105,7 +105,7 @@ internal static class AutoSeamRouteGenerator
                     // The clamp keeps rounding from pushing the dot product outside the domain of
                     // Acos.
                     double turn=prev<0?0:Math.Acos(Math.Clamp(P3.Dot((points[current]-points[prev]).Unit(),(points[next]-points[current]).Unit()),-1,1));
-                    double cost=pop.Cost+metric*(1+.8*deviation)+height2*turn*turn;
+                    double cost=pop.Cost+metric*(1+.8*deviation)+turnWeight*turn*turn;
                     long nextKey=Key(current,next);
                     if (!dist.TryGetValue(nextKey,out double old)||cost<old-height*1e-13)
                     { dist[nextKey]=cost; previous[nextKey]=currentKey; queue.Enqueue(nextKey,(cost,rank[current],rank[next])); }

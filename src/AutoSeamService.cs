@@ -306,7 +306,7 @@ namespace CynoVel {
           // There must be exactly one outer loop. Holes are accepted only for CAD layouts.
           if(loops.Count(l=>!l.Hole)!=1||(!allowHoles&&loops.Count!=1))throw new System.ArgumentException("Expected one simple outer piece boundary.");
           var outer=loops.Single(l=>!l.Hole).Cut;var width=outer.Max(p=>p.X)-outer.Min(p=>p.X);
-          P3 UvPoint(int y)=>new(flat.UV[y,0],flat.UV[y,1],0);
+          P3 UvPoint(int v)=>new(flat.UV[v,0],flat.UV[v,1],0);
           // Width includes the allowance and uses the oriented outline, with 0.001 mm of slack.
           if(width>job.Recipe.WidthMm+0.001)throw new System.ArgumentException($"Width with allowance is {width:F1} mm. Material is {job.Recipe.WidthMm:F1} mm.");
           double area=0,problem=0,peak=0,arrSigned=0;
@@ -321,7 +321,7 @@ namespace CynoVel {
             distribution.Add((p,a));signed.Add((arr,a));minimum=Math.Min(minimum,q.Minimum);maximum=Math.Max(maximum,q.Maximum);
           }
           totalArr+=Math.Abs(arrSigned);
-          pieces.Add(new(source,flat.UV,oriented.LongestEdge,oriented.GrainEdge,width,problem,area,peak){Outlines=loops.ToArray()});
+          pieces.Add(new(source,flat.UV,oriented.GrainA,oriented.GrainB,width,problem,area,peak){Outlines=loops.ToArray()});
         }catch(System.ArgumentException ex){throw new System.ArgumentException($"Piece {pieces.Count+1}: {ex.Message}",ex);}
       }
       var pairError=CheckPairedSeams(plan.Paths,pieces,sourcePoints);
@@ -340,33 +340,33 @@ namespace CynoVel {
     /// Boundary edges are those used by one triangle. The width is measured over their endpoints
     /// only.
     /// </summary>
-    private static (double Width,int LongestEdge,int GrainEdge) Orient(double[,] uv,int[][] triangles){
+    private static (double Width,int GrainA,int GrainB) Orient(double[,] uv,int[][] triangles){
       var counts=LinkedCuts.Counts(triangles);var edges=counts.Where(e=>e.Value==1).Select(e=>e.Key).ToArray();
-      var outerFaces=edges.SelectMany(e=>new[]{(int)(e>>32),(int)e}).Distinct().ToArray();
-      double bestWidth=double.PositiveInfinity,bestLength=0,bestDx=0,bestDy=0;int longest=-1,longestEnd=-1;
+      var boundaryVertices=edges.SelectMany(e=>new[]{(int)(e>>32),(int)e}).Distinct().ToArray();
+      double bestWidth=double.PositiveInfinity,bestLength=0,bestDx=0,bestDy=0;int grainA=-1,grainB=-1;
       foreach(var edge in edges){
         int a=(int)(edge>>32),b=(int)edge;
         double dx=uv[b,0]-uv[a,0],dy=uv[b,1]-uv[a,1],length=Math.Sqrt(dx*dx+dy*dy);
         if(length<1e-10)continue;
         dx/=length;dy/=length;
         double min=double.PositiveInfinity,max=double.NegativeInfinity;
-        foreach(int v in outerFaces){double projection=dy*uv[v,0]-dx*uv[v,1];min=Math.Min(min,projection);max=Math.Max(max,projection);}
+        foreach(int v in boundaryVertices){double projection=dy*uv[v,0]-dx*uv[v,1];min=Math.Min(min,projection);max=Math.Max(max,projection);}
         double width=max-min;
         // Among boundary-edge directions, the narrowest projection wins. Within 1e-7 the longer
         // edge is preferred, which keeps the choice stable for near-ties.
         if(width<bestWidth-1e-7||(width<=bestWidth+1e-7&&length>bestLength)){
-          bestWidth=width;bestLength=length;bestDx=dx;bestDy=dy;longest=a;longestEnd=b;
+          bestWidth=width;bestLength=length;bestDx=dx;bestDy=dy;grainA=a;grainB=b;
         }
       }
       // Fails when every boundary edge is shorter than 1e-10.
-      if(longest<0)throw new System.ArgumentException("Could not determine the grain direction.");
+      if(grainA<0)throw new System.ArgumentException("Could not determine the grain direction.");
       // This rotates the whole layout in place so that the chosen edge direction (dx, dy) maps
       // onto +Y: x' = dy*dx - dx*dy = 0 and y' = dx*dx + dy*dy = 1. Width is then the X extent.
       for(int v=0;v<uv.GetLength(0);v++){
         double x=uv[v,0],y=uv[v,1];
         uv[v,0]=bestDy*x-bestDx*y;uv[v,1]=bestDx*x+bestDy*y;
       }
-      return(bestWidth,longest,longestEnd);
+      return(bestWidth,grainA,grainB);
     }
     private static double CheckPairedSeams(int[][] paths,System.Collections.Generic.List<AutoSeamPiece> pieces,P3[] sourcePoints){
       // Only boundary edges lying on a seam path are recorded. Each must be found exactly twice.
@@ -557,7 +557,7 @@ namespace CynoVel {
             var flat=PatternCore.Flatten(pts,source.Triangles,"IsotropicSpring",job.Recipe.Poisson,0,true);
             if(!flat.Converged||flat.FlippedTriangles != 0)throw new System.ArgumentException("A panel could not be unfolded without reversed triangles");
             var uv=flat.UV;
-            int longest=-1,grain=-1;double best=double.PositiveInfinity;
+            int grainStart=-1,grainEnd=-1;double best=double.PositiveInfinity;
             foreach(var edge in LinkedCuts.Counts(source.Triangles).Keys){
               int a=(int)(edge>>32),b=(int)edge;double dy=pts[b].Y-pts[a].Y;
               if(Math.Abs(dy)<1e-8)continue;
@@ -566,10 +566,10 @@ namespace CynoVel {
               // The ratio is 0 for an edge along Y in 3D. The endpoints are ordered so the edge
               // points upward.
               double ratio=1-Math.Abs(dy)/length;
-              if(ratio<best){best=ratio;longest=a;grain=b;}
+              if(ratio<best){best=ratio;grainStart=a;grainEnd=b;}
             }
-            if(longest<0)throw new System.ArgumentException("No axial grain edge available");
-            double dx=uv[grain,0]-uv[longest,0],dy2=uv[grain,1]-uv[longest,1],len=Math.Sqrt(dx*dx+dy2*dy2);
+            if(grainStart<0)throw new System.ArgumentException("No axial grain edge available");
+            double dx=uv[grainEnd,0]-uv[grainStart,0],dy2=uv[grainEnd,1]-uv[grainStart,1],len=Math.Sqrt(dx*dx+dy2*dy2);
             dx/=len;dy2/=len;
             double cx=0,cy=0;for(int i=0;i<pts.Length;i++){cx+=uv[i,0]/pts.Length;cy+=uv[i,1]/pts.Length;}
             // The layout is centred, then rotated so the grain edge maps onto +Y.
@@ -581,12 +581,12 @@ namespace CynoVel {
             double area=0,problem=0,peak=0;
             foreach(var tr in source.Triangles){
               var a=pts[tr[0]];var b=pts[tr[1]];var c=pts[tr[2]];
-              double area2=P3.Cross(b-a,c-a).Length/2;
+              double triangleArea=P3.Cross(b-a,c-a).Length/2;
               var strain=PatternStrain.Measure(a,b,c,new(uv[tr[0],0],uv[tr[0],1],0),new(uv[tr[1],0],uv[tr[1],1],0),new(uv[tr[2],0],uv[tr[2],1],0));
               double p=Math.Max(Math.Abs(strain.Minimum),Math.Abs(strain.Maximum));
-              area+=area2;if(p>.05)problem+=area2;peak=Math.Max(peak,p);distribution.Add((p,area2));minimum=Math.Min(minimum,strain.Minimum);maximum=Math.Max(maximum,strain.Maximum);
+              area+=triangleArea;if(p>.05)problem+=triangleArea;peak=Math.Max(peak,p);distribution.Add((p,triangleArea));minimum=Math.Min(minimum,strain.Minimum);maximum=Math.Max(maximum,strain.Maximum);
             }
-            panels.Add(new(source,uv,longest,grain,width,problem,area,peak));
+            panels.Add(new(source,uv,grainStart,grainEnd,width,problem,area,peak));
           }
           var seams=new System.Collections.Generic.HashSet<long>(paths.SelectMany(p=>p.Zip(p.Skip(1),PatternCore.EdgeKey)));
           var boundary=new System.Collections.Generic.Dictionary<long,System.Collections.Generic.List<(int,double)>>();
@@ -636,7 +636,7 @@ namespace CynoVel {
     /// Strips the auto-seam rules from every piece of the family inside one stage, applied once at
     /// the end.
     /// </summary>
-    internal static void Release(Rhino.RhinoDoc doc,System.Guid source){var ids=CalculationSnapshot.Objects(doc).Where(o=>PanelContext.IsPattern(o)&&o.Attributes.GetUserString("CynoVel.SourceId")==source.ToString()).ToArray();FamilyPointSubdivision.RequireEditable(doc,ids);using var stage=new CalculationStage(doc);foreach(var id in ids){var live=stage.Document.Objects.FindId(id.Id);var data=LinkedPattern.Read(stage.Document,live);data.AutoSeams=null;using var attr=live.Attributes.Duplicate();LinkedPattern.Write(attr,data);if(!stage.Document.Objects.ModifyAttributes(id.Id,attr,true))throw new System.InvalidOperationException("Could not release constraints");}stage.Apply(false);doc.Views.Redraw();}
+    internal static void Release(Rhino.RhinoDoc doc,System.Guid source){var patterns=CalculationSnapshot.Objects(doc).Where(o=>PanelContext.IsPattern(o)&&o.Attributes.GetUserString("CynoVel.SourceId")==source.ToString()).ToArray();FamilyPointSubdivision.RequireEditable(doc,patterns);using var stage=new CalculationStage(doc);foreach(var pattern in patterns){var live=stage.Document.Objects.FindId(pattern.Id);var data=LinkedPattern.Read(stage.Document,live);data.AutoSeams=null;using var attr=live.Attributes.Duplicate();LinkedPattern.Write(attr,data);if(!stage.Document.Objects.ModifyAttributes(pattern.Id,attr,true))throw new System.InvalidOperationException("Could not release constraints");}stage.Apply(false);doc.Views.Redraw();}
     private static string PathSignature(int[][] paths)=>PatternJson.Write(paths.Select(LinkedCuts.Key).Distinct().OrderBy(s=>s).ToArray());
   }
 }

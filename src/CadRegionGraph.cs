@@ -96,7 +96,7 @@ internal sealed class CadRegionGraph : IDisposable
         finally
         {
             // The split parts are always released, whether capture succeeds or fails.
-            foreach (var section in parts) section.Dispose();
+            foreach (var part in parts) part.Dispose();
         }
     }
 
@@ -165,7 +165,7 @@ internal sealed class CadRegionGraph : IDisposable
 
     private static Plane ChooseSection(Brep source, Axis axis, double tolerance, System.Threading.CancellationToken stop)
     {
-        var sampled = new List<(Plane plane, int loops, double center)>();
+        var sampled = new List<(Plane plane, int loops, double fraction)>();
         foreach (var fraction in new[] { .34, .42, .5, .58, .66 })
         {
             stop.ThrowIfCancellationRequested();
@@ -180,7 +180,7 @@ internal sealed class CadRegionGraph : IDisposable
         }
         return sampled.Count == 0
             ? PlaneAt(axis, .5)
-            : sampled.OrderByDescending(x => x.loops).ThenBy(x => Math.Abs(x.center - .5)).First().plane;
+            : sampled.OrderByDescending(x => x.loops).ThenBy(x => Math.Abs(x.fraction - .5)).First().plane;
     }
 
     private static int OpeningCount(Brep source, double tolerance)
@@ -215,7 +215,7 @@ internal sealed class CadRegionGraph : IDisposable
                 parts.RemoveAt(i);
                 parts.AddRange(split);
             }
-            else foreach (var section in split) section.Dispose();
+            else foreach (var piece in split) piece.Dispose();
         }
     }
 }

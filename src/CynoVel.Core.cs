@@ -110,11 +110,11 @@ public static partial class PatternCore{
  static double[,] Conformal(P3[] p,List<int[]> faces,int anchorA,int anchorB){
   int n=p.Length;var rows=new List<Row>();
   // Local triangle frame: e0 lies on the x-axis with length a, and the third vertex sits at (b,
-  // h). Despite its name, hsq is the height h, and area is twice the triangle area. du and dv are
+  // h), and area is twice the triangle area. du and dv are
   // the x and y gradients of the linear hat functions. Each row pair is a Cauchy-Riemann residual
   // weighted by sqrt(triangle area).
-  foreach(var f in faces){var e0=p[f[1]]-p[f[0]];var e1=p[f[2]]-p[f[0]];double a=e0.Length;double b=P3.Dot(e0,e1)/a;var cr=P3.Cross(e0,e1);double hsq=cr.Length/a;double area=a*hsq;double alpha=Math.Sqrt(area/2);
-   var du=new[]{-hsq/area,hsq/area,0.0};var dv=new[]{(b-a)/area,-b/area,a/area};
+  foreach(var f in faces){var e0=p[f[1]]-p[f[0]];var e1=p[f[2]]-p[f[0]];double a=e0.Length;double b=P3.Dot(e0,e1)/a;var cr=P3.Cross(e0,e1);double height=cr.Length/a;double area=a*height;double alpha=Math.Sqrt(area/2);
+   var du=new[]{-height/area,height/area,0.0};var dv=new[]{(b-a)/area,-b/area,a/area};
    var ru=new Row{I=new int[6],W=new double[6]};var rv=new Row{I=new int[6],W=new double[6]};
    // Column i holds the u coordinate of vertex i and column i+n holds its v coordinate. ru is du·U
    // - dv·V and rv is dv·U + du·V.
@@ -172,7 +172,7 @@ public static partial class PatternCore{
    // Pins both coordinates of a and only the y of b, so b can still slide along x. Rigid motion is
    // removed while stretching stays allowed.
    gradient[a,0]=gradient[a,1]=gradient[b,1]=0;
-   double green=0;foreach(var g in gradient)green+=g*g;if(green<1e-22)break;
+   double gradientSquared=0;foreach(var g in gradient)gradientSquared+=g*g;if(gradientSquared<1e-22)break;
    bool accepted=false;double step=scale;
    for(int ls=0;ls<30;ls++){var candidate=(double[,])uv.Clone();
     for(int i=0;i<p.Length;i++)for(int d=0;d<2;d++)candidate[i,d]-=step*gradient[i,d];
@@ -182,7 +182,7 @@ public static partial class PatternCore{
     double next=flipped?double.PositiveInfinity:Energy(candidate,edges);
     // Armijo sufficient-decrease test with c = 1e-4. After a success the next trial step grows by
     // 1.3x. An energy drop below 1e-14 counts as converged.
-    if(next<=objective-1e-4*step*green){double delta=objective-next;Array.Copy(candidate,uv,uv.Length);objective=next;scale=step*1.3;accepted=true;if(delta<1e-14)return iterations+1;break;}
+    if(next<=objective-1e-4*step*gradientSquared){double delta=objective-next;Array.Copy(candidate,uv,uv.Length);objective=next;scale=step*1.3;accepted=true;if(delta<1e-14)return iterations+1;break;}
     step*=0.5;
    }
    if(!accepted)break;iterations++;

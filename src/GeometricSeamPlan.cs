@@ -155,10 +155,10 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
             if (plan is null) return null;
             // Area is what gets compared. The joined solid must match the source area within 0.1%,
             // so a source of 10000 accepts 9990 to 10010.
-            using var originalVolume = AreaMassProperties.Compute(source);
-            using var meshedVolume = AreaMassProperties.Compute(plan.Surface);
-            if (plan.Surface.IsSolid && originalVolume is not null && meshedVolume is not null &&
-                Math.Abs(meshedVolume.Area / originalVolume.Area - 1) <= 0.001) return plan;
+            using var originalArea = AreaMassProperties.Compute(source);
+            using var joinedArea = AreaMassProperties.Compute(plan.Surface);
+            if (plan.Surface.IsSolid && originalArea is not null && joinedArea is not null &&
+                Math.Abs(joinedArea.Area / originalArea.Area - 1) <= 0.001) return plan;
             plan.Dispose(); return null;
         }
         finally { foreach (var panel in panels) panel?.Dispose(); }
@@ -185,10 +185,10 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
     static RevSurface? RevolvedShell(Brep source, double tolerance)
     {
         if (!source.IsSolid || source.Faces.Count != 2) return null;
-        var caps = source.Faces.FirstOrDefault(f => f.IsPlanar(tolerance));
-        if (caps is null || source.Faces[1 - caps.FaceIndex].UnderlyingSurface() is not RevSurface side ||
-            Math.Abs(side.Angle.Length - 2 * Math.PI) > 1e-8 || caps.Loops.Count != 1) return null;
-        var outer = caps.AdjacentEdges().Distinct().ToArray();
+        var cap = source.Faces.FirstOrDefault(f => f.IsPlanar(tolerance));
+        if (cap is null || source.Faces[1 - cap.FaceIndex].UnderlyingSurface() is not RevSurface side ||
+            Math.Abs(side.Angle.Length - 2 * Math.PI) > 1e-8 || cap.Loops.Count != 1) return null;
+        var outer = cap.AdjacentEdges().Distinct().ToArray();
         if (outer.Length != 1 || !source.Edges[outer[0]].TryGetCircle(out var rim, tolerance)) return null;
         var center = rim.Center;
         // 1 - 1e-8 on the cosine allows about 1.4e-4 rad between the rim normal and the axis.
@@ -342,11 +342,11 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
             var deviation = 0d;
             // Meshes over 1500 vertices are reduced on a copy. joined stays the reference for the
             // boundary and deviation checks.
-            var display = joined.Vertices.Count > 1500 ? joined.DuplicateMesh() : null;
+            var reduced = joined.Vertices.Count > 1500 ? joined.DuplicateMesh() : null;
             try
             {
-                var result = display ?? joined;
-                if (display is not null)
+                var result = reduced ?? joined;
+                if (reduced is not null)
                 {
                     var naked = joined.GetNakedEdgePointStatus();
                     var required = Enumerable.Range(0, positions.Length).Where(i => naked[i] || locked.Contains(i))
@@ -365,30 +365,30 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
                         LockedComponents = required,
                         CancelToken = cancellation
                     };
-                    if (reduce.DesiredPolygonCount <= 0 || !display.Reduce(reduce, false))
+                    if (reduce.DesiredPolygonCount <= 0 || !reduced.Reduce(reduce, false))
                         throw new ArgumentException("Could not simplify the interior calculation mesh.");
                     cancellation.ThrowIfCancellationRequested();
-                    try { AutoSeamService.PrepareAndCheck(display, Surface.IsSolid); }
+                    try { AutoSeamService.PrepareAndCheck(reduced, Surface.IsSolid); }
                     catch (ArgumentException ex)
                     {
                         throw new ArgumentException("Mesh simplification damaged the calculation mesh. " + ex.Message, ex);
                     }
-                    if (!MeshPrepareCommand.Boundary(joined).AsSpan().SequenceEqual(MeshPrepareCommand.Boundary(display)))
+                    if (!MeshPrepareCommand.Boundary(joined).AsSpan().SequenceEqual(MeshPrepareCommand.Boundary(reduced)))
                         throw new ArgumentException("Mesh simplification changed a CAD opening boundary.");
-                    deviation = Math.Max(MeshReduceCommand.SampledDistance(joined, display),
-                        MeshReduceCommand.SampledDistance(display, joined));
+                    deviation = Math.Max(MeshReduceCommand.SampledDistance(joined, reduced),
+                        MeshReduceCommand.SampledDistance(reduced, joined));
                     // The limit is max(3, meshingTolerance): a tolerance of 2 still allows 3, and
                     // 5 allows 5.
                     if (deviation > Math.Max(3, meshingTolerance))
                         throw new ArgumentException($"The calculation mesh reduction deviates by {deviation:F2} mm.");
                     // Seam indices are remapped by exact coordinates, which locked vertices must
-                    // keep. Two display vertices with equal coordinates make ToDictionary throw.
-                    var byPoint = display.Vertices.ToPoint3dArray().Select((p, i) => (p, i)).ToDictionary(v => v.p, v => v.i);
+                    // keep. Two reduced-mesh vertices with equal coordinates make ToDictionary throw.
+                    var byPoint = reduced.Vertices.ToPoint3dArray().Select((p, i) => (p, i)).ToDictionary(v => v.p, v => v.i);
                     // The locked vertices were found by coordinates on the pre-reduced mesh.
                     if (required.Any(v => !byPoint.ContainsKey(positions[v.Index])))
                         throw new ArgumentException("Mesh reduction altered a CAD seam or boundary vertex.");
                     seamPaths = seamPaths.Select(path => path.Select(i => byPoint[positions[i]]).ToArray()).ToArray();
-                    faces = LinkedPattern.GetFaces(display);
+                    faces = LinkedPattern.GetFaces(reduced);
                 }
                 if (result.Vertices.Count > 1500) throw new ArgumentException("The calculation mesh exceeds 1500 vertices.");
                 borders = SurfaceSeamPartition.BuildEdges(faces);
@@ -396,7 +396,7 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
                 // faces.
                 if (seamPaths.SelectMany(p => p.Zip(p.Skip(1), PatternCore.EdgeKey)).Any(e => !borders.TryGetValue(e, out var fs) || fs.Count != 2))
                     throw new ArgumentException("The calculation mesh lost an internal CAD seam.");
-                // Sampling the finite display mesh cannot certify every point of an infinite CAD
+                // Sampling the finite calculation mesh cannot certify every point of an infinite CAD
                 // surface. Meshing the Brep itself with the same 16 mm ceiling bounds the reported
                 // area error of the calculation mesh without retaining equal-strain crack lines.
                 if (minimumEdge > 0)
@@ -419,7 +419,7 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
                 var finalPoints = result.Vertices.ToPoint3dArray().Select(p => new P3(p.X, p.Y, p.Z)).ToArray();
                 return CreateResult(finalPoints, faces, seamPaths, curveGeometry, deviation);
             }
-            finally { display?.Dispose(); }
+            finally { reduced?.Dispose(); }
         }
         finally { foreach (var panel in panels) panel.Dispose(); }
     }
@@ -442,15 +442,15 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
         // itself so Rhino's flattened sum approaches the CAD surface.
         var aroundTarget = tolerance < 1 ? 62d : 68d;
         if (maxEdge > 0) aroundTarget = Math.Min(aroundTarget, maxEdge);
-        // Rows are capped so that meridian * around + 2 vertices stay within 1500. Gores 3 to 16
+        // Rows are capped so that rows * around + 2 vertices stay within 1500. Gores 3 to 16
         // give around at most 52, so the cap is at least 28 and never under the floor of 12.
         // Example: a 1000 profile at 68 gives 15 rows.
-        var meridian = Math.Clamp((int)Math.Ceiling(profile.GetLength() / aroundTarget),
+        var rows = Math.Clamp((int)Math.Ceiling(profile.GetLength() / aroundTarget),
             12, 1498 / around);
-        // Returns meridian + 1 parameters. Rows use the first meridian of them, the last is
+        // Returns rows + 1 parameters. Row r uses parameters[r], the last is
         // replaced by the single axis vertex, and the deviation loop reads parameters[r + 1].
-        var parameters = MeridianStations(profile, meridian);
-        var lastGrid = meridian * around;
+        var parameters = MeridianStations(profile, rows);
+        var lastGrid = rows * around;
         var bottom = lastGrid + 1;
         // Columns wrap modulo around, so column around closes the ring onto column 0.
         int Index(int row, int col) => row * around + col % around;
@@ -468,46 +468,45 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
             return p;
         }
         void Tri(int a, int b, int c) => mesh.Faces.AddFace(a, reverse ? c : b, reverse ? b : c);
-        for (var r = 0; r < meridian; r++)
+        for (var r = 0; r < rows; r++)
             for (var c = 0; c < around; c++)
                 mesh.Vertices.Add(At(parameters[r], c));
         mesh.Vertices.Add(axis.ClosestPoint(profile.PointAtEnd, false));
         mesh.Vertices.Add(apex);
         for (var gore = 0; gore < gores; gore++)
         {
-            for (var r = 0; r < meridian - 1; r++)
-                for (var side2 = 0; side2 < each; side2++)
+            for (var r = 0; r < rows - 1; r++)
+                for (var columnInGore = 0; columnInGore < each; columnInGore++)
                 {
-                    var col = gore * each + side2;
+                    var col = gore * each + columnInGore;
                     var a = Index(r, col); var b = Index(r, col + 1);
                     var c = Index(r + 1, col + 1); var d = Index(r + 1, col);
                     // Diagonals alternate by row parity and by which half of the gore holds the
                     // column, mirroring each gore about its middle.
-                    if (2 * side2 < each == (r % 2 == 0)) { Tri(a, b, c); Tri(a, c, d); }
+                    if (2 * columnInGore < each == (r % 2 == 0)) { Tri(a, b, c); Tri(a, c, d); }
                     else { Tri(a, b, d); Tri(b, c, d); }
                 }
             for (var col = gore * each; col < (gore + 1) * each; col++)
-                Tri(Index(meridian - 1, col), Index(meridian - 1, col + 1), lastGrid);
+                Tri(Index(rows - 1, col), Index(rows - 1, col + 1), lastGrid);
         }
         // The cap fan takes the columns in reverse order to the tip fan.
         for (var col = 0; col < around; col++)
             Tri(Index(0, col + 1), Index(0, col), bottom);
         AutoSeamService.PrepareAndCheck(mesh, true);
         var seamPaths = new List<int[]>();
-        int Column(int row, int col) => Index(row, col);
         int[] RowIndices(int row, int start, int count) =>
-            Enumerable.Range(start, count).Select(col => Column(row, col)).ToArray();
+            Enumerable.Range(start, count).Select(col => Index(row, col)).ToArray();
         // Each gore adds two seams. One is its first column from the rim to the axis vertex. The
         // other is the rim arc of each + 1 vertices to the next gore's start, which wraps to
         // column 0 for the last gore.
         for (var gore = 0; gore < gores; gore++)
         {
             var start = gore * each;
-            seamPaths.Add([.. Enumerable.Range(0, meridian).Select(row => Column(row, start)), lastGrid]);
+            seamPaths.Add([.. Enumerable.Range(0, rows).Select(row => Index(row, start)), lastGrid]);
             seamPaths.Add([.. RowIndices(0, start, each + 1)]);
         }
         var deviation = 0d;
-        for (var r = 0; r < meridian; r++)
+        for (var r = 0; r < rows; r++)
         {
             cancellation.ThrowIfCancellationRequested();
             var mid = (parameters[r] + parameters[r + 1]) * .5;
@@ -523,8 +522,8 @@ sealed class GeometricSeamPlan(Brep surface, int[] panelByFace, string strategy,
         }
         if (deviation > Math.Max(3, tolerance))
             throw new ArgumentException($"The analytic sampling deviates by {deviation:F2} mm at the calculation vertex budget.");
-        var boundaryPoints = mesh.Vertices.ToPoint3dArray().Select(p => new P3(p.X, p.Y, p.Z)).ToArray();
-        return CreateResult(boundaryPoints, LinkedPattern.GetFaces(mesh), [.. seamPaths], CadSeams(), deviation);
+        var points = mesh.Vertices.ToPoint3dArray().Select(p => new P3(p.X, p.Y, p.Z)).ToArray();
+        return CreateResult(points, LinkedPattern.GetFaces(mesh), [.. seamPaths], CadSeams(), deviation);
     }
     static double[] MeridianStations(Curve profile, int sectionCount)
     {

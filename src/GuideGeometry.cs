@@ -19,15 +19,15 @@ static class GuideApproximation
   {
    var cp=c.Select(x=>new P3(x[0]/x[3],x[1]/x[3],x[2]/x[3])).ToArray();
    if(cp.Any(p=>!Finite(p))) throw new ArgumentException("Nonfinite guide approximation.");
-   var bb=cp.Max(p=>Distance(p,cp[0],cp[cp.Length-1]));
-   if(bb<=tolerance){ if(pts.Count>MaximumSegments) throw new ArgumentException("Guide approximation exceeds 4096 segments; increase ToleranceMm."); pts.Add(cp[^1]);ps.Add(b);max=Math.Max(max,bb);return;}
+   var bound=cp.Max(p=>Distance(p,cp[0],cp[cp.Length-1]));
+   if(bound<=tolerance){ if(pts.Count>MaximumSegments) throw new ArgumentException("Guide approximation exceeds 4096 segments; increase ToleranceMm."); pts.Add(cp[^1]);ps.Add(b);max=Math.Max(max,bound);return;}
    // Each level halves the parameter interval, so this caps the recursion depth.
    if(depth>=24) throw new ArgumentException("Guide approximation did not reach ToleranceMm within the subdivision limit.");
-   var left=c.Select(x=>(double[])x.Clone()).ToArray();var right=new double[c.Length][];var left2=new double[c.Length][];
-   left2[0]=(double[])left[0].Clone();right[^1]=(double[])left[^1].Clone();
+   var work=c.Select(x=>(double[])x.Clone()).ToArray();var right=new double[c.Length][];var leftHalf=new double[c.Length][];
+   leftHalf[0]=(double[])work[0].Clone();right[^1]=(double[])work[^1].Clone();
    // De Casteljau at the midpoint, run in homogeneous space so rational weights split exactly.
-   for(int j=1;j<c.Length;j++){for(int k=0;k<c.Length-j;k++)for(int t=0;t<4;t++)left[k][t]=left[k][t]*.5+left[k+1][t]*.5;left2[j]=(double[])left[0].Clone();right[c.Length-1-j]=(double[])left[c.Length-1-j].Clone();}
-   double mid=a+(b-a)*.5;Subdivide(left2,a,mid,depth+1);Subdivide(right,mid,b,depth+1);
+   for(int j=1;j<c.Length;j++){for(int k=0;k<c.Length-j;k++)for(int t=0;t<4;t++)work[k][t]=work[k][t]*.5+work[k+1][t]*.5;leftHalf[j]=(double[])work[0].Clone();right[c.Length-1-j]=(double[])work[c.Length-1-j].Clone();}
+   double mid=a+(b-a)*.5;Subdivide(leftHalf,a,mid,depth+1);Subdivide(right,mid,b,depth+1);
   }
   foreach(var s in spans)
   {

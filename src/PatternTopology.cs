@@ -60,7 +60,7 @@ public static class PatternTopology {
         var pathVertices = new HashSet<int>();
         foreach (var path in paths) {
             if (path == null || path.Length < 2) throw new ArgumentException("A cut needs at least two vertices");
-            var touchesBoundary = false;
+            var hasInteriorEdge = false;
             // The set spans all paths, so no vertex may appear twice in one path or in two paths.
             foreach (var vertex in path) if (!pathVertices.Add(vertex)) throw new ArgumentException("Cut paths repeat or share a vertex");
             for (var i = 1; i < path.Length; i++) {
@@ -69,9 +69,9 @@ public static class PatternTopology {
                 cuts.Add(key);
                 // A path needs at least one interior edge shared by two faces; one made only of
                 // single-face edges cuts nothing.
-                touchesBoundary |= edge.Count == 2;
+                hasInteriorEdge |= edge.Count == 2;
             }
-            if (!touchesBoundary) throw new ArgumentException("The selected path follows an existing boundary");
+            if (!hasInteriorEdge) throw new ArgumentException("The selected path follows an existing boundary");
         }
         var pieces = SplitFaces(faces, uses, cuts);
         // With several paths, a cut edge can still end up interior to a piece when the faces on

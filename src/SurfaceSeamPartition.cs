@@ -96,7 +96,7 @@ internal static class SurfaceSeamPartition
         void Queue((int, int) candidate)
         {
             // Pairs are keyed low id first, so the merge target is always the lower root and the
-            // parent order set at 36 holds.
+            // parent order set above for blocked edges holds.
             if (candidate.Item2 < candidate.Item1) (candidate.Item1, candidate.Item2) = (candidate.Item2, candidate.Item1);
             // A pair whose shared boundary holds a pinned edge is never queued, and any older entry
             // for it goes stale, so pinned seams survive every merge.

@@ -27,7 +27,7 @@ internal static class SurfaceSeamRefinement
         var protectedVertices = new HashSet<int>(rules.MandatoryPaths.SelectMany(p => p));
         protectedVertices.UnionWith(rules.ForbiddenFaces.SelectMany(f => faces[f]));
 
-        var sharpEdges = new Dictionary<long, List<int>>();
+        var edgeFaces = new Dictionary<long, List<int>>();
         var normals = new P3[faces.Length];
         for (var fi = 0; fi < faces.Length; fi++)
         {
@@ -39,11 +39,11 @@ internal static class SurfaceSeamRefinement
                 corners[a].Add(fi);
                 links[a].Add(b); links[b].Add(a);
                 var key = PatternCore.EdgeKey(a, b);
-                if (!sharpEdges.TryGetValue(key, out var owners)) sharpEdges.Add(key, owners = new(2));
+                if (!edgeFaces.TryGetValue(key, out var owners)) edgeFaces.Add(key, owners = new(2));
                 owners.Add(fi);
             }
         }
-        foreach (var edge in sharpEdges)
+        foreach (var edge in edgeFaces)
         {
             var owners = edge.Value;
             // An edge not shared by exactly two faces, or bent past 45°, pins both endpoints. The
@@ -99,13 +99,13 @@ internal static class SurfaceSeamRefinement
             foreach (var v in smooth.OrderByDescending(Sharpness).ThenBy(i => i))
             {
                 var a = seam[v].Min; var b = seam[v].Max;
-                var chord = (points[a] + points[b]) * 0.5;
+                var midpoint = (points[a] + points[b]) * 0.5;
                 // Moving v also changes the turn at both seam neighbours, so all three count. At
                 // the radius limit the squared shift ratio adds 0.015.
                 double Blend() { var d = LengthSquared(points[v] - reference[v]) /
                     (shiftLimits[v] * shiftLimits[v]); return Sharpness(v) + Sharpness(a)
                     + Sharpness(b) + 0.015 * d; }
-                if (Descend(v, chord, Blend)) improved++;
+                if (Descend(v, midpoint, Blend)) improved++;
             }
             // A sweep in which no seam vertex moved ends the search before the neighbours are
             // relaxed again.
@@ -115,7 +115,7 @@ internal static class SurfaceSeamRefinement
                 // Negated worst triangle quality at v, so lifting the poorest triangle lowers the
                 // cost.
                 double Corners() { var d = LengthSquared(points[v] - reference[v]) /
-                    (shiftLimits[v] * shiftLimits[v]); return -corners[v].Min(EqualAreas)
+                    (shiftLimits[v] * shiftLimits[v]); return -corners[v].Min(TriangleQuality)
                     + 0.025 * d; }
                 var target = links[v].Aggregate(default(P3), (sum, n) => sum + points[n]) * (1d / links[v].Count);
                 Descend(v, target, Corners);
@@ -141,7 +141,7 @@ internal static class SurfaceSeamRefinement
 
         // Twice the area over the summed squared edges. It is scale-free, about 0.289 for an
         // equilateral triangle and 0 when degenerate.
-        double EqualAreas(int face)
+        double TriangleQuality(int face)
         {
             var corner = faces[face];
             var first = LengthSquared(points[corner[1]] - points[corner[0]]);
