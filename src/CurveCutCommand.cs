@@ -24,8 +24,8 @@ namespace CynoVel
             pattern.SubObjectSelect = false;
             int spaceOption = pattern.AddOptionList("Space", new[] { "Pattern", "Source" }, 0);
             bool sourceGuide = false;
-            OptionToggle curved = new OptionToggle(false, "No", "Yes");
-            pattern.AddOptionToggle("Subdivide", ref curved);
+            OptionToggle subdivide = new OptionToggle(false, "No", "Yes");
+            pattern.AddOptionToggle("Subdivide", ref subdivide);
             GetResult patternResult;
             // Options return here; only the Space list updates sourceGuide, while the Subdivide
             // toggle updates through its ref.
@@ -49,7 +49,7 @@ namespace CynoVel
                     vertices = data.VertexSources.Select(v => source.Vertices.Point3dAt(v)).ToArray();
                 }
                 using var guideGet = new GetObject();
-                guideGet.SetCommandPrompt(text.Get(curved.CurrentValue ? "cut.guideOnMesh" :
+                guideGet.SetCommandPrompt(text.Get(subdivide.CurrentValue ? "cut.guideOnMesh" :
                     sourceGuide ? "cut.guideOnSource" : "cut.guideOnPattern"));
                 guideGet.GeometryFilter = ObjectType.Curve;
                 guideGet.SubObjectSelect = false;
@@ -59,7 +59,7 @@ namespace CynoVel
                 // loops are rejected.
                 if (guideCurve == null || !guideCurve.TryGetPolyline(out var guide) || guide.IsClosed)
                     throw new ArgumentException(text.Get("cut.openGuide"));
-                if (curved.CurrentValue)
+                if (subdivide.CurrentValue)
                 {
                     using var source = CutCommand.ReadSource(doc, data, LinkedPattern.ParentPoints(data, doc));
                     RefinedPlaneCut.RequireComplete(patternObject, source, data);

@@ -29,7 +29,7 @@ public sealed class CutCommand : Command
         pick.AddOptionInteger("Start", ref start);
         pick.AddOptionInteger("End", ref end);
         int spaceOption = pick.AddOptionList("Space", new[] { "Pattern", "Source" }, 0);
-        var source = false;
+        var sourceSpace = false;
         GetResult result;
         // Option clicks return to the prompt until an object is picked. Only the Space option
         // changes state here.
@@ -37,7 +37,7 @@ public sealed class CutCommand : Command
         {
             result = pick.Get();
             if (result == GetResult.Option && pick.Option().Index == spaceOption)
-                source = pick.Option().CurrentListOptionIndex == 1;
+                sourceSpace = pick.Option().CurrentListOptionIndex == 1;
         }
         while (result == GetResult.Option);
         if (result != GetResult.Object) return pick.CommandResult();
@@ -52,7 +52,7 @@ public sealed class CutCommand : Command
             var parent = LinkedPattern.ParentPoints(data, doc);
             // In Source space, typed or picked indices are source mesh vertices. They are mapped
             // to pattern vertices before the path search.
-            if (source)
+            if (sourceSpace)
             {
                 using var sourceMesh = ReadSource(doc, data, parent);
                 if (firstVertex < 0 && !PickVertex(sourceMesh, localText.Get("cut.startSource"), out firstVertex, true))

@@ -56,8 +56,7 @@ namespace CynoVel {
             if (matches.Count!=1) throw new ArgumentException("Select an edge of one cut, or specify CutIndex");
             cut=matches[0];
           }
-          var rebuild=Gather(doc,inputs,cut,null);
-          Rebuild(doc,rebuild,cut,null);
+          Rebuild(doc,Gather(doc,inputs,cut,null),cut,null);
           doc.Views.Redraw();
           return Result.Success;
         }
@@ -101,7 +100,7 @@ namespace CynoVel {
         if (piece.Object.IsLocked || piece.Object.IsReference) throw new ArgumentException("A required piece cannot be edited");
         // A source face in two pieces means two copies of the same pattern were gathered.
         foreach (var face in piece.Data.FaceSources) if (!faces.Add(face)) throw new ArgumentException("Source faces overlap; select one set of copied pieces explicitly");
-        var vertices=((Mesh)piece.Object.Geometry).Vertices; foreach (var p in vertices.ToPoint3dArray()) if (Math.Abs(p.Z)>doc.ModelAbsoluteTolerance) throw new ArgumentException("DeleteCut requires patterns in the World XY plane");
+        foreach (var p in ((Mesh)piece.Object.Geometry).Vertices.ToPoint3dArray()) if (Math.Abs(p.Z)>doc.ModelAbsoluteTolerance) throw new ArgumentException("DeleteCut requires patterns in the World XY plane");
       }
       var sample=result[0].Data.SourceFaces;
       var cuts=new List<int[]>{cut}; if (replacement!=null) cuts.Add(replacement);
@@ -153,11 +152,11 @@ namespace CynoVel {
         var viewport=RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport;
         var screen=viewport.WorldToClient(world);
         var mesh=(Mesh)piece.Object.Geometry;
-        var set=LinkedCuts.BoundaryEdges(piece.Data);
+        var boundary=LinkedCuts.BoundaryEdges(piece.Data);
         double best=double.PositiveInfinity; a=b=-1;
         foreach (var triangle in piece.Data.Triangles) for (int e=0;e<3;e++) {
           int one=triangle[e],two=triangle[(e+1)%3],va=piece.Data.VertexSources[one],vb=piece.Data.VertexSources[two];
-          if (!set.Contains(PatternCore.EdgeKey(va,vb))) continue;
+          if (!boundary.Contains(PatternCore.EdgeKey(va,vb))) continue;
           var line=new Line(mesh.Vertices.Point3dAt(one),mesh.Vertices.Point3dAt(two));
           // Distances are in screen pixels so they compare with the pickbox radius. The closest
           // point is limited to the segment.
@@ -249,15 +248,15 @@ namespace CynoVel {
       try {
         foreach (var piece in rebuilt) {
           var averages=AverageCoordinates(piece,faceIds,sourceCoordinates);
-          var sourceFaceIds=new int[piece.Faces.Length]; for (int i=0;i<piece.Faces.Length;i++) { int face=faceIds[piece.Faces[i]]; sourceFaceIds[i]=face; }
-          var merged_piece=new LinkedPatternData { Version=2,GroupId=data.GroupId,SourceId=data.SourceId,Units=data.Units,
+          var sourceFaceIds=new int[piece.Faces.Length]; for (int i=0;i<piece.Faces.Length;i++) { sourceFaceIds[i]=faceIds[piece.Faces[i]]; }
+          var pieceData=new LinkedPatternData { Version=2,GroupId=data.GroupId,SourceId=data.SourceId,Units=data.Units,
             SourceVertices=data.SourceVertices,SourceFaces=data.SourceFaces,FaceSources=sourceFaceIds,VertexSources=piece.Vertices,
             Triangles=piece.Triangles,CutPaths=paths.ToArray(),GrainStart=-1,GrainEnd=-1,
             AllowanceWidthMm=data.AllowanceWidthMm,Marks=merged,AutoSeams=data.AutoSeams,GrainNeedsReview=needsReview||inconsistent };
           // The grain line is kept only if both ends land in this piece and still form a mesh
           // edge. Otherwise it is cleared and flagged for review.
-          if (start>=0 && !inconsistent) { merged_piece.GrainStart=Array.IndexOf(piece.Vertices,start); merged_piece.GrainEnd=Array.IndexOf(piece.Vertices,end); bool ok=merged_piece.GrainStart>=0 && merged_piece.GrainEnd>=0 && LinkedCuts.Counts(merged_piece.Triangles).ContainsKey(PatternMarks.Key(merged_piece.GrainStart,merged_piece.GrainEnd)); merged_piece.GrainNeedsReview=!ok; if (!ok) {merged_piece.GrainStart=-1;merged_piece.GrainEnd=-1;} }
-          LinkedCuts.Trim(merged_piece);
+          if (start>=0 && !inconsistent) { pieceData.GrainStart=Array.IndexOf(piece.Vertices,start); pieceData.GrainEnd=Array.IndexOf(piece.Vertices,end); bool ok=pieceData.GrainStart>=0 && pieceData.GrainEnd>=0 && LinkedCuts.Counts(pieceData.Triangles).ContainsKey(PatternMarks.Key(pieceData.GrainStart,pieceData.GrainEnd)); pieceData.GrainNeedsReview=!ok; if (!ok) {pieceData.GrainStart=-1;pieceData.GrainEnd=-1;} }
+          LinkedCuts.Trim(pieceData);
           // The output keeps the first input's attributes, then drops fit measurements.
           var attributes=inputs[0].Object.Attributes.Duplicate();
           attributes.Name = replacement==null ? "CynoVel merged piece" : "CynoVel edited cut piece";
@@ -266,7 +265,7 @@ namespace CynoVel {
           attributes.DeleteUserString("CynoVel.QuadraticSteps");
           attributes.DeleteUserString("CynoVel.QuadraticResidualImprovements");
           attributes.DeleteUserString("CynoVel.AverageEnergyNPerM");
-          LinkedPattern.Write(attributes,merged_piece);
+          LinkedPattern.Write(attributes,pieceData);
           candidates.Add(Tuple.Create(LinkedPattern.MakeMesh(averages,piece.Triangles),attributes));
         }
         // Stage current-revision trace pieces before deleting any input.

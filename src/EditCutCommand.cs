@@ -29,11 +29,11 @@ public sealed class EditCutCommand : Command
     get.GeometryFilter = ObjectType.Mesh;
     get.SubObjectSelect = false;
     // -1 means "not given", and the value is then picked interactively.
-    var existing = new OptionInteger(-1, -1, int.MaxValue);
-    var destination = new OptionInteger(-1, -1, int.MaxValue);
+    var endOption = new OptionInteger(-1, -1, int.MaxValue);
+    var targetOption = new OptionInteger(-1, -1, int.MaxValue);
     var cutIndex = new OptionInteger(-1, -1, int.MaxValue);
-    get.AddOptionInteger("End", ref existing);
-    get.AddOptionInteger("Target", ref destination);
+    get.AddOptionInteger("End", ref endOption);
+    get.AddOptionInteger("Target", ref targetOption);
     get.AddOptionInteger("CutIndex", ref cutIndex);
     GetResult gr;
     // Setting an option returns Option, so selection continues until objects are picked or the
@@ -57,7 +57,7 @@ public sealed class EditCutCommand : Command
       if (cutIndex.CurrentValue >= cuts.Length) throw new ArgumentException("CutIndex is out of range");
       // With CutIndex set, only that cut is offered; -1 keeps all cuts.
       if (cutIndex.CurrentValue >= 0) cuts = [cuts[cutIndex.CurrentValue]];
-      int source = existing.CurrentValue;
+      int source = endOption.CurrentValue;
       int[]? path;
       if (source < 0)
       {
@@ -82,7 +82,7 @@ public sealed class EditCutCommand : Command
         if (matches.Count != 1) throw new ArgumentException("Specify an endpoint of one cut, or choose CutIndex");
         path = matches[0];
       }
-      int target = destination.CurrentValue;
+      int target = targetOption.CurrentValue;
       if (target < 0)
       {
         // Targets come from all visible meshes of the same source and group, not only from the

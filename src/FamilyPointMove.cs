@@ -18,13 +18,13 @@ internal static class FamilyPointMove
         // history position. With 100 vertices and 3 points, vertex 98 is index 1.
         int index = sourceVertex - (source.Vertices.Count - history.Points.Length);
         if (index < 0 || index >= history.Points.Length) throw new ArgumentException("Select a point added by OPLSplitPoint.");
-        PlaneSubdivision side;
+        PlaneSubdivision subdivision;
         // Rebuilt from the earlier points only, so the insertion is located on the mesh as it was
         // before this point split it.
         using (Mesh previousProfile = SplitPointHistory.Rebuild(doc,
             history with { Points = history.Points.Take(index).ToArray() }, null))
         {
-            side = PointSubdivision.Insert(previousProfile, source.Vertices.Point3dAt(sourceVertex),
+            subdivision = PointSubdivision.Insert(previousProfile, source.Vertices.Point3dAt(sourceVertex),
                 doc.ModelAbsoluteTolerance, true);
         }
         Mesh pieceSource = pattern.DuplicateMesh();
@@ -36,10 +36,10 @@ internal static class FamilyPointMove
             double[,] flat = LinkedMarks.XY(doc, pattern);
             // One intersection means the point was inserted on an existing edge, so the support is
             // a line rather than a face.
-            if (side.Intersections.Count == 1)
+            if (subdivision.Intersections.Count == 1)
             {
-                Line line = new(source.Vertices.Point3dAt(side.Intersections[0].A),
-                    source.Vertices.Point3dAt(side.Intersections[0].B));
+                Line line = new(source.Vertices.Point3dAt(subdivision.Intersections[0].A),
+                    source.Vertices.Point3dAt(subdivision.Intersections[0].B));
                 HashSet<int> edge = Enumerable.Range(0, data.VertexSources.Length)
                     .Where(i => { Point3d c = pieceSource.Vertices.Point3dAt(i);
                         double t = line.ClosestParameter(c); return t >= 0 && t <= 1d &&
@@ -66,7 +66,7 @@ internal static class FamilyPointMove
                     null, sourceSpace, doc.ModelAbsoluteTolerance, true);
             }
             // Single throws unless the insertion split exactly one face.
-            PlaneSubdivision.InteriorPoint split = side.InteriorPoints.Single();
+            PlaneSubdivision.InteriorPoint split = subdivision.InteriorPoints.Single();
             using Mesh triangle = new();
             triangle.Vertices.UseDoublePrecisionVertices = true;
             foreach (int vertex in new[] { split.A, split.B, split.C }) triangle.Vertices.Add(source.Vertices.Point3dAt(vertex));

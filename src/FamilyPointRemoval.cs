@@ -28,9 +28,9 @@ internal static class FamilyPointRemoval
         // This full rebuild is only needed for removedOld, the root of each current face, which
         // MatchFaces compares against the reduced rebuild.
         using var rebuilt = SplitPointHistory.Rebuild(doc, history, removedOld);
-        var points = history with { Points = history.Points.Where((p, i) => i != insertion).ToArray() };
+        var reducedHistory = history with { Points = history.Points.Where((p, i) => i != insertion).ToArray() };
         var removedAfterInsertions = new List<int>();
-        using var restored = SplitPointHistory.Rebuild(doc, points, removedAfterInsertions);
+        using var restored = SplitPointHistory.Rebuild(doc, reducedHistory, removedAfterInsertions);
         // Restored index i corresponds to source index i below the removed vertex and i + 1 from
         // it onward. The positions must match exactly, with no tolerance, so surviving 2D
         // coordinates can be copied unchanged.
@@ -55,7 +55,7 @@ internal static class FamilyPointRemoval
         // any staged object is created.
         var overlaps = MatchFaces(xyz, data.SourceFaces, removedOld, faces, removedAfterInsertions, vertex);
         using var stage = new CalculationStage(doc);
-        Build(stage.Document, selected.Id, restored, points, faces, cuts, pieces, overlaps, vertex);
+        Build(stage.Document, selected.Id, restored, reducedHistory, faces, cuts, pieces, overlaps, vertex);
         stage.Apply(true);
         doc.Views.Redraw();
         return Result.Success;
@@ -360,10 +360,10 @@ internal static class FamilyPointRemoval
             {
                 foreach (var localVertex in piece.Triangles[i])
                 {
-                    var oldIndex = piece.Vertices[localVertex];
+                    var restoredIndex = piece.Vertices[localVertex];
                     // Piece vertices use restored indices, while old source faces use source
                     // indices. A corner absent from an overlapping old face contributes nothing.
-                    var sourceIndex = oldIndex < removed ? oldIndex : oldIndex + 1;
+                    var sourceIndex = restoredIndex < removed ? restoredIndex : restoredIndex + 1;
                     var sourceCorner = Array.IndexOf(owner.Data.SourceFaces[sourceFace], sourceIndex);
                     if (sourceCorner < 0)
                     {

@@ -54,7 +54,7 @@ internal static class FamilyPointSubdivision
     static void Build(RhinoDoc doc,Guid selectedId,PlaneSubdivision split){
         // Runs on the staged document, so the selection and family are looked up again there.
         var selected=doc.Objects.FindId(selectedId);var old=LinkedPattern.Read(doc,selected);var family=Gather(doc,old);
-        var restore=family.Select(p=>p.Object.Id).ToArray();LinkedTrace.RequireReplacementAllowed(doc,restore,null,null);
+        var oldIds=family.Select(p=>p.Object.Id).ToArray();LinkedTrace.RequireReplacementAllowed(doc,oldIds,null,null);
         using var oldMesh=CutCommand.ReadSource(doc,old,LinkedPattern.ParentPoints(old,doc));
         int oldCount=oldMesh.Vertices.Count;if(oldCount>=1500)throw new ArgumentException("Subdivision exceeds the 1500 vertex limit.");
         var points=oldMesh.Vertices.ToPoint3dArray().ToList();
@@ -110,14 +110,14 @@ internal static class FamilyPointSubdivision
             attrs.SetUserString("CynoVel.SourceId",newSource.ToString());attrs.DeleteUserString("CynoVel.BoundaryMaximumError");attrs.DeleteUserString("CynoVel.QuadraticSteps");attrs.DeleteUserString("CynoVel.QuadraticResidualImprovements");
             LinkedPattern.Write(attrs,LinkedPattern.Subset(d,item.piece));using var pieceMesh=LinkedPattern.MakeMesh(item.coords,item.piece.Triangles);
             var id=doc.Objects.AddMesh(pieceMesh,attrs);if(id==Guid.Empty)throw new InvalidOperationException("Could not stage a subdivided family piece.");
-            var ro=doc.Objects.FindId(id);LinkedPattern.Read(doc,ro);newIds.Add(id);
+            LinkedPattern.Read(doc,doc.Objects.FindId(id));newIds.Add(id);
         }
         var remap=new LinkedTrace.SourceRemap{OldSourceId=old.SourceId,SourceId=newSource.ToString(),GroupId=group,FaceParents=split.FaceParents.ToArray()};
-        using var replacement=LinkedTrace.PrepareReplacement(doc,restore,newIds,remap);
+        using var replacement=LinkedTrace.PrepareReplacement(doc,oldIds,newIds,remap);
         replacement.Commit();
         // Old pieces and their outline, mark and strain objects are removed only after the
         // replacement is committed. New pieces have new ids, so they are not matched.
-        foreach(var entry in family.Select(p=>p.Object).Concat(Derivatives(doc,restore)))
+        foreach(var entry in family.Select(p=>p.Object).Concat(Derivatives(doc,oldIds)))
             if(!doc.Objects.Delete(entry,true,true))throw new InvalidOperationException("Could not stage removal of an old family object.");
     }
     static int[][] RefinePaths(int[][] paths,PlaneSubdivision split){

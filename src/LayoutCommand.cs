@@ -62,7 +62,7 @@ namespace CynoVel
                         Update u = Stage(objs[j], move); updates.Add(u);
                         // Taken from the moved pattern, so the fingerprints stored on its links
                         // match the geometry after layout.
-                        string outlineFp = LinkedOutline.Fingerprint(doc, u.After);
+                        string patternFingerprint = LinkedOutline.Fingerprint(doc, u.After);
                         foreach (RhinoObject link in linked[j])
                         {
                             Update child = Stage(link, move); updates.Add(child);
@@ -70,12 +70,12 @@ namespace CynoVel
                             // any other linked child is refreshed as a mark.
                             if (!string.IsNullOrEmpty(link.Attributes.GetUserString("CynoVel.OutlinePatternId")))
                             {
-                                child.AfterAttributes.SetUserString("CynoVel.OutlinePatternFingerprint", outlineFp);
+                                child.AfterAttributes.SetUserString("CynoVel.OutlinePatternFingerprint", patternFingerprint);
                                 child.AfterAttributes.SetUserString("CynoVel.OutlineCurveFingerprint", LinkedOutline.Fingerprint(doc, child.After));
                             }
                             else
                             {
-                                child.AfterAttributes.SetUserString("CynoVel.MarkPatternFingerprint", outlineFp);
+                                child.AfterAttributes.SetUserString("CynoVel.MarkPatternFingerprint", patternFingerprint);
                                 child.AfterAttributes.SetUserString("CynoVel.MarkGeometryFingerprint", LinkedMarks.Fingerprint(doc, child.After));
                                 child.AfterAttributes.SetUserString("CynoVel.MarkGeometryData", LinkedMarks.Json(LinkedMarks.Capture(child.After)));
                             }

@@ -25,11 +25,11 @@ internal static class LinkedMarks
         {
             // Text is captured as one origin point plus the six components of the plane's X and Y
             // axes.
-            string value = text.PlainTextWithFields; double height = text.TextHeight; Plane plane = text.Plane;
+            Plane plane = text.Plane;
             return new MarkGeometryState
             {
-                Text = value,
-                Height = height,
+                Text = text.PlainTextWithFields,
+                Height = text.TextHeight,
                 Points = new[] { new[] { plane.OriginX, plane.OriginY, plane.OriginZ } },
                 Axes = new[] { plane.XAxis.X, plane.XAxis.Y, plane.XAxis.Z, plane.YAxis.X, plane.YAxis.Y, plane.YAxis.Z }
             };
@@ -199,7 +199,7 @@ internal static class LinkedMarks
         LastReadRetries = LastStableOnRetry = 0;
         // Statuses are applied only after every mark is evaluated, so relabelling one mark cannot
         // change what the checks see for the others.
-        var original = new List<Tuple<Guid, bool>>();
+        var pendingStatus = new List<Tuple<Guid, bool>>();
         Func<RhinoObject, bool> compute = candidate =>
         {
             if (candidate == null) return false;
@@ -231,7 +231,7 @@ internal static class LinkedMarks
                 if (!newStale) ++LastStableOnRetry;
             }
             if (newStale) stale++;
-            original.Add(Tuple.Create(obj.Id, newStale));
+            pendingStatus.Add(Tuple.Create(obj.Id, newStale));
         }
         foreach (RhinoObject obj in doc.Objects.GetObjectList(settings))
         {
@@ -243,7 +243,7 @@ internal static class LinkedMarks
                 && !countByPattern.ContainsKey(obj.Id.ToString())) orphan++;
             if (data.GrainNeedsReview) RhinoApp.WriteLine("CynoVel: piece {0} lost its grain reference after a cut; use OPLGrain", obj.Id);
         }
-        foreach (Tuple<Guid, bool> item in original)
+        foreach (Tuple<Guid, bool> item in pendingStatus)
         {
             RhinoObject obj = doc.Objects.FindId(item.Item1);
             if (obj != null) Status(doc, obj, item.Item2);
@@ -291,10 +291,10 @@ internal static class LinkedMarks
         // The saved definition is read from the object so that removing the last V-notch still
         // regenerates the cutting contours.
         LinkedPatternData saved = LinkedPattern.Read(doc, piece.Object);
-        bool newAutoSeams = piece.Data.Marks?.Any(m => m.VNotch) == true;
+        bool newHasVNotch = piece.Data.Marks?.Any(m => m.VNotch) == true;
         // When neither the new nor the saved definition has a V-notch, the cutting contours are
         // left alone.
-        if (!newAutoSeams && saved.Marks?.Any(m => m.VNotch) != true) return;
+        if (!newHasVNotch && saved.Marks?.Any(m => m.VNotch) != true) return;
         RhinoObject[] outlines = LinkedOutline.Objects(doc).Where(o =>
             o.Attributes.GetUserString("CynoVel.OutlineRole") == "Cut" &&
             o.Attributes.GetUserString("CynoVel.OutlinePatternId") == piece.Object.Id.ToString()).ToArray();
@@ -403,7 +403,7 @@ internal static class LinkedMarks
         if (baseline.X < 0) baseline = -baseline;
         // This turns the baseline 90° counter-clockwise, so the text's up direction runs along the
         // seam axis, one way or the other.
-        Vector3d height = Vector3d.CrossProduct(Vector3d.ZAxis, baseline);
+        Vector3d up = Vector3d.CrossProduct(Vector3d.ZAxis, baseline);
         double textHeight = mark.HeightMm * mm;
         var text = new TextEntity
         {
@@ -417,11 +417,11 @@ internal static class LinkedMarks
         BoundingBox box = text.GetBoundingBox(true);
         // The label centre sits half a text height plus half the box height beyond the outer
         // point; for example, with 3 mm text and a 3 mm box the offset is 3 mm.
-        Point3d left = outer + seamAxis * (textHeight * 0.5 + (box.IsValid ? box.Diagonal.Y * 0.5 : textHeight * 0.5));
+        Point3d centre = outer + seamAxis * (textHeight * 0.5 + (box.IsValid ? box.Diagonal.Y * 0.5 : textHeight * 0.5));
         Point3d origin = box.IsValid
-            ? left - baseline * box.Center.X - height * box.Center.Y
-            : left;
-        text.Plane = new Plane(origin, baseline, height);
+            ? centre - baseline * box.Center.X - up * box.Center.Y
+            : centre;
+        text.Plane = new Plane(origin, baseline, up);
         Add(doc, output, text, "NotchTag", mark.Id);
     }
 

@@ -782,31 +782,31 @@ internal static class LinkedTrace
                 {
                     // Reuses the remaining fragment with the same target first, then any remaining
                     // fragment of the family, so object ids survive rebuilds where possible.
-                    Before? base0 = remaining.FirstOrDefault(b
+                    Before? reused = remaining.FirstOrDefault(b
                         => SameFamily(b, output)
                         && PatternJson.Read<TraceDefinition>(b.Attributes.GetUserString(Key))!.TargetId
                             == output.Definition.TargetId)
                         ?? remaining.FirstOrDefault(b => SameFamily(b, output));
                     using PolylineCurve curve = new(output.Points);
-                    if (base0 != null)
+                    if (reused != null)
                     {
-                        changed.Add(base0.Id);
-                        if (!doc.Objects.Replace(base0.Id, curve))
+                        changed.Add(reused.Id);
+                        if (!doc.Objects.Replace(reused.Id, curve))
                         {
                             throw new InvalidOperationException(
                                 "Could not replace a trace fragment.");
                         }
-                        using ObjectAttributes attributes = doc.Objects.FindId(base0.Id)!.Attributes.Duplicate();
+                        using ObjectAttributes attributes = doc.Objects.FindId(reused.Id)!.Attributes.Duplicate();
                         string expected = PatternJson.Write(output.Definition);
                         attributes.SetUserString(Key, expected);
                         // The user string is read back to confirm the association actually stuck.
-                        if (!doc.Objects.ModifyAttributes(base0.Id, attributes, true)
-                            || doc.Objects.FindId(base0.Id)!.Attributes.GetUserString(Key) != expected)
+                        if (!doc.Objects.ModifyAttributes(reused.Id, attributes, true)
+                            || doc.Objects.FindId(reused.Id)!.Attributes.GetUserString(Key) != expected)
                         {
                             throw new InvalidOperationException(
                                 "Could not update a trace association.");
                         }
-                        _ = remaining.Remove(base0);
+                        _ = remaining.Remove(reused);
                     } else
                     {
                         Guid id = doc.Objects.AddCurve(curve, output.Attributes!);

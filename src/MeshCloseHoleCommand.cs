@@ -53,11 +53,11 @@ public sealed class MeshCloseHoleCommand : Command
             if (openEdges is null || openEdges.Length < 2)
                 throw new ArgumentException("Repair requires a closed hole loop and a remaining boundary.");
 
-            using var picker2 = new GetPoint();
-            picker2.SetCommandPrompt("Pick a point on the hole boundary");
-            if (picker2.Get() != GetResult.Point)
-                return picker2.CommandResult();
-            var point = picker2.Point();
+            using var pointPicker = new GetPoint();
+            pointPicker.SetCommandPrompt("Pick a point on the hole boundary");
+            if (pointPicker.Get() != GetResult.Point)
+                return pointPicker.CommandResult();
+            var point = pointPicker.Point();
             var tolerance = doc.ModelAbsoluteTolerance;
             var loops = openEdges.Where(loop =>
                 loop.IsClosed && loop.ClosestPoint(point).DistanceTo(point) <= tolerance).ToArray();
@@ -197,7 +197,7 @@ public sealed class MeshPrepareCommand : Command
                 // left alone.
                 using var _ = temporaryBrep as IDisposable;
                 if (source.Geometry is not Brep brep)
-                    brep = temporaryBrep as Brep;
+                    brep = temporaryBrep;
                 if (brep is null || !brep.IsValid)
                     throw new ArgumentException("Invalid surface or polysurface.");
                 var parameters = new MeshingParameters

@@ -66,8 +66,8 @@ public sealed class MeshReduceCommand : Command
   if (!LinkedPattern.StandardUnits(doc.ModelUnitSystem)) return Reject("Reduction requires standard document units.");
   // Converts the limit from millimetres into model units, so it compares directly with distances
   // measured in the model.
-  double maximumMm = deviation.CurrentValue * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
-  if (!double.IsFinite(maximumMm) || maximumMm <= 0) return Reject("MaxDeviationMm must be positive and finite.");
+  double maximumDeviation = deviation.CurrentValue * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
+  if (!double.IsFinite(maximumDeviation) || maximumDeviation <= 0) return Reject("MaxDeviationMm must be positive and finite.");
   var mesh = objectReference.Mesh();
   if (!MeshCheckCommand.ValidInput(mesh)) return Reject("Invalid input mesh.");
   var beforeBoundary = MeshPrepareCommand.Boundary(mesh);
@@ -109,7 +109,7 @@ public sealed class MeshReduceCommand : Command
   double sampledMm = sampled * RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Millimeters);
   // The invariant culture keeps the message the same in every locale.
   string sampledText = sampledMm.ToString("G9", CultureInfo.InvariantCulture);
-  if (sampled > maximumMm) return Reject($"Sampled surface deviation {sampledText} mm exceeds MaxDeviationMm.");
+  if (sampled > maximumDeviation) return Reject($"Sampled surface deviation {sampledText} mm exceeds MaxDeviationMm.");
   var attributes = new ObjectAttributes
   {
    Name = string.IsNullOrEmpty(rhinoObject.Name) ? "OPL reduced mesh" : rhinoObject.Name + " (OPL reduced)",

@@ -60,9 +60,9 @@ namespace CynoVel
         public static bool Boundary(int[][] faces, int[] sources, int a, int b, out int first, out int last, out int inner)
         {
             first = last = inner = -1;
-            var one = Boundaries(faces, sources, a, b);
-            if (one.Count != 1) return false;
-            first = one[0][0]; last = one[0][1]; inner = one[0][2]; return true;
+            var sides = Boundaries(faces, sources, a, b);
+            if (sides.Count != 1) return false;
+            first = sides[0][0]; last = sides[0][1]; inner = sides[0][2]; return true;
         }
 
         /// <summary>
@@ -115,11 +115,11 @@ namespace CynoVel
             {
                 // The notch runs inward from the cut edge. The out values give the loop, segment
                 // and position where it meets the cut.
-                var p0 = Notch(xy, h[0], h[1], h[2], m.T, loops, m.LengthMm * mm, tolerance, true, out int spanLoop, out int span, out double at);
+                var ends = Notch(xy, h[0], h[1], h[2], m.T, loops, m.LengthMm * mm, tolerance, true, out int spanLoop, out int span, out double at);
                 // On a straight cut edge this gives an equilateral V. A depth L gives a
                 // half-opening of L/√3 measured along the contour, so L = 3 gives R ≈ 1.73.
-                double dx = p0[1].X - p0[0].X, dy = p0[1].Y - p0[0].Y, radius = Math.Sqrt((dx * dx + dy * dy) / 3);
-                pending[spanLoop].Add((span, at, p0[0], radius));
+                double dx = ends[1].X - ends[0].X, dy = ends[1].Y - ends[0].Y, radius = Math.Sqrt((dx * dx + dy * dy) / 3);
+                pending[spanLoop].Add((span, at, ends[0], radius));
             }
             // Overlap checks and revalidation use the smaller of tolerance and 1e-4 mm, which is
             // 1e-4 when mm is 1.

@@ -23,16 +23,16 @@ internal static class RefinedPlaneCut
         LinkedPatternData old,
         double[] distance)
     {
-        // The check makes VertexSources a permutation of the source vertices, so every slot of all
+        // The check makes VertexSources a permutation of the source vertices, so every slot of sourceDistance
         // is filled below and none is left at its default zero.
         RequireComplete(pattern, source, old);
-        var all = new double[source.Vertices.Count];
+        var sourceDistance = new double[source.Vertices.Count];
         for (var i = 0; i < old.VertexSources.Length; i++)
         {
-            all[old.VertexSources[i]] = distance[i];
+            sourceDistance[old.VertexSources[i]] = distance[i];
         }
 
-        return ApplySubdivision(doc, pattern, source, old, PlaneSubdivision.Split(old.SourceFaces, all,
+        return ApplySubdivision(doc, pattern, source, old, PlaneSubdivision.Split(old.SourceFaces, sourceDistance,
             doc.ModelAbsoluteTolerance));
     }
 
@@ -81,22 +81,22 @@ internal static class RefinedPlaneCut
         }
 
         // Flat coordinates arrive per pattern vertex and are reordered into source-vertex order in
-        // source2.
-        var transform = LinkedMarks.XY(doc, (Mesh)pattern.Geometry);
-        var source2 = new double[started, 2];
+        // flatBefore.
+        var patternXY = LinkedMarks.XY(doc, (Mesh)pattern.Geometry);
+        var flatBefore = new double[started, 2];
         for (var i = 0; i < old.VertexSources.Length; i++)
         {
             for (var axis = 0; axis < 2; axis++)
             {
-                source2[old.VertexSources[i], axis] = transform[i, axis];
+                flatBefore[old.VertexSources[i], axis] = patternXY[i, axis];
             }
         }
 
-        var plane = new double[finalCount, 2];
+        var flatAfter = new double[finalCount, 2];
         // Both arrays have two columns, so the row-major copy fills exactly rows 0..started-1.
-        Array.Copy(source2, plane, source2.Length);
+        Array.Copy(flatBefore, flatAfter, flatBefore.Length);
         var points = source.Vertices.ToPoint3dArray().Select(static p => new P3(p.X, p.Y, p.Z)).ToList();
-        // Points are appended in list order while plane is written at o.Vertex, so this relies on
+        // Points are appended in list order while flatAfter is written at o.Vertex, so this relies on
         // new vertices being numbered from started in this order. Intersections come before
         // interior points.
         foreach (var o in split.Intersections)
@@ -105,8 +105,8 @@ internal static class RefinedPlaneCut
             points.Add(points[o.A] + (points[o.B] - points[o.A]) * o.T);
             for (var axis = 0; axis < 2; axis++)
             {
-                plane[o.Vertex, axis] =
-                    plane[o.A, axis] + (plane[o.B, axis] - plane[o.A, axis]) * o.T;
+                flatAfter[o.Vertex, axis] =
+                    flatAfter[o.A, axis] + (flatAfter[o.B, axis] - flatAfter[o.A, axis]) * o.T;
             }
         }
 
@@ -117,13 +117,13 @@ internal static class RefinedPlaneCut
                        + points[point.B] * point.U + points[point.C] * point.V);
             for (var axis = 0; axis < 2; axis++)
             {
-                plane[point.Vertex, axis] = plane[point.A, axis] * (1.0 - point.U - point.V)
-                                              + plane[point.B, axis] * point.U
-                                              + plane[point.C, axis] * point.V;
+                flatAfter[point.Vertex, axis] = flatAfter[point.A, axis] * (1.0 - point.U - point.V)
+                                                  + flatAfter[point.B, axis] * point.U
+                                                  + flatAfter[point.C, axis] * point.V;
             }
         }
 
-        var mesh = LinkedPattern.MakeMesh(plane, cutFaces);
+        var mesh = LinkedPattern.MakeMesh(flatAfter, cutFaces);
         try
         {
         var replacement = new Mesh();
@@ -148,7 +148,7 @@ internal static class RefinedPlaneCut
         // The source id stays empty until ReplaceSource has added the new mesh.
         var data = LinkedPattern.Create(points.ToArray(), cutFaces, Guid.Empty, doc.ModelUnitSystem);
         data.AllowanceWidthMm = old.AllowanceWidthMm;
-        data.Marks = RemapMarks(old, split, source2, plane);
+        data.Marks = RemapMarks(old, split, flatBefore, flatAfter);
         PatternMarks.Validate(data.Marks, cutFaces, finalCount);
         data.GrainNeedsReview = old.GrainNeedsReview;
         if (old.GrainStart >= 0 && old.GrainEnd >= 0)

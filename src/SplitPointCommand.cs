@@ -148,10 +148,9 @@ namespace CynoVel
                 guard.Validate(doc);
                 if (outlineOnly)
                 {
-                    var familyPieceSubdivision = PointSubdivision.InsertOnPiece(
-                        target, pick.Point(), doc.ModelAbsoluteTolerance, data);
                     return FamilyPointSubdivision.Apply(doc, linkedObject, data,
-                        familyPieceSubdivision);
+                        PointSubdivision.InsertOnPiece(
+                        target, pick.Point(), doc.ModelAbsoluteTolerance, data));
                 }
                 subdivision = PointSubdivision.Insert(target, pick.Point(),
                     doc.ModelAbsoluteTolerance, true);
@@ -363,25 +362,25 @@ namespace CynoVel
                             candidateMesh.Faces.AddFace(after.Faces[newFace]);
                         }
                     }
-                    var piece = (candidateMesh ?? after)
+                    var hit = (candidateMesh ?? after)
                         .ClosestMeshPoint(point, doc.ModelAbsoluteTolerance);
-                    if (piece is null || piece.Point.DistanceTo(point) >
-                        doc.ModelAbsoluteTolerance || piece.T.Take(3).Any(weight => weight <= 1e-8))
+                    if (hit is null || hit.Point.DistanceTo(point) >
+                        doc.ModelAbsoluteTolerance || hit.T.Take(3).Any(weight => weight <= 1e-8))
                     {
                         throw new ArgumentException(
                             $"Tag {mark.Text} lies on a restored edge. Move it before removing the point.");
                     }
                     // Face indices in the candidate mesh are positions in candidates, so they are
                     // mapped back to faces of after.
-                    copy.Face = candidates is null ? piece.FaceIndex : candidates[piece.FaceIndex];
-                    copy.U = piece.T[1];
-                    copy.V = piece.T[2];
+                    copy.Face = candidates is null ? hit.FaceIndex : candidates[hit.FaceIndex];
+                    copy.U = hit.T[1];
+                    copy.V = hit.T[2];
                 }
                 else
                 {
                     var original = new Line(before.Vertices.Point3dAt(mark.A),
                         before.Vertices.Point3dAt(mark.B));
-                    var source = original.PointAt(mark.T);
+                    var notchPoint = original.PointAt(mark.T);
                     var matches = new List<(int A, int B, double T)>();
                     foreach (var edgeKey in edges)
                     {
@@ -390,7 +389,7 @@ namespace CynoVel
                         int a = (int)(edgeKey >> 32);
                         int b = (int)(edgeKey & 0xffffffff);
                         var edge = new Line(after.Vertices.Point3dAt(a), after.Vertices.Point3dAt(b));
-                        double t = edge.ClosestParameter(source);
+                        double t = edge.ClosestParameter(notchPoint);
                         // The unbounded closest point tests whether the new edge lies on the old
                         // edge's line.
                         bool collinear = original.ClosestPoint(edge.From, false).DistanceTo(edge.From) <=
@@ -398,15 +397,15 @@ namespace CynoVel
                             doc.ModelAbsoluteTolerance;
                         // With mergeEdges, a new edge that contains the whole old edge also
                         // counts, so notches survive edges joined by the edit.
-                        bool reversedCollinear = mergeEdges &&
+                        bool containsOriginal = mergeEdges &&
                             edge.ClosestPoint(original.From, true).DistanceTo(original.From) <=
                             doc.ModelAbsoluteTolerance && edge.ClosestPoint(original.To, true).DistanceTo(original.To) <=
                             doc.ModelAbsoluteTolerance;
                         // The strict 1e-8 margins reject a notch that would fall on an edge end.
                         // Exactly one edge must match, so an ambiguous placement refuses the edit.
                         if (t > 1e-8 && t < 1 - 1e-8 &&
-                            edge.PointAt(t).DistanceTo(source) <= doc.ModelAbsoluteTolerance &&
-                            (collinear || reversedCollinear))
+                            edge.PointAt(t).DistanceTo(notchPoint) <= doc.ModelAbsoluteTolerance &&
+                            (collinear || containsOriginal))
                         {
                             matches.Add((a, b, t));
                         }
