@@ -8,7 +8,7 @@ internal static bool Contains(int[]path,int a,int b){long key=PatternCore.EdgeKe
 /// <summary>
 /// Sorted by key, so the result order is stable, and a seam shared by several pieces appears once.
 /// </summary>
-internal static int[][] Union(System.Collections.Generic.IEnumerable<LinkedPatternData>patterns){var by=new System.Collections.Generic.SortedDictionary<string,int[]>();foreach(LinkedPatternData p in patterns)foreach(int[]path in p.CutPaths)by[Key(path)]=Canonical(path);var values=new System.Collections.Generic.List<int[]>(by.Values);return values.ToArray();}
+internal static int[][] Union(System.Collections.Generic.IEnumerable<LinkedPatternData>patterns){var by=new System.Collections.Generic.SortedDictionary<string,int[]>();foreach(LinkedPatternData p in patterns)foreach(int[]path in p.CutPaths)by[Key(path)]=Canonical(path);return new System.Collections.Generic.List<int[]>(by.Values).ToArray();}
 /// <summary>
 /// The piece-local vertex indices are mapped to source vertex indices before storing, so seams from
 /// different pieces can be compared.

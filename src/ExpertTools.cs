@@ -107,14 +107,14 @@ internal static class ExpertTools
             {
                 // The limit is written round-trip with the invariant culture so the command option
                 // parses the same under any locale.
-                var map = PanelOperations.RunOnIds(doc, ids, "_Action=" + o.Action + " _LimitPercent=" + o.Limit.ToString("R", System.Globalization.CultureInfo.InvariantCulture), true, "OPLStrain");
-                if (map.Result != Result.Success) { guard?.Restore(); return map with { Selected = null, Message = "pro.tools.mapFailed" }; }
+                var outcome = PanelOperations.RunOnIds(doc, ids, "_Action=" + o.Action + " _LimitPercent=" + o.Limit.ToString("R", System.Globalization.CultureInfo.InvariantCulture), true, "OPLStrain");
+                if (outcome.Result != Result.Success) { guard?.Restore(); return outcome with { Selected = null, Message = "pro.tools.mapFailed" }; }
                 if (o.Action == "Report")
                 {
                     var summary = PanelOperations.AggregateStrain(doc, targets, o.Limit);
-                    return map with { Detail = text.Get("pro.tools.strainSummary", summary.Minimum.ToString("G6", text.Culture), summary.Maximum.ToString("G6", text.Culture), summary.Above, summary.Faces, summary.Reversed) };
+                    return outcome with { Detail = text.Get("pro.tools.strainSummary", summary.Minimum.ToString("G6", text.Culture), summary.Maximum.ToString("G6", text.Culture), summary.Above, summary.Faces, summary.Reversed) };
                 }
-                return map with { Detail = text.Get("pro.tools.strainDone", text.Get("pro.action." + o.Action)) };
+                return outcome with { Detail = text.Get("pro.tools.strainDone", text.Get("pro.action." + o.Action)) };
             }
             catch
             {

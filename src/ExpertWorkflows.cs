@@ -48,16 +48,16 @@ static class ExpertMaterials
                 if(o.Material==null)return new PanelOutcome(Result.Failure,"pro.material.badOptions",null,null,null,null,null,default);
                 catalog.Put(o.Material,o.Replace);DocumentMaterials.Save(doc,catalog);return new PanelOutcome(Result.Success,"pro.material.created",null,null,null,new object[]{o.Material.DisplayLabel},null,default);
         }
-        var ids=context.Family.Patterns.Select(p=>doc.Objects.FindId(p.Id)).Where(p=>p is not null&&!p.IsDeleted).ToArray();
+        var pieces=context.Family.Patterns.Select(p=>doc.Objects.FindId(p.Id)).Where(p=>p is not null&&!p.IsDeleted).ToArray();
         // Store always works on one picked piece, even with WholeFamily set. Cancelling the pick
         // returns Cancel.
-        if(ids.Length==0)return new PanelOutcome(Result.Failure,"state.needPattern",null,null,null,null,null,default);if(!o.WholeFamily||o.Action=="Store")
+        if(pieces.Length==0)return new PanelOutcome(Result.Failure,"state.needPattern",null,null,null,null,null,default);if(!o.WholeFamily||o.Action=="Store")
         {
-            var one=ExpertMarks.PickOne(doc,ids.Select(p=>p.Id),"pro.mark.pickPiece");if(one==null)return new PanelOutcome(Result.Cancel,null,null,null,null,null,null,default);ids=new[]{doc.Objects.FindId(one.Value)!};
+            var one=ExpertMarks.PickOne(doc,pieces.Select(p=>p.Id),"pro.mark.pickPiece");if(one==null)return new PanelOutcome(Result.Cancel,null,null,null,null,null,null,default);pieces=new[]{doc.Objects.FindId(one.Value)!};
         }
         if(o.Action=="Store")
         {
-            var mine=MaterialSettings.Read(ids[0].Attributes)??throw new SourceCheckException("state.needSaved","Assign a material first.");if(!string.IsNullOrWhiteSpace(o.Name))mine.Label=o.Name;
+            var mine=MaterialSettings.Read(pieces[0].Attributes)??throw new SourceCheckException("state.needSaved","Assign a material first.");if(!string.IsNullOrWhiteSpace(o.Name))mine.Label=o.Name;
             catalog.Put(mine,o.Replace);DocumentMaterials.Save(doc,catalog);return new PanelOutcome(Result.Success,"pro.material.stored",null,null,null,null,null,default);
         }
         // Save assigns the material from the options, and Apply looks one up by name. Both are
@@ -65,7 +65,7 @@ static class ExpertMaterials
         var assigned=o.Action=="Apply"?catalog.Find(o.Name):o.Material;if(assigned==null)return new PanelOutcome(Result.Failure,"pro.material.badOptions",null,null,null,null,null,default);assigned.Validate();
         // Every piece is checked before anything changes, so a single locked or stale piece fails
         // the whole run with nothing modified.
-        foreach(var item in ids)
+        foreach(var item in pieces)
         {
             var data=LinkedPattern.Read(doc,item);
             using var _=CutCommand.ReadSource(doc,data,LinkedPattern.ParentPoints(data,doc));
@@ -76,9 +76,9 @@ static class ExpertMaterials
         using var checkpoint=new ExpertOperationGuard(doc);
         // A failure on any piece also rolls back the pieces saved before it. An exception
         // restores, then rethrows.
-        try{foreach(var item in ids)if(MaterialCommand.Save(doc,item,assigned)!=Result.Success){checkpoint.Restore();return new PanelOutcome(Result.Failure,"state.failed",null,null,null,null,null,default);}}
+        try{foreach(var item in pieces)if(MaterialCommand.Save(doc,item,assigned)!=Result.Success){checkpoint.Restore();return new PanelOutcome(Result.Failure,"state.failed",null,null,null,null,null,default);}}
         catch{checkpoint.Restore();throw;}
-        return new PanelOutcome(Result.Success,"pro.material.assigned",ids.Select(p=>p.Id).ToArray(),null,null,null,null,default);
+        return new PanelOutcome(Result.Success,"pro.material.assigned",pieces.Select(p=>p.Id).ToArray(),null,null,null,null,default);
     }
 }
 

@@ -92,13 +92,13 @@ internal static class InflationService
         // traverse it in opposite directions.
         if(edges.Values.Any(u=>u.Count>2||(u.Count==2&&u[0].a==u[1].a)))
             throw new ArgumentException("Source must be an oriented manifold membrane");
-        var source=edges.Values.Where(u=>u.Count==1).Select(u=>u[0]).ToArray();
-        if(source.Length==0)throw new ArgumentException("First inflation model needs open boundaries to anchor and virtually seal");
+        var boundaryEdges=edges.Values.Where(u=>u.Count==1).Select(u=>u[0]).ToArray();
+        if(boundaryEdges.Length==0)throw new ArgumentException("First inflation model needs open boundaries to anchor and virtually seal");
         // Each boundary vertex must start exactly one boundary edge and end exactly one. This
         // makes every opening a simple loop that can be followed by the next map.
-        if(source.GroupBy(e=>e.a).Any(g=>g.Count()!=1)||source.GroupBy(e=>e.b).Any(g=>g.Count()!=1))
+        if(boundaryEdges.GroupBy(e=>e.a).Any(g=>g.Count()!=1)||boundaryEdges.GroupBy(e=>e.b).Any(g=>g.Count()!=1))
             throw new ArgumentException("Boundary loops must not branch or touch");
-        var next=source.ToDictionary(e=>e.a,e=>e.b);
+        var next=boundaryEdges.ToDictionary(e=>e.a,e=>e.b);
         var allPoints=points.ToList();
         // The faces are copied so that the winding flip below leaves the source faces unchanged.
         var closedFaces=first.SourceFaces.Select(f=>(int[])f.Clone()).ToList();

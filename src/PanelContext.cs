@@ -193,7 +193,7 @@ internal sealed class PanelContext
         using var prepared = ((Mesh)inheritedSource.Geometry).DuplicateMesh();
         MeshCheckCommand.Prepare(prepared!);
         var patternIds = activePatterns.Select(p => p.Id.ToString()).ToHashSet();
-        var family = new CynoVel.PanelFamily
+        return new CynoVel.PanelFamily
         {
             AnchorId = root.AnchorId,
             OriginalSource = inheritedSource,
@@ -207,7 +207,6 @@ internal sealed class PanelContext
             PreparedPreferred = true,
             HasAutomaticLayout = hasAutomaticLayout,
         };
-        return family;
     }
 
     /// <summary>Selection-aware read that falls back to a pinned family. The pinned anchor id
@@ -259,9 +258,9 @@ internal sealed class PanelContext
         if (doc is null || candidates is null || candidates.Length == 0)
             return new CynoVel.PanelFamily();
 
-        var Q = new ObjectEnumeratorSettings { NormalObjects = true, HiddenObjects = true, LockedObjects = true };
+        var settings = new ObjectEnumeratorSettings { NormalObjects = true, HiddenObjects = true, LockedObjects = true };
         // Hidden and locked objects are included so that those members still join the family.
-        var objects = doc.Objects.GetObjectList(Q).Where(o => o is not null && !o.IsDeleted).ToArray();
+        var objects = doc.Objects.GetObjectList(settings).Where(o => o is not null && !o.IsDeleted).ToArray();
 
         // Resolve strain maps / outline and mark layers up to their parent pattern.
         var expanded = candidates.Select(obj => {
@@ -283,7 +282,7 @@ internal sealed class PanelContext
         var selectedPatterns = expanded.Where(IsPattern).ToArray();
         RhinoObject? source = null;
         RhinoObject? mesh = null;
-        var layouts = new List<RhinoObject>();
+        var familyPatterns = new List<RhinoObject>();
         bool hasAutomaticLayout = false;
 
         if (selectedPatterns.Length > 0)
@@ -319,14 +318,14 @@ internal sealed class PanelContext
                     if (selectedGroupId != null && objGroupId != selectedGroupId)
                         continue;
 
-                    layouts.Add(obj);
+                    familyPatterns.Add(obj);
                 }
             }
 
             // If no pattern in the document matched, the selected patterns are still shown, once
             // each.
-            if (layouts.Count == 0)
-                layouts.AddRange(selectedPatterns.DistinctBy(p => p.Id));
+            if (familyPatterns.Count == 0)
+                familyPatterns.AddRange(selectedPatterns.DistinctBy(p => p.Id));
         }
         else
         {
@@ -351,12 +350,12 @@ internal sealed class PanelContext
                     else
                     {
                         // A mesh without a parent: use the newest mesh prepared from it, if any.
-                        var oldestMesh = objects.LastOrDefault(o =>
+                        var newestMesh = objects.LastOrDefault(o =>
                             IsSourceMesh(o) && o.Attributes.GetUserString("CynoVel.PreparedFrom") == sourceSeed.Id.ToString());
-                        if (oldestMesh is not null)
+                        if (newestMesh is not null)
                         {
                             source = sourceSeed;
-                            mesh = oldestMesh;
+                            mesh = newestMesh;
                         }
                         else
                         {
@@ -405,7 +404,7 @@ internal sealed class PanelContext
                     }
                     if (newestGroupId != null)
                     {
-                        layouts.AddRange(patterns.Where(o => {
+                        familyPatterns.AddRange(patterns.Where(o => {
                             // Patterns whose linked record fails to read are left out of the
                             // group.
                             try { return LinkedPattern.Read(doc, o).GroupId == newestGroupId; }
@@ -414,14 +413,14 @@ internal sealed class PanelContext
                     }
                     else
                     {
-                        layouts.Add(newestPattern);
+                        familyPatterns.Add(newestPattern);
                     }
                 }
             }
         }
 
         // If nothing resolved, the result is an empty family.
-        if (source is null && mesh is null && layouts.Count == 0)
+        if (source is null && mesh is null && familyPatterns.Count == 0)
             return new CynoVel.PanelFamily();
 
         // Walk up the PreparedFrom chain to the topmost live ancestor.
@@ -438,7 +437,7 @@ internal sealed class PanelContext
         }
 
         // Only strain maps of the active patterns belong to the family.
-        var patternIdSet = layouts.Select(p => p.Id.ToString()).ToHashSet();
+        var patternIdSet = familyPatterns.Select(p => p.Id.ToString()).ToHashSet();
         var strains = objects.Where(o => o.Geometry is Rhino.Geometry.Mesh &&
             patternIdSet.Contains(o.Attributes.GetUserString("CynoVel.StrainPatternId") ?? "")).ToArray();
 
@@ -463,13 +462,13 @@ internal sealed class PanelContext
         }
 
         // The anchor is the first non-null of source, mesh, first pattern, then pinnedId.
-        var id = source?.Id ?? mesh?.Id ?? layouts.FirstOrDefault()?.Id ?? pinnedId;
+        var id = source?.Id ?? mesh?.Id ?? familyPatterns.FirstOrDefault()?.Id ?? pinnedId;
         return new CynoVel.PanelFamily
         {
             AnchorId = id,
             OriginalSource = source,
             PreparedMesh = mesh,
-            Patterns = layouts.OrderBy(p => p.RuntimeSerialNumber).ToArray(),
+            Patterns = familyPatterns.OrderBy(p => p.RuntimeSerialNumber).ToArray(),
             StrainMaps = strains,
             MeshReport = meshReport,
             ClosedBoundaryLoops = closedLoops,

@@ -37,7 +37,7 @@ internal static partial class PanelOperations
     {
         // The leading underscore makes Rhino resolve the English command name, whatever the UI
         // language.
-        string english = "_" + command, script = english;
+        string script = "_" + command;
         if (!string.IsNullOrWhiteSpace(options)) script += " " + options;
         // Ids are passed when the command accepts several objects or when exactly one is given.
         // Several ids for a single-object command send no _SelID at all.
@@ -314,10 +314,10 @@ internal static partial class PanelOperations
             throw new SourceCheckException("source.missing", "The original 3D source is missing or unsupported.");
         SourceFreshness.RequireCurrent(doc, anchor3d);
         var prepared = family.PreparedMesh;
-        bool preparedFingerprintValid = family.PreparedPreferred;
+        bool preparedPreferred = family.PreparedPreferred;
         // A preferred prepared mesh must itself be current unless the user forces a rebuild from
         // 3D.
-        if (preparedFingerprintValid && !recipe.ForceRebuildFrom3D)
+        if (preparedPreferred && !recipe.ForceRebuildFrom3D)
             SourceFreshness.RequireCurrent(doc, prepared);
         // A prepared mesh made from a source cannot be used once that source is gone.
         if (!string.IsNullOrEmpty(prepared?.Attributes.GetUserString("CynoVel.PreparedFrom")) &&
@@ -386,8 +386,8 @@ internal static partial class PanelOperations
 
         // sourceId is the anchor id, so the box is the anchor's box and the new piece is placed
         // beside it.
-        var patternObj = doc.Objects.FindId(sourceId);
-        var sourceBox = patternObj != null && !patternObj.IsDeleted ? patternObj.Geometry.GetBoundingBox(true) : BoundingBox.Empty;
+        var anchorObject = doc.Objects.FindId(sourceId);
+        var sourceBox = anchorObject != null && !anchorObject.IsDeleted ? anchorObject.Geometry.GetBoundingBox(true) : BoundingBox.Empty;
         double mmScale = Rhino.RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
         if (rebuild)
         {
@@ -516,7 +516,7 @@ internal static partial class PanelOperations
         }
         var solvedPieces = new List<SolvedPiece>(job.Pieces.Length);
         // The batch scope spans every piece of this job and ends before the result is returned.
-        using var rhinoSolveBatch = RemoteMembrane.BeginCalculationPieceBatch(job, cancellation);
+        using var solveBatch = RemoteMembrane.BeginCalculationPieceBatch(job, cancellation);
         foreach (var input in job.Pieces)
         {
             // Cancellation is checked between pieces. A piece already in the solver relies on the
@@ -548,7 +548,7 @@ internal static partial class PanelOperations
                 double thickness = saved?.ThicknessMm ?? recipe.ThicknessMm;
                 double poisson = saved?.Poisson ?? recipe.Poisson;
                 bool preserve = saved?.PreserveBoundaries ?? recipe.PreserveBoundaries;
-                var savedMaterial = saved is { IsOrthotropic: true }
+                var orthotropicMaterial = saved is { IsOrthotropic: true }
                     ? new OrthotropicMaterial(saved.YoungNPerM, saved.WeftNPerM.Value, saved.ShearNPerM.Value, saved.Poisson)
                     : null;
                 double offset = thickness > 0 ? thickness * job.MmScale : 0;
@@ -559,18 +559,18 @@ internal static partial class PanelOperations
                 // Orthotropic pieces keep their stored grain edge when both ends are known and
                 // choose anchors only when one is missing. Isotropic pieces always get fresh
                 // anchors, because the solver is told the anchors are not a grain reference.
-                if (savedMaterial != null && (grainStart < 0 || grainEnd < 0))
+                if (orthotropicMaterial != null && (grainStart < 0 || grainEnd < 0))
                     PatternCore.ChooseReferenceAnchors(triangles, out grainStart, out grainEnd);
-                if (savedMaterial == null)
+                if (orthotropicMaterial == null)
                     PatternCore.ChooseReferenceAnchors(triangles, out grainStart, out grainEnd);
-                var solver = RemoteMembrane.Solve(input3d, triangles, poisson, savedMaterial,
+                var solver = RemoteMembrane.Solve(input3d, triangles, poisson, orthotropicMaterial,
                     grainStart, grainEnd,
-                    savedMaterial != null && data.GrainStart >= 0 && data.GrainEnd >= 0, preserve, cancellation);
+                    orthotropicMaterial != null && data.GrainStart >= 0 && data.GrainEnd >= 0, preserve, cancellation);
                 if (!solver.Converged)
                     throw new InvalidOperationException("Решатель материала не сошёлся.");
                 // Orthotropic pieces are aligned by their grain edge, isotropic and conformal ones
                 // by a best-fit rotation.
-                AlignToInitial(solver.UV, input.InitialUv, savedMaterial != null, grainStart, grainEnd);
+                AlignToInitial(solver.UV, input.InitialUv, orthotropicMaterial != null, grainStart, grainEnd);
                 foreach (var tri in triangles)
                 {
                     // Twice the signed area of the triangle in solved UV, counter-clockwise
@@ -645,8 +645,7 @@ internal static partial class PanelOperations
             // The snapshot is added first so that PrepObjId resolves on the next line.
             if (job.CreatePrepared) AddPreparedSnapshot(doc, job);
             var triObj = doc.Objects.FindId(job.PrepObjId) ?? throw new SourceCheckException("source.missing", "3D source mesh could not be resolved.");
-            var r = CommitNewPatternFromSolved(doc, triObj, job, solved.Pieces[0]);
-            patternIds = new[] { r.Id };
+            patternIds = new[] { CommitNewPatternFromSolved(doc, triObj, job, solved.Pieces[0]).Id };
         }
         else
         {
@@ -1025,11 +1024,11 @@ internal static partial class PanelOperations
             if (pattern == null || pattern.IsDeleted) continue;
             var data = LinkedPattern.Read(doc, pattern); int layer = pattern.Attributes.LayerIndex;
             var mesh = (Mesh)pattern.Geometry;
-                var outline = LinkedMarks.XY(doc, mesh);
+                var xy = LinkedMarks.XY(doc, mesh);
                 using var attrs = pattern.Attributes.Duplicate();
                 data.AllowanceWidthMm = widthMm;
                 data.FullWidthAllowance = true;
-                var loops = RhinoPatternOutline.ForCutting(doc, outline, data);
+                var loops = RhinoPatternOutline.ForCutting(doc, xy, data);
                 LinkedPattern.Write(attrs, data);
                 if (!doc.Objects.ModifyAttributes(id, attrs, true)) throw new InvalidOperationException("Could not save seam allowance settings.");
                 string fingerprint = LinkedOutline.Fingerprint(doc, mesh);

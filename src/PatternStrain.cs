@@ -19,22 +19,22 @@ internal static class PatternStrain {
         // The reference triangle in a frame where its first edge lies along x;
         // p and q are the images of that frame's axes in the flattened triangle.
         P3 b0 = b - a, c0 = c - a;
-        double ap = b0.Length;
+        double baseLength = b0.Length;
         double height = P3.Cross(b0, c0).Length;
-        double scale = Math.Max(ap, c0.Length);
+        double scale = Math.Max(baseLength, c0.Length);
         // The negated comparisons also reject NaN. Height is measured against the squared size, so
         // the test does not depend on units.
-        if (!(ap > 0) || !(height > 1e-12 * scale * scale) ||
+        if (!(baseLength > 0) || !(height > 1e-12 * scale * scale) ||
                 !double.IsFinite(height))
             throw new ArgumentException("Degenerate reference triangle.");
 
-        double along = P3.Dot(b0, c0) / ap;
-        // The cross length is the parallelogram area, so dividing by ap gives c's distance from
+        double along = P3.Dot(b0, c0) / baseLength;
+        // The cross length is the parallelogram area, so dividing by baseLength gives c's distance from
         // the first edge.
-        double across = height / ap;
+        double across = height / baseLength;
         // p and q are the columns of the 2x2 deformation. Only their X and Y are used below, so
         // flattened Z is ignored.
-        P3 p = (v - u) * (1 / ap);
+        P3 p = (v - u) * (1 / baseLength);
         P3 q = (w - u - p * along) * (1 / across);
         double det = p.X * q.Y - p.Y * q.X;
         // major and minor are the singular values: (r + s) / 2 and |det| / major. Example: p =

@@ -91,7 +91,7 @@ internal static class RelatedObjects
         HashSet<(Guid Source, Guid Group)> groups = [];
         var included = new HashSet<Guid>();
         var queued = new Queue<Guid>();
-        void AddSource(Guid id)
+        void AddPatternGroup(Guid id)
         {
             // Looks the id up as a pattern; any other id adds nothing.
             if (patternGroups.TryGetValue(id, out var sourceGroup)) groups.Add(sourceGroup);
@@ -107,19 +107,19 @@ internal static class RelatedObjects
             if (marks.TryGetValue(seed.Id, out var seedMarks))
             {
                 // A mark widens to every pattern in its pattern's source and group.
-                AddSource(seedMarks.Pattern);
+                AddPatternGroup(seedMarks.Pattern);
                 continue;
             }
             if (traces.TryGetValue(seed.Id, out TraceDefinition? seedTrace))
             {
-                foreach (Guid target in Targets(seedTrace)) AddSource(target);
+                foreach (Guid target in Targets(seedTrace)) AddPatternGroup(target);
                 continue;
             }
             bool usedByTrace = false;
             foreach (TraceDefinition trace in traces.Values.Where(t => ReadId(t.GuideId, out Guid guide) && guide == seed.Id))
             {
                 usedByTrace = true;
-                foreach (Guid target in Targets(trace)) AddSource(target);
+                foreach (Guid target in Targets(trace)) AddPatternGroup(target);
             }
             // An object used as a guide is not also expanded as a source.
             if (!usedByTrace && PanelContext.IsSource(seed) && included.Add(seed.Id)) queued.Enqueue(seed.Id);

@@ -123,13 +123,13 @@ namespace CynoVel {
                     // rounding.
                     double tolerance = Math.Min(baseTolerance, 1e-6 * realLength / scale);
                     // NaN fails this check because of the negation.
-                    if (!(Math.Abs(P3Distance(dx, dy) - realLength) / scale <= tolerance * 1.000001))
+                    if (!(Math.Abs(PlanarLength(dx, dy) - realLength) / scale <= tolerance * 1.000001))
                         throw new RemoteMembraneException("ERR_NOT_CONVERGED", "The calculated contour did not preserve the required seam lengths.");
                 }
             }
             return restored;
         }
-        private static double P3Distance(double dx, double dy) => Math.Sqrt(dx * dx + dy * dy);
+        private static double PlanarLength(double dx, double dy) => Math.Sqrt(dx * dx + dy * dy);
         /// <summary>
         /// Besides being finite, a metric must also be non-negative.
         /// </summary>

@@ -190,9 +190,9 @@ internal sealed class SavedPatternHighlight : DisplayConduit
         remainder = null;
         // The serial is captured before reset so the redraw reaches the document that was showing
         // the highlight.
-        var document = serial;
+        var previousSerial = serial;
         serial = 0;
-        if (wasVisible && document != 0) RhinoDoc.FromRuntimeSerialNumber(document)?.Views.Redraw();
+        if (wasVisible && previousSerial != 0) RhinoDoc.FromRuntimeSerialNumber(previousSerial)?.Views.Redraw();
     }
 
     private bool ShouldDraw(DrawEventArgs e)
@@ -224,13 +224,13 @@ internal sealed class SavedPatternHighlight : DisplayConduit
             // The pattern object's own mesh is drawn on top of the coincident patch. Depth writing
             // is off and z-bias points toward the camera to avoid z-fighting. Both settings are
             // restored in the finally block.
-            if (e.RhinoDoc.Objects.FindId(selected)?.Geometry is not Mesh outline) return;
+            if (e.RhinoDoc.Objects.FindId(selected)?.Geometry is not Mesh patternMesh) return;
             var bias = e.Display.ZBiasMode;
             e.Display.PushDepthWriting(false);
             try
             {
                 e.Display.ZBiasMode = ZBiasMode.TowardsCamera;
-                e.Display.DrawMeshShaded(outline, select);
+                e.Display.DrawMeshShaded(patternMesh, select);
             }
             finally
             {

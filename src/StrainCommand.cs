@@ -209,9 +209,9 @@ public sealed class StrainCommand : Command {
                 && !LinkedPattern.StandardUnits(doc.ModelUnitSystem)))
             throw new ArgumentException("Invalid recorded thickness or document units.");
         // For example, 2 mm in a centimetre document gives an offset of 0.2. Zero means no offset.
-        var scale = thickness == 0 ? 0
+        var offset = thickness == 0 ? 0
             : thickness * RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
-        var original = ThicknessOffset.Apply(parent, new(link.SourceFaces), scale);
+        var original = ThicknessOffset.Apply(parent, new(link.SourceFaces), offset);
         var mesh = (Mesh)obj.Geometry;
         points = mesh.Vertices.ToPoint3dArray();
         // The pattern must lie flat in World XY within tolerance, because Z is then dropped.

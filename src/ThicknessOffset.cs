@@ -51,29 +51,29 @@ internal static class ThicknessOffset
     static P3 Solve(List<P3> normals)
     {
         var displacement = new P3(0, 0, 0);
-        var gradientSum = new P3(0, 0, 0);
-        foreach (var n in normals) gradientSum += n;
-        var gradientSquared = P3.Dot(gradientSum, gradientSum);
+        var direction = new P3(0, 0, 0);
+        foreach (var n in normals) direction += n;
+        var gradientSquared = P3.Dot(direction, direction);
         // At d = 0 every term is 1, so F starts at the face count.
         double lastResidual = normals.Count;
         for (var it = 0; it < 10000; it++)
         {
-            var normalPart = 0d; foreach (var n in normals) { var w = P3.Dot(n, gradientSum); normalPart += w * w; }
+            var normalPart = 0d; foreach (var n in normals) { var w = P3.Dot(n, direction); normalPart += w * w; }
             // Stops when the gradient vanishes or the search direction has no curvature.
             if (normalPart < 1e-30 || gradientSquared < 1e-30) break;
-            displacement += gradientSum * (gradientSquared / normalPart);
-            var candidate = new P3(0, 0, 0); var residual = 0d;
+            displacement += direction * (gradientSquared / normalPart);
+            var newResidual = new P3(0, 0, 0); var residual = 0d;
             foreach (var n in normals)
             {
                 var e = 1 - P3.Dot(n, displacement);
                 residual += e * e;
-                candidate += n * e;
+                newResidual += n * e;
             }
             // Tests F itself, which stays above zero when the normals admit no exact solution, so
             // a stall also ends the loop.
             if (residual < ResidualLimit || residual >= lastResidual) break; // converged or diverging
-            var nextSquared = P3.Dot(candidate, candidate);
-            gradientSum = candidate + gradientSum * (nextSquared / gradientSquared);
+            var nextSquared = P3.Dot(newResidual, newResidual);
+            direction = newResidual + direction * (nextSquared / gradientSquared);
             gradientSquared = nextSquared; lastResidual = residual;
         }
         return displacement;

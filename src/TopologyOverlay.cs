@@ -48,7 +48,7 @@ internal sealed class TopologyOverlay : DisplayConduit
         // Other documents, printing and viewports other than standard modelling ones are skipped.
         if (e.RhinoDoc?.RuntimeSerialNumber != serial || e.Display.IsPrinting || e.Viewport.ViewportType != ViewportType.StandardModelingViewport)
             return;
-        var priority = e.Display.ZBiasMode;
+        var previousZBias = e.Display.ZBiasMode;
         // Depth writing and the z-bias mode are restored in finally, so later drawing is
         // unaffected even if a draw call throws.
         e.Display.PushDepthWriting(false);
@@ -63,7 +63,7 @@ internal sealed class TopologyOverlay : DisplayConduit
             if (Current.SplitPoints.Length != 0)
                 e.Display.DrawPoints(Current.SplitPoints, PointStyle.RoundSimple, 6, Color.FromArgb(0xE0, 0x45, 0xAE));
         }
-        finally { e.Display.ZBiasMode = priority; e.Display.PopDepthWriting(); }
+        finally { e.Display.ZBiasMode = previousZBias; e.Display.PopDepthWriting(); }
     }
     internal static Snapshot Collect(Rhino.RhinoDoc doc, PanelFamily family, TopologyDisplay display)
     {
@@ -75,7 +75,7 @@ internal sealed class TopologyOverlay : DisplayConduit
         var sources = new Dictionary<Guid, (RhinoObject? Object, HashSet<int> Points)>();
         // Rebuilt source points per source and group. A failed rebuild is stored as null so it is
         // not tried again.
-        var copiedPatternVertices = new Dictionary<(Guid, string), Point3d[]?>();
+        var copiedSourceVertices = new Dictionary<(Guid, string), Point3d[]?>();
         // A source edge shared by several patterns gets one seam line.
         var seamedSourceEdges = new HashSet<(Guid, long)>();
         bool showEdges = display.HasFlag(TopologyDisplay.Edges);
@@ -104,7 +104,7 @@ internal sealed class TopologyOverlay : DisplayConduit
                 // The source is rebuilt only when seams are wanted on a visible source, or when
                 // there are split points and either side is visible.
                 if ((showSeams && sourceVisible && link.CutPaths.Length != 0 || sourcePoints.Count > 0 && (visible || sourceVisible))
-                    && !copiedPatternVertices.TryGetValue((source, link.GroupId), out copiedVertices))
+                    && !copiedSourceVertices.TryGetValue((source, link.GroupId), out copiedVertices))
                 {
                     try
                     {
@@ -112,7 +112,7 @@ internal sealed class TopologyOverlay : DisplayConduit
                         copiedVertices = rebuilt.Vertices.ToPoint3dArray();
                     }
                     catch (ArgumentException) { }
-                    copiedPatternVertices.Add((source, link.GroupId), copiedVertices);
+                    copiedSourceVertices.Add((source, link.GroupId), copiedVertices);
                 }
                 // Pattern vertices map to source vertices through VertexSources. Split points
                 // appear on the pattern only when the source could be rebuilt.
@@ -135,11 +135,11 @@ internal sealed class TopologyOverlay : DisplayConduit
                     // A seam is a boundary edge of the pattern that lies on a cut and has two faces in the source.
                     var sourceFaceCounts = LinkedCuts.Counts(link.SourceFaces);
                     // An edge used by exactly one pattern triangle lies on the pattern's boundary.
-                    foreach (var (tri, count) in LinkedCuts.Counts(link.Triangles))
+                    foreach (var (edgeKey, count) in LinkedCuts.Counts(link.Triangles))
                     {
                         if (count != 1)
                             continue;
-                        int meshA = Start(tri), meshB = End(tri);
+                        int meshA = Start(edgeKey), meshB = End(edgeKey);
                         int a = link.VertexSources[meshA], b = link.VertexSources[meshB];
                         long key = PatternCore.EdgeKey(a, b);
                         if (!cutEdges.Contains(key) || sourceFaceCounts[key] != 2)
