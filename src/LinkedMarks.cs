@@ -394,9 +394,9 @@ internal static class LinkedMarks
     /// <summary>Places the notch label beyond the outer notch point, reading left to right.</summary>
     private static void AddNotchText(RhinoDoc doc, Output output, OutlinePoint[] notch, PatternMark mark, double mm)
     {
-        Point3d outer = new(notch[0].X, notch[0].Y, 0);
-        // notch[0] is the outer point and notch[1] the inner one, so the seam axis points outward.
-        Vector3d seamAxis = outer - new Point3d(notch[1].X, notch[1].Y, 0);
+        Point3d outer = new(notch[1].X, notch[1].Y, 0);
+        // notch[0] is the point on the sewing line and notch[1] the outer one, so the seam axis points outward.
+        Vector3d seamAxis = outer - new Point3d(notch[0].X, notch[0].Y, 0);
         seamAxis.Unitize();
         Vector3d baseline = new(-seamAxis.Y, seamAxis.X, 0);
         // The baseline is flipped to point toward +X so that the label reads left to right.

@@ -80,7 +80,9 @@ public class OutputTests
         var label = (TextEntity)Marks(doc, "NotchTag").Single().Geometry;
         Assert.Equal("N1", label.PlainText);
         // The label's box is centred on the notch's line, beyond its outer end.
-        Assert.Equal(0, new Line(line[0], line[1]).DistanceTo(label.GetBoundingBox(true).Center, false), 6);
+        var centre = label.GetBoundingBox(true).Center;
+        Assert.Equal(0, new Line(line[0], line[1]).DistanceTo(centre, false), 6);
+        Assert.True(centre.DistanceTo(line[1]) < centre.DistanceTo(line[0]) && line[0].DistanceTo(centre) > line.Length, log);
         Assert.Contains("exceeds the allowance", Host.Run(doc, $"OPLNotch LengthMm=15 _SelID {p[0]}"));
         Assert.Contains("one boundary mesh edge", Host.Run(doc, $"OPLNotch Action=Add EdgeA=0 EdgeB=9999 _SelID {p[0]}"));
     }
