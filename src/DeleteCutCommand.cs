@@ -170,7 +170,9 @@ namespace CynoVel {
       }
     }
     private static void Position(List<InputPiece> pieces,int[] cut) {
-      // pieces[0] is the fixed anchor, and every other piece is moved relative to it.
+      // pieces[0] is the fixed anchor, and each piece is moved against a placed piece it shares a
+      // segment of the cut with. When a pass places nothing, the first unplaced piece stays as it
+      // lies and anchors its own group.
       var positioned=new HashSet<InputPiece>{pieces[0]};
       // Segments are searched outward from the middle of the cut. With 5 path vertices there are 4
       // segments, and center=(5-2)/2=1.
@@ -195,7 +197,8 @@ namespace CynoVel {
         // edge midpoints meet exactly.
         piece.X=(newA.X+newB.X)/2-piece.Cos*ox+piece.Sin*oy;
         piece.Y=(newA.Y+newB.Y)/2-piece.Sin*ox-piece.Cos*oy;
-        positioned.Add(piece); changed=true; } }
+        positioned.Add(piece); changed=true; }
+        if (!changed) foreach (var piece in pieces) if (positioned.Add(piece)) { changed=true; break; } }
     }
     internal static void Rebuild(RhinoDoc doc,List<InputPiece> inputs,int[] removed,int[] replacement) {
       // All checks run before any geometry moves or the document changes.

@@ -88,6 +88,23 @@ public class CutTests
     }
 
     [Fact]
+    public void DeleteCutAfterLayoutJoinsEachPairAgainstItsPartner()
+    {
+        // Four quarters: the middle row, then column 3 on each side of it; the row is deleted after a layout.
+        var (doc, flat) = Flat();
+        string log = Host.Run(doc, $"OPLCut Start=14 End=20 _SelName {Pattern}\nOPLCut Space=Source Start=3 End=17 _SelName {Cut}\nOPLCut Space=Source Start=17 End=31 _SelName {Cut}\n"
+            + $"OPLAllowance _SelName {Cut} _Enter\nOPLLayout _SelName {Cut} _Enter\nOPLDeleteCut EdgeA=14 EdgeB=15 _SelName {Cut} _Enter");
+        var merged = TestMeshes.Named(doc, "CynoVel merged piece");
+        Assert.True(merged.Length == 2, log);
+        foreach (var piece in merged)
+        {
+            var data = LinkedPattern.Read(doc, piece); var mesh = (Mesh)piece.Geometry;
+            for (int k = 1; k < data.VertexSources.Length; k++)
+                Assert.Equal(flat.Vertices.Point3dAt(data.VertexSources[0]).DistanceTo(flat.Vertices.Point3dAt(data.VertexSources[k])), mesh.Vertices.Point3dAt(0).DistanceTo(mesh.Vertices.Point3dAt(k)), 6);
+        }
+    }
+
+    [Fact]
     public void EditCutMovesAnEndAndACancelledPickChangesNothing()
     {
         var (doc, flat) = Flat();
